@@ -1,0 +1,270 @@
+using Autodesk.Revit.DB;
+using ClosedXML.Excel;
+using LanvoRo.DynamicData;
+using LanvoRo.LanvoRoMessageBox;
+using LanvoRo.Others;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LanvoRo.Localization;
+using LanvoRo.ThisApp;
+
+namespace LanvoRo.ParameterFormula;
+
+/// <summary>
+/// Applies a spreadsheet written by the export command to the active family document, or to every
+/// family listed in it when a project is open. All feedback goes through message boxes and nothing
+/// is thrown to the caller.
+/// </summary>
+public class ImportParameterFormula
+{
+    private const string LanvoRoFa = "LanvoRoFa";
+
+    public ImportParameterFormula(Document doc)
+    {
+        var pathX = BrownSavePath.BrownExcelPath();
+        try
+        {
+            // A false result means the import stopped early with nothing saved to the workbook;
+            // the reason has already been shown.
+            var complete = ImportParameterFormula_Load(doc, pathX, out var loadFamilies);
+            if (!complete)
+            {
+                MyMsgBox.Show(TranslationManager.Translate("Msg_LoadCancelled", "Load cancelled!"), "LanvoRo Notification!");
+                return;
+            }
+
+            if (doc.IsFamilyDocument)
+                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_LoadSuccessDoc", "Load successfully:\n{0}"), doc.Title), "LanvoRo Notification!");
+            else
+                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_LoadSuccessFamilies", "Load successfully:\n-{0}"), string.Join("\n-", loadFamilies.Select(family => family.Name))), "LanvoRo Notification!");
+        }
+        catch (Exception ex)
+        {
+            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_LoadCancelledError", "Load cancelled!\n{0}"), ex.Message), "LanvoRo Notification!");
+        }
+    }
+
+    /// <summary>
+    /// Header row layout: A1 must hold the marker, C1 the parameter count, D1 the column count, E1
+    /// the family count. Parameter rows start at row 4, so parameter i sits on row i + 3. Renames
+    /// run in every family before any formula, because formulas are looked up by the new name.
+    /// Returns true only after the workbook is saved.
+    /// </summary>
+    private bool ImportParameterFormula_Load(Document doc, string pathX, out List<Family> loadFamilies)
+    {
+        loadFamilies = [];
+        var fileInfo = new FileInfo(pathX);
+        var fullPath = fileInfo.FullName;
+        // Checked before opening because the workbook is saved back at the end; that save would
+        // fail while another program holds the file.
+        if (IsFileInUseCmd.IsFileInUse(fileInfo.FullName))
+        {
+            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CloseRunningExcel", "Please close the running Excel file:\n {0}"), Path.GetFileName(fileInfo.FullName)), "LanvoRo Notification!");
+            return false;
+        }
+
+        using var wb = new XLWorkbook(fullPath);
+        var ws = wb.Worksheet(1);
+        var isFa = ws.Cell(1, 1).Value.ToString();
+        if (isFa != LanvoRoFa)
+        {
+            MyMsgBox.Show(TranslationManager.Translate("Msg_ExportParametersOnly", "Only Excel files exported using the Export Parameters command can be imported!"), "LanvoRo Notification!");
+            return false;
+        }
+        // int.Parse throws on a blank or non-numeric header cell; the constructor's catch turns
+        // that into a cancelled-load message.
+        var nPr = int.Parse(ws.Cell(1, 3).Value.ToString());
+        var nCollum = int.Parse(ws.Cell(1, 4).Value.ToString());
+        var numberFa = int.Parse(ws.Cell(1, 5).Value.ToString());
+        const int readPara = 3;
+        const int startReadPara = 4;
+        // Family rows follow the parameter block: with nPr = 5 they start at row 10, so family i
+        // is on row 9 + i.
+        var dataRow = nPr + startReadPara;
+        const int typeExParameter = 7;
+        const int colFa = 1;
+        const int colSymbol = 2;
+        var rePara = new List<int>();
+        var reForm = new List<int>();
+        List<Document> edDocs = [];
+        if (!doc.IsFamilyDocument)
+        {
+            var faSymbols = new List<FamilySymbol>();
+            for (var i = 1; i <= numberFa; i++)
+            {
+                // Always reads the first family row, so the error message names that family
+                // whatever row failed.
+                var colorC5 = ws.Cell(dataRow + 1, colFa).Value.ToString();
+                // Column 7 of a family row holds the symbol id. It is empty when the sheet came
+                // from a family document, which is why a blank here is reported as the wrong
+                // family.
+                var colorD5 = ws.Cell(dataRow + i, typeExParameter).Value.ToString();
+                if (string.IsNullOrEmpty(colorD5))
+                {
+                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), colorC5), "LanvoRo Notification!");
+                    return false;
+                }
+                var symbolId = new ElementId(long.Parse(colorD5));
+                var symbol = doc.GetElement(symbolId) as FamilySymbol;
+                faSymbols.Add(symbol);
+            }
+
+            // EditFamily opens a separate family document per symbol; each one is closed after its
+            // reload below.
+            edDocs = faSymbols.Select(symbol => doc.EditFamily(symbol.Family)).ToList();
+        }
+        else
+        {
+            var colorC5 = ws.Cell(dataRow + 1, colFa).Value.ToString();
+
+            if (!colorC5.Equals(doc.Title))
+            {
+                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), colorC5), "LanvoRo Notification!");
+                return false;
+            }
+
+            edDocs.Add(doc);
+        }
+
+        foreach (var edDoc in edDocs)
+        {
+            var faMt = edDoc.FamilyManager;
+            // Renames are committed before formulas run, so the formula pass can find parameters
+            // under the names from column 1.
+            using (var tx = new Transaction(edDoc))
+            {
+                tx.Start("Add Loaded Pr");
+                for (var i = 1; i <= nPr; i++)
+                {
+                    var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                    // Column 7 holds the parameter's current name and column 1 the wanted one.
+                    // Failed rows are kept in rePara so their old name is not overwritten in the
+                    // workbook.
+                    var colBi = ws.Cell(i + readPara, 7).Value.ToString();
+                    var fParameter = faMt.get_Parameter(colBi);
+                    if (string.IsNullOrEmpty(colA))
+                        MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), colBi), "LanvoRo Notification!");
+                    else
+                    {
+                        if (colBi != colA)
+                            try
+                            {
+                                faMt.RenameParameter(fParameter, colA);
+                            }
+                            catch (Exception ex)
+                            {
+                                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), colBi, ex.Message), "LanvoRo Notification!");
+                                rePara.Add(i);
+                            }
+                    }
+                }
+
+                tx.Commit();
+            }
+        }
+
+        foreach (var edDoc in edDocs)
+        {
+            using var tx = new Transaction(edDoc, "set formula");
+            var faMt = edDoc.FamilyManager;
+            tx.Start();
+            //  Cancel Deleted Warning ==============================================================
+            var fho = tx.GetFailureHandlingOptions();
+            // Suppresses the delete warnings that changing formulas can raise, so the commit is
+            // not blocked by a dialog.
+            fho.SetFailuresPreprocessor(new DeleteWarningSuper());
+            tx.SetFailureHandlingOptions(fho);
+            for (var i = 1; i <= nPr; i++)
+            {
+                var rowInt = i + readPara;
+                var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                // Column 8 is the formula already in the family and column 6 the requested one. A
+                // formula is only touched when they differ; an empty request clears it.
+                var colBii = ws.Cell(rowInt, 8).Value.ToString();
+                var colCii = ws.Cell(rowInt, 6).Value.ToString();
+                // Looked up by the new name because the rename pass has already committed.
+                var fParameter = faMt.get_Parameter(colA);
+                if (string.IsNullOrEmpty(colCii) && colBii != colCii)
+                    try
+                    {
+                        faMt.SetFormula(fParameter, null);
+                    }
+                    catch (Exception ex)
+                    {
+                        MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormula", "Cannot set formula because of: \n{0}"), ex.Message), "LanvoRo Notification!");
+                        reForm.Add(i);
+                    }
+
+                if (!string.IsNullOrEmpty(colCii) && colBii != colCii)
+                {
+                    switch (ws.Cell(rowInt, colSymbol).Value.ToString())
+                    {
+                        case "Text":
+                            // Text formulas need to be quoted literals, so a bare value like Abc
+                            // becomes "Abc".
+                            colCii = AddQuotesIfNeeded(colCii);
+                            break;
+                    }
+                    try
+                    {
+                        faMt.SetFormula(fParameter, colCii);
+                    }
+                    catch (Exception ex)
+                    {
+                        MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), colCii, ex.Message), "LanvoRo Notification!");
+                        reForm.Add(i);
+                    }
+                }
+            }
+
+            tx.Commit();
+            //  Load to ===========================
+            if (!doc.IsFamilyDocument)
+            {
+                // Reload happens only after the commit, so the project receives the changed
+                // family. Closing without saving leaves the family file on disk unchanged.
+                loadFamilies.Add(edDoc.LoadFamily(doc, new FamilyLoadOptions()));
+                edDoc.Close(false);
+            }
+        }
+
+        ////   WRITE PARAMETER TO EXCEL
+        for (var i = 1; i <= nPr; i++)
+            for (var j = 1; j <= nCollum; j++)
+            {
+                var recell = ws.Cell(i + 3, j);
+                XLCellValue thisValue = default;
+                switch (j)
+                {
+                    case 7:
+                        if (rePara.Contains(i)) continue;
+                        thisValue = ws.Cell(i + 3, 1).Value;
+                        recell.Value = thisValue;
+                        break;
+                    case 8:
+                        if (reForm.Contains(i)) continue;
+                        thisValue = ws.Cell(i + 3, 6).Value;
+                        recell.Value = thisValue;
+                        break;
+                }
+            }
+
+        wb.Save();
+        return true;
+    }
+
+    public string AddQuotesIfNeeded(string input)
+    {
+        // An empty text formula becomes an empty quoted string instead of an empty formula.
+        if (string.IsNullOrEmpty(input)) return "\"\"";
+
+        input = input.Trim();
+
+        // Input that is already quoted is kept as is, so the quotes are never doubled.
+        if (input.StartsWith("\"") && input.EndsWith("\"")) return input;
+
+        return "\"" + input + "\"";
+    }
+}
