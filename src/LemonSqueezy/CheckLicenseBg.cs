@@ -58,7 +58,7 @@ namespace LanvoRo.LemonSqueezy
                     };
 
                     var content = new FormUrlEncodedContent(values);
-                    HttpResponseMessage response = await client.PostAsync("https://api.lemonsqueezy.com/v1/licenses/validate", content);
+                    HttpResponseMessage response = await client.PostAsync(AppConfig.Instance.LicenseApiUrl + "validate", content);
                     string jsonResponse = await response.Content.ReadAsStringAsync();
 
                     var lsResult = JsonConvert.DeserializeObject<LsActivateResponse>(jsonResponse);

@@ -1,4 +1,3 @@
-using LanvoRo.LanvoRoLicenseActivation;
 using Newtonsoft.Json;
 using System;
 using System.Windows;
