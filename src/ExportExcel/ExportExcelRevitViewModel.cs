@@ -123,7 +123,7 @@ namespace LanvoRo.ExportExcel
                 {
                     Bitmap image = imageType.GetImage(); //Gets Image
                     string imageName = imageType.Name; //Gets Image Name
-                    string directoryName = Path.GetDirectoryName(PathX); //Gets PathX Directory Name
+                    string directoryName = MultiFile ? PathX : Path.GetDirectoryName(PathX); //The workbook's folder (PathX itself in multi-file mode)
                     DirectoryInfo dirInfo = Directory.CreateDirectory(Path.Combine(directoryName, Doc.Title + "_Images")); //Creates a Directory with the directory name + _Images
                     string imagePath = Path.Combine(dirInfo.FullName, imageName + ".bmp"); //Gets path of the image inside the directory
                     using (Bitmap bitmap = new Bitmap(image))
@@ -261,6 +261,7 @@ namespace LanvoRo.ExportExcel
                 OneFile = settings.OneFile;
                 MultiFile = settings.MultiFile;
                 DocTitle = settings.DocTitle;
+                PathX = settings.PathX;
                 RememberPath = settings.RememberPath;
                 AddUserName = settings.AddUserName;
                 UserNameText = settings.UserNameText;
@@ -298,11 +299,15 @@ namespace LanvoRo.ExportExcel
                 OnPropertyChanged(nameof(AllViewsExtension));
             }
         }
-        public bool OpenFile { get; set; }
-        public bool SeparateSheet { get; set; }
-        public bool AddUserName { get; set; }
-        public bool AlignCenter { get; set; }
-        public bool AlignLeft { get; set; }
+        // Option fields: the properties raise change so bound controls show the values the export uses.
+        private bool _openFile, _separateSheet, _addUserName, _alignCenter, _alignLeft, _summary, _oneFile, _multiFile, _rememberPath, _tabColorCheck, _headerColorCheck, _tryNumberFormat;
+        private string _seStyle;
+        private int _cultureFormatIndex, _seColorIndex;
+        public bool OpenFile { get => _openFile; set => SetProperty(ref _openFile, value); }
+        public bool SeparateSheet { get => _separateSheet; set => SetProperty(ref _separateSheet, value); }
+        public bool AddUserName { get => _addUserName; set => SetProperty(ref _addUserName, value); }
+        public bool AlignCenter { get => _alignCenter; set => SetProperty(ref _alignCenter, value); }
+        public bool AlignLeft { get => _alignLeft; set => SetProperty(ref _alignLeft, value); }
         public string UserNameText
         {
             get => _userNameText;
@@ -322,7 +327,7 @@ namespace LanvoRo.ExportExcel
             }
         }
         public string PathXFile { get; set; }
-        public bool Summary { get; set; }
+        public bool Summary { get => _summary; set => SetProperty(ref _summary, value); }
         public string SheetName
         {
             get => _sheetName;
@@ -332,18 +337,18 @@ namespace LanvoRo.ExportExcel
                 OnPropertyChanged(nameof(SheetName));
             }
         }
-        public bool OneFile { get; set; }
-        public bool MultiFile { get; set; }
-        public bool RememberPath { get; set; }
+        public bool OneFile { get => _oneFile; set => SetProperty(ref _oneFile, value); }
+        public bool MultiFile { get => _multiFile; set => SetProperty(ref _multiFile, value); }
+        public bool RememberPath { get => _rememberPath; set => SetProperty(ref _rememberPath, value); }
         public List<string> BorderStyles { get; set; }
-        public string SeStyle { get; set; }
-        public bool TabColorCheck { get; set; }
-        public bool HeaderColorCheck { get; set; }
-        public bool TryNumberFormat { get; set; }
-        public int CultureFormatIndex { get; set; }
+        public string SeStyle { get => _seStyle; set => SetProperty(ref _seStyle, value); }
+        public bool TabColorCheck { get => _tabColorCheck; set => SetProperty(ref _tabColorCheck, value); }
+        public bool HeaderColorCheck { get => _headerColorCheck; set => SetProperty(ref _headerColorCheck, value); }
+        public bool TryNumberFormat { get => _tryNumberFormat; set => SetProperty(ref _tryNumberFormat, value); }
+        public int CultureFormatIndex { get => _cultureFormatIndex; set => SetProperty(ref _cultureFormatIndex, value); }
         public List<ColorInfo> ColorList { get; set; }
         public ColorInfo SeColor { get; set; }
-        public int SeColorIndex { get; set; }
+        public int SeColorIndex { get => _seColorIndex; set => SetProperty(ref _seColorIndex, value); }
         public List<ViewSchedule> AllScheduleViews { get; set; }
         #region EXCEL
         bool OneFileOption()

@@ -45,10 +45,10 @@ public partial class ExportExcelRevitWindow
     {
         InitializeComponent();
         _viewModel = viewModel;
+        InitCultureComboBox();
         DataContext = viewModel;
         SetupLanguage();
         InitWindowTitle();
-        InitCultureComboBox();
         _viewModel.ReadJson();
         InitDefaultBorderStyle();
         InitDefaultColor();
@@ -241,6 +241,9 @@ public partial class ExportExcelRevitWindow
 
             if (!ValidateRememberPath()) return;
 
+            // What the user chose is what opens next time.
+            _viewModel.WriteJson();
+            _viewModel.WriteJsonCheckedSchedules();
             // A false result keeps the window open without opening any folder or file.
             if (!_viewModel.ExportSchedules(_viewModel.AllViewsExtension.Where(v => v.IsSelected).ToList())) return;
 
@@ -537,6 +540,7 @@ public partial class ExportExcelRevitWindow
                         PopulateDataGrid(_viewModel.AllScheduleViews.OrderBy(sheet =>
                                 Regex.Replace(sheet.Name, @"(\d+)", m => m.Value.PadLeft(10, '0')),
                             new AlphanumericComparer()).ToList()); // Sort a-b-c-d  
+                        _viewModel.ReadJsonCheckedSchedules();
                         return;
                     }
 

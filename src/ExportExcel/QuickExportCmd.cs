@@ -56,7 +56,7 @@ public class QuickExportCmd : IExternalCommand
                     // Templates are excluded because they are not real schedules with rows to
                     // export.
                     schedules = [.. new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule))
-                        .Cast<ViewSchedule>().Where(v => !v.IsTemplate)];
+                        .Cast<ViewSchedule>().Where(v => !v.IsTemplate && !v.IsTitleblockRevisionSchedule)];
                     if (!schedules.Any())
                     {
                         MyMsgBox.Show("No schedules available!", string.Empty, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -75,6 +75,7 @@ public class QuickExportCmd : IExternalCommand
 
             //Json
             ee.ReadJson();
+            if (string.IsNullOrWhiteSpace(ee.SheetName)) ee.SheetName = TranslationManager.Translate("ExportExcel_AllSchedules", "All Schedules");
 
             foreach (ViewSchedule schedule in schedules)
             {

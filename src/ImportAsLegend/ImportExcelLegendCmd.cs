@@ -39,7 +39,7 @@ public class ImportExcelLegendCmd : IExternalCommand
             //Start TransactionGroup
             transGroup.Start("Import Excel As Legend");
 
-            ImportAsLegend importAsLegend = new ImportAsLegend(uiApp);
+            ImportAsText.ImportAsText importAsLegend = new ImportAsText.ImportAsText(new ImportAsText.ImportAsTextVm(uiApp));
             // Owning the dialog by the Revit main window keeps it on top of Revit and modal to it.
             WindowInteropHelper helper = new WindowInteropHelper(importAsLegend) { Owner = mainWindowHandle };
             // The dialog runs inside the open group, so all transactions it commits are merged

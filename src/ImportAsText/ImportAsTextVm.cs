@@ -12,10 +12,8 @@ using Autodesk.Revit.UI;
 using ClosedXML.Excel;
 using ClosedXML.Excel.Drawings;
 using Microsoft.Win32;
-using LanvoRo.DynamicData;
-using LanvoRo.Local;
+using LanvoRo.DynamicData.Helpers;
 using LanvoRo.LanvoRoMessageBox;
-using LanvoRo.MyExceptions;
 using LanvoRo.Others;
 using Newtonsoft.Json;
 using System.Windows;
@@ -940,10 +938,8 @@ namespace LanvoRo.ImportAsText
         {
             using (var workbook = new XLWorkbook(filePath))
             {
-                // Names are appended to the existing list, so browsing a second file adds its
-                // sheets after those of the first.
-                foreach (var worksheet in workbook.Worksheets)
-                    WorkSheetName.Add(worksheet.Name);
+                // A new list replaces the old one, so a second browse lists only the new file's sheets.
+                WorkSheetName = workbook.Worksheets.Select(w => w.Name).ToList();
                 SeSheet = WorkSheetName.FirstOrDefault();
             }
         }
@@ -1014,9 +1010,10 @@ namespace LanvoRo.ImportAsText
             }
         }
 
-        public bool AutoArea { get; set; } = false;
-        public bool PrintArea { get; set; } = false;
-        public bool AllWorksheets { get; set; } = false;
+        private bool _autoArea, _printArea, _allWorksheets;
+        public bool AutoArea { get => _autoArea; set => SetProperty(ref _autoArea, value); }
+        public bool PrintArea { get => _printArea; set => SetProperty(ref _printArea, value); }
+        public bool AllWorksheets { get => _allWorksheets; set => SetProperty(ref _allWorksheets, value); }
 
         public void WriteJson()
         {

@@ -11,7 +11,8 @@ public partial class MlaDialogue
     {
         InitializeComponent();
         Icon = AppConfig.Instance.IconWindow;
-        GuildImage.Source = new BitmapImage(new Uri(Path.Combine(AppConfig.Instance.ImageFolder, "QuickExportGuide.png")));
+        string guide = Path.Combine(AppConfig.Instance.ImageFolder, "QuickExportGuide.png");
+        if (File.Exists(guide)) GuildImage.Source = new BitmapImage(new Uri(guide)); // a missing guide stays empty
 
         // Centres the window on the primary screen using the fixed XAML width of 600. Position is
         // set by hand because WindowStartupLocation is Manual.

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI; 
-using LanvoRo.SharedFunctionality;
-using LanvoRo.SharedFunctionality.MessageShow;
 using LanvoRo.ExportExcel.Dialogs.SortSheets;
 
 namespace LanvoRo.ExportExcel.Helpers

@@ -46,7 +46,7 @@ public partial class SortSheetsWindow
 
         SetupLanguage();
         // 1. Init Params
-        _availableParams = InitParametersClass.InitParameters(allSheduleViews);
+        _availableParams = Helpers.InitParametersClass.InitParameters(allSheduleViews);
 
         // 2. Init List of ComboBoxes
         _sortCombos = new List<ComboBox> { cbSort1, cbSort2, cbSort3, cbSort4, cbSort5, cbSort6 };
@@ -68,7 +68,7 @@ public partial class SortSheetsWindow
 
         SetupLanguage();
         // 1. Init Params
-        _availableParams = InitParametersClass.InitParameters(allSheets);
+        _availableParams = Helpers.InitParametersClass.InitParameters(allSheets);
 
         // 2. Init List of ComboBoxes
         _sortCombos = new List<ComboBox> { cbSort1, cbSort2, cbSort3, cbSort4, cbSort5, cbSort6 };
