@@ -1,9 +1,7 @@
 using Autodesk.Revit.UI;
-using LanvoRo.About;
 using LanvoRo.Auth;
 using LanvoRo.LemonSqueezy;
 using LanvoRo.SendError;
-using LanvoRo.ThisApp;
 using LanvoRo.Update;
 using LanvoRo.WPF;
 using Newtonsoft.Json;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using Ookii.Dialogs.Wpf;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using System.Text.Json;
 using System.Windows;
