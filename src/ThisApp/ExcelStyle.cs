@@ -94,7 +94,10 @@ public static class ExcelStyle
     /// Adds an info sheet after the existing ones (a former one is replaced), so the first sheet
     /// stays the data the imports read.
     /// </summary>
-    public static void AddLanvoroInfo(this XLWorkbook wb)
+    public static void AddLanvoroInfo(this XLWorkbook wb) => AddLanvoroInfo((IXLWorkbook)wb);
+
+    // Plain form for callers that name it through `using static` (which imports no extension methods).
+    public static void AddLanvoroInfo(IXLWorkbook wb)
     {
         if (wb.Worksheets.TryGetWorksheet(InfoSheetName, out IXLWorksheet old))
             old.Delete();
