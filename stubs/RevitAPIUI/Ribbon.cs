@@ -89,41 +89,34 @@ namespace Autodesk.Revit.UI
         public SplitButtonData(string name, string text) : base(name, text) { }
     }
 
+    // Items keep their data object, so reading names never touches an image type.
     public class RibbonItem
     {
-        internal RibbonItem(RibbonItemData data)
-        {
-            Name = data.Name;
-            ItemText = data.Text;
-            ToolTip = data.ToolTip;
-            LongDescription = data.LongDescription;
-            ToolTipImage = data.ToolTipImage;
-            ContextualHelp = data.GetContextualHelp();
-        }
+        internal readonly RibbonItemData Data;
+        internal RibbonItem(RibbonItemData data) { Data = data; }
 
-        private ContextualHelp ContextualHelp { get; set; }
-        public string Name { get; }
-        public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get; set; }
+        public string Name => Data.Name;
+        public string ItemText { get => Data.Text; set => Data.Text = value; }
+        public string ToolTip { get => Data.ToolTip; set => Data.ToolTip = value; }
+        public string LongDescription { get => Data.LongDescription; set => Data.LongDescription = value; }
+        public ImageSource ToolTipImage { get => Data.ToolTipImage; set => Data.ToolTipImage = value; }
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
-        public ContextualHelp GetContextualHelp() => ContextualHelp;
+        public ContextualHelp GetContextualHelp() => Data.GetContextualHelp();
     }
 
     public class RibbonButton : RibbonItem
     {
-        internal RibbonButton(ButtonData data) : base(data) { Image = data.Image; LargeImage = data.LargeImage; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        internal RibbonButton(ButtonData data) : base(data) { }
+        public ImageSource Image { get => ((ButtonData)Data).Image; set => ((ButtonData)Data).Image = value; }
+        public ImageSource LargeImage { get => ((ButtonData)Data).LargeImage; set => ((ButtonData)Data).LargeImage = value; }
     }
 
     public class PushButton : RibbonButton
     {
-        internal PushButton(PushButtonData data) : base(data) { AssemblyName = data.AssemblyName; ClassName = data.ClassName; }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
+        internal PushButton(PushButtonData data) : base(data) { }
+        public string AssemblyName => ((PushButtonData)Data).AssemblyName;
+        public string ClassName => ((PushButtonData)Data).ClassName;
     }
 
     public class PulldownButton : RibbonButton

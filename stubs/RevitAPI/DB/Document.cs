@@ -102,13 +102,19 @@ namespace Autodesk.Revit.DB
             return loadedFamily.FamilyDocument ??= new Document(Application, loadedFamily.Name + ".rfa", true) { SourceFamily = loadedFamily };
         }
 
-        public Family LoadFamily(Document familyDocument, IFamilyLoadOptions familyLoadOptions)
+        // Loads this family document into targetDocument; a family already there is updated when the options allow.
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
         {
-            var family = familyDocument.SourceFamily;
-            if (family != null && family.Document == this)
-                return familyLoadOptions == null || familyLoadOptions.OnFamilyFound(true, out _) ? family : null;
-            family = AddElement(new Family { Name = System.IO.Path.GetFileNameWithoutExtension(familyDocument.Title) });
-            family.FamilyDocument = familyDocument;
+            if (!IsFamilyDocument) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a family document can be loaded.");
+            var family = SourceFamily;
+            if (family != null && family.Document == targetDocument)
+            {
+                familyLoadOptions?.OnFamilyFound(true, out _);
+                return family;
+            }
+            family = targetDocument.AddElement(new Family { Name = System.IO.Path.GetFileNameWithoutExtension(Title) });
+            family.FamilyDocument = this;
+            SourceFamily = family;
             return family;
         }
 

@@ -102,7 +102,6 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => _message.Severity;
         public string GetDescriptionText() => _message.DescriptionText;
         public ICollection<ElementId> GetFailingElementIds() => _message.Failing.ToList();
-        public bool HasResolutions() => false;
     }
 
     public class FailuresAccessor
@@ -135,6 +134,9 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Only warnings can be deleted.");
             Remaining.Remove(failure);
         }
+
+        // Resolving removes the failure (no resolution kinds are modelled here).
+        public void ResolveFailure(FailureMessageAccessor failure) => Remaining.Remove(failure);
 
         public void DeleteAllWarnings() => Remaining.RemoveAll(f => f.Severity == FailureSeverity.Warning);
 
