@@ -11,7 +11,12 @@ namespace Autodesk.Revit.UI
     {
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
 
-        public UIControlledApplication(Application application) { ControlledApplication = new ControlledApplication(application); }
+        public UIControlledApplication(Application application)
+        {
+            ControlledApplication = new ControlledApplication(application);
+            // The session external events run in.
+            if (UIApplication.Current?.Application != application) new UIApplication(application);
+        }
 
         public ControlledApplication ControlledApplication { get; }
 

@@ -16,8 +16,11 @@ namespace Autodesk.Revit.DB
         public string Name { get; internal set; }
         internal ForgeTypeId DataType { get; }
         internal ForgeTypeId GroupTypeId { get; }
-        // Id of the parameter this definition describes (built-in value or ParameterElement id).
-        internal ElementId Id { get; set; } = ElementId.InvalidElementId;
+        private static long _nextId = 900000000;
+
+        // Id of the parameter this definition describes: the built-in value, the ParameterElement
+        // id once one is added, else a fresh id of its own.
+        internal ElementId Id { get; set; } = new ElementId(System.Threading.Interlocked.Increment(ref _nextId));
 
         public ForgeTypeId GetDataType() => DataType;
         public ForgeTypeId GetGroupTypeId() => GroupTypeId;
