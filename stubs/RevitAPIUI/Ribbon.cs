@@ -105,8 +105,6 @@ namespace Autodesk.Revit.UI
         public string ToolTip { get => Data.ToolTip; set => Data.ToolTip = value; }
         public string LongDescription { get => Data.LongDescription; set => Data.LongDescription = value; }
         public ImageSource ToolTipImage { get => Data.ToolTipImage; set => Data.ToolTipImage = value; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public ContextualHelp GetContextualHelp() => Data.GetContextualHelp();
     }
 
@@ -126,17 +124,7 @@ namespace Autodesk.Revit.UI
 
     public class PulldownButton : RibbonButton
     {
-        private readonly List<PushButton> _items = new List<PushButton>();
         internal PulldownButton(PulldownButtonData data) : base(data) { }
-
-        public PushButton AddPushButton(PushButtonData buttonData)
-        {
-            var button = new PushButton(buttonData);
-            _items.Add(button);
-            return button;
-        }
-
-        public IList<PushButton> GetItems() => _items.ToList();
     }
 
     public class SplitButton : PulldownButton
@@ -148,13 +136,10 @@ namespace Autodesk.Revit.UI
     {
         private readonly List<RibbonItem> _items = new List<RibbonItem>();
 
-        internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; Title = name; }
+        internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; }
 
         internal string TabName { get; }
         public string Name { get; }
-        public string Title { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -171,8 +156,6 @@ namespace Autodesk.Revit.UI
                 lock (RevitCommandId.Buttons) RevitCommandId.Buttons[$"CustomCtrl_%CustomCtrl_%{TabName}%{Name}%{button.Name}"] = button;
             return item;
         }
-
-        public void AddSeparator() { }
 
         public IList<RibbonItem> GetItems() => _items.ToList();
     }

@@ -30,7 +30,6 @@ namespace Autodesk.Revit.UI
     public class ExternalCommandData
     {
         public UIApplication Application { get; set; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public class UIApplication
@@ -88,7 +87,7 @@ namespace Autodesk.Revit.UI
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
 
     // Raised requests run on the session once no transaction is open, in the order raised.
-    public class ExternalEvent : IDisposable
+    public class ExternalEvent
     {
         private static readonly object Gate = new object();
         private static readonly Queue<Action<UIApplication>> Pending = new Queue<Action<UIApplication>>();
@@ -97,8 +96,6 @@ namespace Autodesk.Revit.UI
         private bool _queued;
 
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
-
-        public bool IsPending { get { lock (Gate) return _queued; } }
 
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new ExternalEvent(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The handler is null."));
@@ -117,8 +114,6 @@ namespace Autodesk.Revit.UI
             });
             return ExternalEventRequest.Accepted;
         }
-
-        public void Dispose() { }
 
         internal static void Enqueue(Action<UIApplication> action)
         {

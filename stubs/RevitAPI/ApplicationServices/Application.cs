@@ -20,7 +20,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal readonly List<Document> Documents = new List<Document>();
 
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string Username { get; set; } = Environment.UserName;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public string SharedParametersFilename { get; set; } = "";
@@ -51,7 +50,6 @@ namespace Autodesk.Revit.ApplicationServices
         public ControlledApplication(Application application) { _application = application; }
 
         public LanguageType Language => _application.Language;
-        public string VersionNumber => _application.VersionNumber;
 
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing
         {

@@ -63,8 +63,6 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) => id != null && _byId.TryGetValue(id.Value, out var e) ? e : null;
 
-        public Element GetElement(string uniqueId) => long.TryParse(uniqueId, out var v) ? GetElement(new ElementId(v)) : null;
-
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             var element = GetElement(elementId);

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
 
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
-        public string UniqueId => Id.Value.ToString();
         public bool IsValidObject => Document != null && Document.Contains(this);
         public Category Category { get; set; }
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;

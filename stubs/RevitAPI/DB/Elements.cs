@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         public Category Parent { get; }
         public CategoryNameMap SubCategories { get; }
         public bool AllowsBoundParameters { get; set; } = true;
-        public BuiltInCategory BuiltInCategory => Enum.IsDefined(typeof(BuiltInCategory), (int)Id.Value) ? (BuiltInCategory)(int)Id.Value : BuiltInCategory.INVALID;
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.Get(categoryId);
 

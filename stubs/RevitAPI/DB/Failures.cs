@@ -84,8 +84,6 @@ namespace Autodesk.Revit.DB
         internal string DescriptionText { get; }
         internal IReadOnlyList<ElementId> Failing => _failing;
 
-        public FailureMessage SetFailingElement(ElementId id) { _failing.Add(id); return this; }
-
         public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.AddRange(ids); return this; }
     }
 

@@ -19,10 +19,6 @@ namespace Autodesk.Revit.DB
         public double Y { get; }
         public double Z { get; }
 
-        public double DistanceTo(XYZ other) => (this - other).GetLength();
-        public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsAlmostEqualTo(XYZ other) => DistanceTo(other) < 1e-9;
-
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
@@ -44,8 +40,6 @@ namespace Autodesk.Revit.DB
         private Transform(XYZ bx, XYZ by, XYZ bz, XYZ origin) { BasisX = bx; BasisY = by; BasisZ = bz; Origin = origin; }
 
         public static Transform Identity => new Transform(XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ, XYZ.Zero);
-
-        public static Transform CreateTranslation(XYZ vector) => new Transform(XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ, vector);
 
         public XYZ Origin { get; set; }
         public XYZ BasisX { get; set; }
@@ -83,7 +77,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class Outline
@@ -112,7 +105,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> _curves = new List<Curve>();
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

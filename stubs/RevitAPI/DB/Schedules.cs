@@ -98,7 +98,6 @@ namespace Autodesk.Revit.DB
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
         public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(f => f.FieldId == fieldId);
-        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
 
         // Fields the schedule could show: the parameters its elements and their types carry.
         public IList<SchedulableField> GetSchedulableFields()
@@ -136,14 +135,6 @@ namespace Autodesk.Revit.DB
             AddField(GetSchedulableFields().FirstOrDefault(s => s.FieldType == fieldType && s.ParameterId == parameterId)
                 ?? new SchedulableField(fieldType, parameterId) { Name = parameterId.ToString() });
 
-        public void RemoveField(ScheduleFieldId fieldId)
-        {
-            var field = GetField(fieldId);
-            int index = _fields.IndexOf(field);
-            _fields.Remove(field);
-            Doc?.Undoable(() => _fields.Insert(index, field));
-        }
-
         public int GetSortGroupFieldCount() => _sortGroup.Count;
         public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroup.ToList();
 
@@ -162,8 +153,6 @@ namespace Autodesk.Revit.DB
             Filters.Add(filter);
             Doc?.Undoable(() => Filters.Remove(filter));
         }
-
-        public int GetFilterCount() => Filters.Count;
 
         internal IEnumerable<ScheduleField> VisibleFields() => _fields.Where(f => !f.IsHidden);
 
@@ -323,8 +312,6 @@ namespace Autodesk.Revit.DB
         public int NumberOfColumns { get { Sync(); return _widths.Count; } }
         public int FirstRowNumber => 0;
         public int FirstColumnNumber => 0;
-        public int LastRowNumber => NumberOfRows - 1;
-        public int LastColumnNumber => NumberOfColumns - 1;
 
         public string GetCellText(int row, int column)
         {

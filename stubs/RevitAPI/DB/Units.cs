@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId() : this("") { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -70,7 +69,7 @@ namespace Autodesk.Revit.DB
 
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
 
-        public static bool IsUnit(ForgeTypeId typeId) => typeId?.TypeId.StartsWith("autodesk.unit.unit:") == true;
+        internal static bool IsUnit(ForgeTypeId typeId) => typeId?.TypeId.StartsWith("autodesk.unit.unit:") == true;
 
         private static double Factor(ForgeTypeId unitTypeId)
         {
@@ -85,7 +84,6 @@ namespace Autodesk.Revit.DB
     {
         public static string GetLabelForSpec(ForgeTypeId specTypeId) => TypeIds.Label(specTypeId);
         public static string GetLabelForGroup(ForgeTypeId groupTypeId) => TypeIds.Label(groupTypeId);
-        public static string GetLabelForUnit(ForgeTypeId unitTypeId) => TypeIds.Label(unitTypeId);
     }
 
     internal static class TypeIds
@@ -119,6 +117,5 @@ namespace Autodesk.Revit.DB
         public bool UseDefault { get; set; } = true;
         internal ForgeTypeId UnitTypeId { get; set; }
         public ForgeTypeId GetUnitTypeId() => UnitTypeId ?? new ForgeTypeId();
-        public void SetUnitTypeId(ForgeTypeId unitTypeId) => UnitTypeId = unitTypeId;
     }
 }

@@ -135,9 +135,6 @@ namespace Autodesk.Revit.DB
 
         public ISet<ElementId> GetAllPlacedViews() =>
             new HashSet<ElementId>(Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
-
-        public IList<ElementId> GetAllViewports() =>
-            Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
     }
 
     public class Viewport : Element

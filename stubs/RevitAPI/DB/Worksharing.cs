@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     {
         public string Owner { get; internal set; } = "";
         public string LastChangedBy { get; internal set; } = "";
-        public string Creator { get; internal set; } = "";
     }
 
     public static class WorksharingUtils
