@@ -35,11 +35,16 @@ namespace Autodesk.Revit.ApplicationServices
         internal void RaiseFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
         internal void RaiseDocumentClosed(int documentId) => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(documentId));
 
-        // Finds an open document by its path, or opens an empty one for it.
+        // Documents saved in this session, by path: opening the file again gives them back.
+        internal readonly Dictionary<string, Document> Saved = new Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
+
+        // An open or saved document for the path, or an empty one.
         internal Document OpenDocument(string path)
         {
             var doc = Documents.Find(d => string.Equals(d.PathName, path, StringComparison.OrdinalIgnoreCase));
-            return doc ?? new Document(this, System.IO.Path.GetFileName(path), path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) { PathName = path };
+            if (doc != null) return doc;
+            if (Saved.TryGetValue(path, out doc)) { doc.Reopen(); return doc; }
+            return new Document(this, System.IO.Path.GetFileName(path), path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) { PathName = path };
         }
     }
 

@@ -97,7 +97,10 @@ namespace Autodesk.Revit.DB
         {
             if (loadedFamily == null || !loadedFamily.IsEditable || loadedFamily.IsInPlace)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
-            return loadedFamily.FamilyDocument ??= new Document(Application, loadedFamily.Name + ".rfa", true) { SourceFamily = loadedFamily };
+            // The same family document comes back each time, reopened if it was closed.
+            var familyDocument = loadedFamily.FamilyDocument ??= new Document(Application, loadedFamily.Name, true) { SourceFamily = loadedFamily };
+            familyDocument.Reopen();
+            return familyDocument;
         }
 
         // Loads this family document into targetDocument; a family already there is updated when the options allow.
@@ -110,7 +113,8 @@ namespace Autodesk.Revit.DB
                 familyLoadOptions?.OnFamilyFound(true, out _);
                 return family;
             }
-            family = targetDocument.AddElement(new Family { Name = System.IO.Path.GetFileNameWithoutExtension(Title) });
+            string name = Title.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase) ? Title.Substring(0, Title.Length - 4) : Title;
+            family = targetDocument.AddElement(new Family { Name = name });
             family.FamilyDocument = this;
             SourceFamily = family;
             return family;
@@ -125,6 +129,7 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(filepath, Title);
             PathName = filepath;
             Title = System.IO.Path.GetFileName(filepath);
+            Application.Saved[filepath] = this;
             IsModified = false;
         }
 
@@ -137,6 +142,13 @@ namespace Autodesk.Revit.DB
         }
 
         public void Dispose() { }
+
+        internal void Reopen()
+        {
+            if (IsValidObject) return;
+            IsValidObject = true;
+            Application.Documents.Add(this);
+        }
 
         internal void Undoable(Action undo)
         {
