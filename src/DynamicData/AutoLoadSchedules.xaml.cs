@@ -64,9 +64,8 @@ namespace LanvoRo.DynamicData
             if (!_viewSchedules.Any())
             {
                 MyMsgBox.Show(LanvoRo.Localization.TranslationManager.Translate("Msg_NoSchedules", "No schedules available!"), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
-                // Closing from inside the constructor call chain ends the dialog before it is
-                // shown; callers must allow for that.
-                Close();
+                // Closed once shown, so the caller's ShowDialog returns false.
+                Loaded += (s, e) => DialogResult = false;
                 return;
             }
             // The filter is applied to a view over the list, so searching never alters the

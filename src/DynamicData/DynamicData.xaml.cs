@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using LanvoRo.Localization;
+using LanvoRo.DynamicData.Helpers;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -45,6 +46,8 @@ namespace LanvoRo.DynamicData
         private List<Element> elems;
 
         private int unDelRows;
+
+        private DynamicDataSettings _settings;
 
         public ObservableCollection<ViewScheduleExtension> AllViewsExtension { get; set; } =
             new ObservableCollection<ViewScheduleExtension>();
@@ -141,12 +144,19 @@ namespace LanvoRo.DynamicData
                 // The chosen path is read back from a static member of BrownSavePath rather than
                 // from the instance that showed the dialog.
                 PathX = BrownSavePath.PathX;
-                var isExportSuccess = ExportSchedules();
+                bool isExportSuccess;
+                // Rolled back like Sync's export, so the schedule is left as it was.
+                using (var tg = new TransactionGroup(Doc, "Export Schedule"))
+                {
+                    tg.Start();
+                    isExportSuccess = ExportSchedules();
+                    tg.RollBack();
+                }
                 if (!isExportSuccess) return;
 
                 // The export folder is opened only after the export reports success. Setting
                 // DialogResult to false then closes the modal window.
-                Process.Start(ProcessStartWindows.GetExplorerExe(), PathX);
+                Process.Start(ProcessStartWindows.GetExplorerExe(), "\"" + PathX + "\"");
                 DialogResult = false;
             }
             catch (Exception exception)
@@ -187,9 +197,8 @@ namespace LanvoRo.DynamicData
                 {
                     tg.Start();
 
-                    // The file is taken from PathX, which only the browse button sets; text typed
-                    // straight into PathBox is used only for the empty check above.
-                    isImportSuccessfully = new ImportScheduleData().ImportExcel(Doc, PathX, ref folderPath);
+                    // The file is taken from PathBox, filled by the browse button or typed.
+                    isImportSuccessfully = new ImportScheduleData().ImportExcel(Doc, PathBox.Text, ref folderPath);
 
                     if (isImportSuccessfully == false)
                     {
@@ -327,12 +336,12 @@ namespace LanvoRo.DynamicData
         }
 
         /// <summary>
-        /// Only the selection state of the two tabs is stored, and the settings file is overwritten
-        /// each time.
+        /// Only the selection state of the two tabs changes; the rest of the settings read at start
+        /// (Sync's path) is written back as it was.
         /// </summary>
         private void WriteJson()
         {
-            var tabCheck = new TabCheck();
+            var tabCheck = _settings ?? new DynamicDataSettings();
 
             tabCheck.TabCheck1 = TabItem1.IsSelected;
             tabCheck.TabCheck2 = TabItem2.IsSelected;
@@ -344,10 +353,10 @@ namespace LanvoRo.DynamicData
         private void ReadJson()
         {
             var json = File.ReadAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath);
-            var tabCheck = new TabCheck();
+            var tabCheck = new DynamicDataSettings();
             // A file whose content is the JSON literal null gives a null tabCheck. The dereference
             // below then throws, and the constructor's catch handles it.
-            tabCheck = JsonConvert.DeserializeObject<TabCheck>(json);
+            tabCheck = _settings = JsonConvert.DeserializeObject<DynamicDataSettings>(json);
 
 
             TabItem1.IsSelected = tabCheck.TabCheck1;

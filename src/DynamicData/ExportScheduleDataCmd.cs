@@ -7,8 +7,7 @@ using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ClosedXML.Excel;
-using ExportImportExcel.ReadLinkedModels.ExportNrw.ExportNrw;
-using ExportImportCsv.WPF;
+using LanvoRo.DynamicData.Helpers;
 using LanvoRo;
 using LanvoRo.Localization;
 using LanvoRo.LanvoRoMessageBox;
@@ -96,7 +95,7 @@ namespace LanvoRo.DynamicData
 				if ( isSuccess )
 				{
 					SaveLastPath ( OutputPath ) ;
-					Process.Start ( ProcessStartWindows.GetExplorerExe ( ), OutputPath ) ;
+					Process.Start ( ProcessStartWindows.GetExplorerExe ( ), "\"" + OutputPath + "\"" ) ;
 				}
 				else
 				{
@@ -441,7 +440,7 @@ namespace LanvoRo.DynamicData
 					prCount = prList.Count;
 				}
 
-				SetExcelLanvoroInfo ( ws , prList , indexOfTypePara , numberColumns , viewSchedule , rankInGroup , ids , scheduleFields , multiCat );
+				SetExcelLanvoroInfo ( ws , prList , indexOfTypePara , numberColumns , viewSchedule , rankInGroup , ids , scheduleFields , multiCat: multiCat );
 				AddComment ( ws , numberRows ,numberColumns+2) ;
 				AddNote ( ws , numberRows , 2 ) ;
 			}
@@ -566,7 +565,7 @@ namespace LanvoRo.DynamicData
                                 isModifiable = "ElementId";
                                 labelForSpec = "ElementId";
                                 isModifiable = "Unmodifiable" ;
-                                if ( pr.Definition is InternalDefinition id && id.BuiltInParameter == BuiltInParameter.SYMBOL_NAME_PARAM )
+                                if ( pr.Definition is InternalDefinition id && id.BuiltInParameter == BuiltInParameter.ELEM_TYPE_PARAM )
                                 {
 	                                labelForSpec  = "Type Name (Text)" ;
 	                                isModifiable = "ElementId" ;
@@ -774,16 +773,16 @@ namespace LanvoRo.DynamicData
         
 
         /// <summary>
-        /// Write errors are ignored, so a failed save only loses the remembered path.
+        /// Write errors are ignored, so a failed save only loses the remembered path. The other
+        /// settings (the Box window's tab) are kept.
         /// </summary>
         private void SaveLastPath( string path )
         {
             try
             {
-	            RememberPath rememberPath = new RememberPath()
-	            {
-		            PathX = path
-	            };
+	            var settingsPath = AppConfig.Instance.Paths.DynamicDataSettingsPath ;
+	            var rememberPath = ( File.Exists ( settingsPath ) ? JsonConvert.DeserializeObject<DynamicDataSettings> ( File.ReadAllText ( settingsPath ) ) : null ) ?? new DynamicDataSettings ( ) ;
+	            rememberPath.PathX = path ;
                 string settingJson = JsonConvert.SerializeObject ( rememberPath , Formatting.Indented ) ;
                 File.WriteAllText ( AppConfig.Instance.Paths.DynamicDataSettingsPath , settingJson ) ;
 
@@ -806,7 +805,7 @@ namespace LanvoRo.DynamicData
 				if ( !File.Exists ( AppConfig.Instance.Paths.DynamicDataSettingsPath ) )
 					return ;
 				var settingJson = File.ReadAllText ( AppConfig.Instance.Paths.DynamicDataSettingsPath ) ;
-				var rememberPath = JsonConvert.DeserializeObject<RememberPath> ( settingJson );
+				var rememberPath = JsonConvert.DeserializeObject<DynamicDataSettings> ( settingJson );
                 // A missing or unreadable file leaves OutputPath as it is. OutputPath is static,
                 // so it holds across instances.
                 OutputPath = rememberPath != null ? rememberPath.PathX : null;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
+using LanvoRo.DynamicData.Dialogs;
 using LanvoRo.LanvoRoMessageBox;
 using LanvoRo.Others;
 using System.Windows.Threading;

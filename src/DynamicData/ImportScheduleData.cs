@@ -1,6 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ClosedXML.Excel;
+using LanvoRo.DynamicData.Dialogs;
+using LanvoRo.DynamicData.Helpers;
 using LanvoRo.Localization;
 using LanvoRo.LanvoRoMessageBox;
 using LanvoRo.WPF;
