@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
         SHEET_SCHEDULED = -1007402,
         VIEWPORT_DETAIL_NUMBER = -1007403,
         VIEWPORT_ATTR_LABELLINE_POSITION = -1007404,
+        // The element's type; the add-in's import names it with SYMBOL_ID_PARAM (-1002050).
+        ELEM_TYPE_PARAM = SYMBOL_ID_PARAM,
     }
 
     public enum BuiltInCategory
