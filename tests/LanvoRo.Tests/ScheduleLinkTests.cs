@@ -1,11 +1,12 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 using LanvoRo.DynamicData;
 using LanvoRo.DynamicData.Helpers;
-using LanvoRo.DynamicData.Services;
-using LanvoRo.ThisApp;
+using ExcelDataParser = LanvoRo.DynamicData.Services.ExcelDataParser;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -19,15 +20,74 @@ public class ScheduleLinkTests
     private static object Call(object target, string name, params object[] args) =>
         target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.Invoke(target, args);
 
+    private static object CallStatic<T>(string name, params object[] args) =>
+        typeof(T).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+
+    private static Parameter Param(Document doc, Element e, string name, ForgeTypeId spec, StorageType st, object value) =>
+        e.AddParameter(new Parameter(doc.AddElement(new ParameterElement(new InternalDefinition(name, dataType: spec))).GetDefinition(), st, value));
+
+    [Fact]
+    public void ExportWritesLayoutForStandInSchedule()
+    {
+        var doc = new Document();
+        var cat = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel);
+        var type = doc.AddElement(new FamilySymbol { Name = "Type A", Category = cat });
+        var elems = new List<FamilyInstance>();
+        for (var i = 0; i < 2; i++)
+        {
+            var e = doc.AddElement(new FamilyInstance { Category = cat });
+            e.ChangeTypeId(type.Id);
+            e.AddParameter(new Parameter(new InternalDefinition("Type", BuiltInParameter.ELEM_TYPE_PARAM), StorageType.ElementId, type.Id));
+            Param(doc, e, "Comments", SpecTypeId.String, StorageType.String, "c" + i);
+            Param(doc, e, "Volume", SpecTypeId.Volume, StorageType.Double, 2.0).IsReadOnly = true;
+            elems.Add(e);
+        }
+        var vs = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        foreach (var name in new[] { "Type", "Comments", "Volume" })
+            vs.Definition.AddField(vs.Definition.GetSchedulableFields().First(f => f.GetName(doc) == name));
+
+        var (ids, names) = new GetElementsForExport(doc, vs).GetScheduleElementsInfo(out _, out var multiCat, out var unDeleted);
+        Assert.Equal(elems.Select(e => e.Id.Value.ToString()), ids);
+        var cmd = new ExportScheduleDataCmd();
+        typeof(ExportScheduleDataCmd).GetField("_unDelRows", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(cmd, unDeleted);
+        var fields = (List<ScheduleField>)Call(cmd, "CheckField", vs);
+        var prList = fields.Select(f => elems[0].Parameters.First(p => p.Id == f.ParameterId)).ToList();
+        using var wb = new XLWorkbook();
+        var ws = wb.AddWorksheet("S");
+        Call(cmd, "SetExcelLanvoroInfo", ws, prList, new List<int>(), fields.Count, vs, ids, names, fields, false, multiCat);
+
+        Assert.Equal("LanvoRo", ws.Cell(1, 1).GetString());
+        Assert.Equal("ElementId", ws.Cell(8, 1).GetString());
+        Assert.Equal(new[] { "Type", "Comments", "Volume" }, Enumerable.Range(2, 3).Select(c => ws.Cell(1, c).GetString()));
+        Assert.Equal(prList[1].Id.Value.ToString(), ws.Cell(2, 3).GetString());
+        Assert.Equal(new[] { "ElementId", "Modifiable", "Unmodifiable" }, Enumerable.Range(2, 3).Select(c => ws.Cell(6, c).GetString()));
+        Assert.Equal(ids, new[] { ws.Cell(9, 1).GetString(), ws.Cell(10, 1).GetString() });
+    }
+
+    [Fact]
+    public void ImportReadsIdsNumbersAndTypeParameters()
+    {
+        var ids = (List<ElementId>)CallStatic<ImportScheduleData>("ParseElementIds", "12345|x||67890");
+        Assert.Equal(new long[] { 12345, 67890 }, ids.Select(i => i.Value));
+        var args = new object[] { "1200 mm", 0.0 };
+        Assert.True((bool)Call(new ImportScheduleData(), "TryParseNumber", args));
+        Assert.Equal(1200.0, args[1]);
+        Assert.Equal("Yes", CallStatic<ImportScheduleData>("GetTrueDisplay", "Yes/No"));
+
+        // A parameter missing on the instance is looked up on the type.
+        var doc = new Document();
+        var type = doc.AddElement(new FamilySymbol());
+        var inst = doc.AddElement(new FamilyInstance());
+        var width = Param(doc, type, "Width", SpecTypeId.Length, StorageType.Double, 1.0);
+        object Map(Element e) => CallStatic<ImportScheduleData>("BuildParameterMap", e.Parameters);
+        Assert.Same(width, CallStatic<ImportScheduleData>("GetParameterById", Map(inst), Map(type), width.Id.Value.ToString()));
+    }
+
     [Fact]
     public void SyncPathIsSavedBesideTheBoxTab()
     {
-        var old = AppConfig.Instance.Paths;
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        try
+        using (new TempSettings())
         {
-            AppConfig.Instance.Paths = new AppPaths(dir);
-            Directory.CreateDirectory(AppConfig.Instance.Paths.AppFolderPath);
             var file = AppConfig.Instance.Paths.DynamicDataSettingsPath;
             File.WriteAllText(file, "{\"TabCheck1\":false,\"TabCheck2\":true,\"PathX\":\"old.xlsx\"}");
 
@@ -41,11 +101,6 @@ public class ScheduleLinkTests
             ExportScheduleDataCmd.OutputPath = null;
             Call(cmd, "ReadPathJson");
             Assert.Equal("/tmp/Door Schedule.xlsx", ExportScheduleDataCmd.OutputPath);
-        }
-        finally
-        {
-            AppConfig.Instance.Paths = old;
-            Directory.Delete(dir, true);
         }
     }
 
