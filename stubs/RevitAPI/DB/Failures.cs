@@ -84,8 +84,6 @@ namespace Autodesk.Revit.DB
         internal string DescriptionText { get; }
         internal IReadOnlyList<ElementId> Failing => _failing;
 
-        public FailureMessage SetFailingElement(ElementId id) { _failing.Add(id); return this; }
-
         public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.AddRange(ids); return this; }
     }
 
@@ -102,7 +100,6 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => _message.Severity;
         public string GetDescriptionText() => _message.DescriptionText;
         public ICollection<ElementId> GetFailingElementIds() => _message.Failing.ToList();
-        public bool HasResolutions() => false;
     }
 
     public class FailuresAccessor
@@ -135,6 +132,9 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Only warnings can be deleted.");
             Remaining.Remove(failure);
         }
+
+        // Resolving removes the failure (no resolution kinds are modelled here).
+        public void ResolveFailure(FailureMessageAccessor failure) => Remaining.Remove(failure);
 
         public void DeleteAllWarnings() => Remaining.RemoveAll(f => f.Severity == FailureSeverity.Warning);
 
