@@ -1,11 +1,8 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Selection;
 using LanvoRo.LanvoRoMessageBox;
-using LanvoRo;
 using System;
-using System.Linq;
 using System.Windows;
 using LanvoRo.SelectionHelper;
 

@@ -1,5 +1,4 @@
 using LanvoRo;
-using LanvoRo.Localization;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;

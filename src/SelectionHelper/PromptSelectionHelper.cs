@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;
-using LanvoRo;
 using System.Collections.Generic;
 using System.Diagnostics;
 
