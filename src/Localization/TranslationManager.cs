@@ -54,7 +54,8 @@ namespace LanvoRo.Localization
 
             for (int i = 1; i < csvLines.Length; i++)
             {
-                string line = csvLines[i].Trim();
+                // Trailing spaces belong to some texts ("Ad-Free Experience: "), so only leading ones go.
+                string line = csvLines[i].TrimStart();
 
                 if (string.IsNullOrEmpty(line) || line.StartsWith("//") || line.StartsWith("#"))
                     continue;
@@ -64,7 +65,7 @@ namespace LanvoRo.Localization
                 if (columns.Length > targetColumnIndex)
                 {
                     string key = columns[0].Trim();
-                    string value = columns[targetColumnIndex].Trim().Replace("\\n", "\n");
+                    string value = columns[targetColumnIndex].TrimStart().Replace("\\n", "\n");
 
                     if (!string.IsNullOrEmpty(key))
                     {
