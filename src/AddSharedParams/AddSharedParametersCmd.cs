@@ -7,12 +7,13 @@ using Autodesk.Revit.UI;
 using LanvoRo.LanvoRoMessageBox;
 using LanvoRo.DynamicData;
 using LanvoRo.Localization;
+using LanvoRo.ParameterFormula.Dialogs;
 using MessageBox = System.Windows.MessageBox;
 
 namespace LanvoRo.AddSharedParams
 {
     /// <summary>
-    /// In manual mode Revit opens no transaction, so the window must start its own before changing
+    /// In manual mode Revit opens no transaction, so the command starts its own before changing
     /// the family.
     /// </summary>
     [Transaction(TransactionMode.Manual)]
@@ -39,13 +40,36 @@ namespace LanvoRo.AddSharedParams
             try
             {
                 // KHỞI TẠO VÀ SỬ DỤNG
-                var mainWindow = new AddSharedParamsWd(commandData.Application);
+                var mainWindow = new SharedParamsWd(commandData.Application);
 
                 var helper = new WindowInteropHelper(mainWindow);
                 // Owning the dialog by Revit's main window keeps it in front of Revit.
                 helper.Owner = commandData.Application.MainWindowHandle;
 
-                mainWindow.ShowDialog();
+                if (mainWindow.ShowDialog() != true) return Result.Cancelled;
+
+                // The chosen file is read through Revit's shared parameter setting, restored after.
+                var app = commandData.Application.Application;
+                var previousFile = app.SharedParametersFilename;
+                app.SharedParametersFilename = mainWindow.SelectedFilePath;
+                try
+                {
+                    var definitionFile = app.OpenSharedParameterFile();
+                    using var tx = new Transaction(doc, TranslationManager.Translate("Tx_AddSharedParams", "Add Shared Parameters"));
+                    tx.Start();
+                    foreach (var item in mainWindow.SelectedItems)
+                    {
+                        // Parameters the family already has are left as they are.
+                        if (definitionFile?.Groups.get_Item(item.GroupName)?.Definitions.get_Item(item.Name) is ExternalDefinition definition
+                            && doc.FamilyManager.get_Parameter(item.Name) == null)
+                            doc.FamilyManager.AddParameter(definition, GroupTypeId.Data, item.IsInstance);
+                    }
+                    tx.Commit();
+                }
+                finally
+                {
+                    app.SharedParametersFilename = previousFile;
+                }
             }
             catch (Exception e)
             {

@@ -10,10 +10,9 @@ using Autodesk.Revit.DB.Structure;
 using System.Diagnostics;
 using LanvoRo.ThisApp;
 using ClosedXML.Excel;
-using Ookii.Dialogs.Wpf;
 using System.Drawing;
-using LanvoRo.FamParameters;
 using LanvoRo.DynamicData;
+using LanvoRo.DynamicData.Helpers;
 using LanvoRo.Localization;
 using LanvoRo.Others;
 using static LanvoRo.LanvoRoMessageBox.MyMsgBox;
@@ -273,7 +272,7 @@ namespace LanvoRo.ParameterFormula
                 "Blue font: can change parameter name\nRed & Green font: can't change value\nLight blue background: can change formula\nLight red background: can't change formula"));
             commentCell.AddNewLine();
             commentCell.Visible = true;
-            var c = Color.Orange;
+            var c = System.Drawing.Color.Orange;
             ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Fill.BackgroundColor = XLColor.FromColor(c);
             ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Font.Bold = true;
 

@@ -49,7 +49,7 @@ namespace LanvoRo.ParameterFormula
                     if (selectedElement == null) return Result.Cancelled;
 
                     FamilySymbol symbol;
-                    Family family = ExportParameterFormula.GetEditableFamilyAndSymbol(doc, selectedElement, out symbol);
+                    Family family = Services.ExportParameterFormula.GetEditableFamilyAndSymbol(doc, selectedElement, out symbol);
 
                     if (family == null)
                     {
@@ -143,11 +143,11 @@ namespace LanvoRo.ParameterFormula
                     }
 
                     // Run the service on the now-active RFA document
-                    ExportParameterFormula service = new ExportParameterFormula(uiDoc, null, excelPath);
+                    Services.ExportParameterFormula service = new Services.ExportParameterFormula(uiDoc, null, excelPath);
                 }
                 else
                 {
-                    ExportParameterFormula service = new ExportParameterFormula(uiDoc, null, null);
+                    Services.ExportParameterFormula service = new Services.ExportParameterFormula(uiDoc, null, null);
                 }
 
                 return Result.Succeeded;

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 using LanvoRo.DynamicData;
+using LanvoRo.DynamicData.Helpers;
 using LanvoRo.LanvoRoMessageBox;
 using LanvoRo.Others;
 using System;
@@ -24,6 +25,8 @@ public class ImportParameterFormula
     public ImportParameterFormula(Document doc)
     {
         var pathX = BrownSavePath.BrownExcelPath();
+        // A cancelled dialog gives no path: nothing to import.
+        if (string.IsNullOrEmpty(pathX)) return;
         try
         {
             // A false result means the import stopped early with nothing saved to the workbook;

@@ -13,14 +13,7 @@ namespace LanvoRo.ParameterFormula
         {
             try
             {
-                var _wd = new ImportParameterFormulaWd(commandData.Application);
-                // Setting the owner handle attaches the dialog to Revit's main window so it stays
-                // in front of it and is modal to it; this must happen before ShowDialog.
-                WindowInteropHelper _helper = new WindowInteropHelper(_wd)
-                {
-                    Owner = commandData.Application.MainWindowHandle
-                };
-                _wd.ShowDialog();
+                var _import = new ImportParameterFormula(doc);
             }
             catch (Exception ex)
             { ex.ShowError("Import Parameters"); }

@@ -1,5 +1,8 @@
 using Autodesk.Revit.DB;
+using LanvoRo.ParameterFormula.Helpers;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace LanvoRo.ParameterFormula;
 
@@ -27,6 +30,10 @@ public class ParameterExtension
     public bool IsShared { get; set; }
     public string PrTypeName { get; set; }
     public string SeGroupItem { get; set; }
+    public bool CanChangeGroup { get; set; }
+    public bool CanChangeScope { get; set; }
+    public bool IsElementIdParam { get; set; }
+    public List<ElementIdOption> ElementIdOptions { get; set; }
 
     /// <summary>
     /// Substrings that mark a value as an expression.
@@ -82,5 +89,23 @@ public class ParameterExtension
         else if (BuiltIn) PrTypeName = "BuiltIn";
         else if (IsShared) PrTypeName = "Shared";
         else PrTypeName = "Custom";
+    }
+
+    /// <summary>
+    /// Adds what the multi-sheet export needs: the value in the family's current type, whether
+    /// group and instance/type may change, and the elements an ElementId value may point to.
+    /// </summary>
+    public ParameterExtension(FamilyParameter faParameter, Document doc) : this(faParameter)
+    {
+        CanChangeGroup = CanChangeScope = !BuiltIn && !ReadOnly;
+        IsElementIdParam = faParameter.StorageType == StorageType.ElementId;
+        var currentType = doc?.FamilyManager?.CurrentType;
+        if (currentType == null) return;
+        PrValue = Services.ExportParameterFormula.GetFamilyParamValueString(currentType, faParameter, PrType, doc);
+        // Options are the elements of the current value's class, as for schedule parameters.
+        var current = IsElementIdParam && currentType.HasValue(faParameter) ? doc.GetElement(currentType.AsElementId(faParameter)) : null;
+        if (current != null)
+            ElementIdOptions = new FilteredElementCollector(doc).OfClass(current.GetType())
+                .Select(e => new ElementIdOption { Name = e.Name, Id = e.Id }).OrderBy(o => o.Name).ToList();
     }
 }

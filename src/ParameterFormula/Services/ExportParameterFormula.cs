@@ -12,7 +12,6 @@ using LanvoRo.Localization;
 using LanvoRo.LanvoRoMessageBox;
 using LanvoRo.Others;
 using LanvoRo.ParameterFormula.Helpers;
-using LanvoRo.ParameterFormula.Processes;
 using LanvoRo.ThisApp;
 
 namespace LanvoRo.ParameterFormula.Services
@@ -742,7 +741,7 @@ namespace LanvoRo.ParameterFormula.Services
         /// order: check or cross, formatted value, string, double, integer, then element name or
         /// id. It returns an empty string when there is no value or when the API throws.
         /// </summary>
-        private static string GetFamilyParamValueString(FamilyType type, FamilyParameter faParam, string prType, Document doc = null)
+        internal static string GetFamilyParamValueString(FamilyType type, FamilyParameter faParam, string prType, Document doc = null)
         {
             if (type == null || faParam == null || !type.HasValue(faParam)) return string.Empty;
             try
