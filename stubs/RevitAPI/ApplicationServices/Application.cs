@@ -42,6 +42,10 @@ namespace Autodesk.Revit.ApplicationServices
             var doc = Documents.Find(d => string.Equals(d.PathName, path, StringComparison.OrdinalIgnoreCase));
             return doc ?? new Document(this, System.IO.Path.GetFileName(path), path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) { PathName = path };
         }
+
+        // The shared parameter file SharedParametersFilename names; null when there is none.
+        public DefinitionFile OpenSharedParameterFile() =>
+            System.IO.File.Exists(SharedParametersFilename) ? DefinitionFile.Read(SharedParametersFilename) : null;
     }
 
     // The application as an external application sees it at startup.
