@@ -20,7 +20,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal readonly List<Document> Documents = new List<Document>();
 
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string Username { get; set; } = Environment.UserName;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public string SharedParametersFilename { get; set; } = "";
@@ -36,11 +35,16 @@ namespace Autodesk.Revit.ApplicationServices
         internal void RaiseFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
         internal void RaiseDocumentClosed(int documentId) => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(documentId));
 
-        // Finds an open document by its path, or opens an empty one for it.
+        // Documents saved in this session, by path: opening the file again gives them back.
+        internal readonly Dictionary<string, Document> Saved = new Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
+
+        // An open or saved document for the path, or an empty one.
         internal Document OpenDocument(string path)
         {
             var doc = Documents.Find(d => string.Equals(d.PathName, path, StringComparison.OrdinalIgnoreCase));
-            return doc ?? new Document(this, System.IO.Path.GetFileName(path), path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) { PathName = path };
+            if (doc != null) return doc;
+            if (Saved.TryGetValue(path, out doc)) { doc.Reopen(); return doc; }
+            return new Document(this, System.IO.Path.GetFileName(path), path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) { PathName = path };
         }
 
         // The shared parameter file SharedParametersFilename names; null when there is none.
@@ -55,7 +59,6 @@ namespace Autodesk.Revit.ApplicationServices
         public ControlledApplication(Application application) { _application = application; }
 
         public LanguageType Language => _application.Language;
-        public string VersionNumber => _application.VersionNumber;
 
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing
         {
