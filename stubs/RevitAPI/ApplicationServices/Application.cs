@@ -46,6 +46,10 @@ namespace Autodesk.Revit.ApplicationServices
             if (Saved.TryGetValue(path, out doc)) { doc.Reopen(); return doc; }
             return new Document(this, System.IO.Path.GetFileName(path), path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) { PathName = path };
         }
+
+        // The shared parameter file SharedParametersFilename names; null when there is none.
+        public DefinitionFile OpenSharedParameterFile() =>
+            System.IO.File.Exists(SharedParametersFilename) ? DefinitionFile.Read(SharedParametersFilename) : null;
     }
 
     // The application as an external application sees it at startup.
