@@ -1,0 +1,137 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.DB;
+using ClosedXML.Excel;
+using LanvoRo.DynamicData;
+using LanvoRo.DynamicData.Helpers;
+using ExcelDataParser = LanvoRo.DynamicData.Services.ExcelDataParser;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace LanvoRo.Tests;
+
+// Schedule Link: ExportScheduleData(doc, ...) and ImportExcel name WPF types (message boxes,
+// progress windows), so the layout and the import are checked through the methods they rest on.
+[Collection("Settings")]
+public class ScheduleLinkTests
+{
+    private static object Call(object target, string name, params object[] args) =>
+        target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.Invoke(target, args);
+
+    private static object CallStatic<T>(string name, params object[] args) =>
+        typeof(T).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+
+    private static Parameter Param(Document doc, Element e, string name, ForgeTypeId spec, StorageType st, object value) =>
+        e.AddParameter(new Parameter(doc.AddElement(new ParameterElement(new InternalDefinition(name, dataType: spec))).GetDefinition(), st, value));
+
+    [Fact]
+    public void ExportWritesLayoutForStandInSchedule()
+    {
+        var doc = new Document();
+        var cat = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel);
+        var type = doc.AddElement(new FamilySymbol { Name = "Type A", Category = cat });
+        var elems = new List<FamilyInstance>();
+        for (var i = 0; i < 2; i++)
+        {
+            var e = doc.AddElement(new FamilyInstance { Category = cat });
+            e.ChangeTypeId(type.Id);
+            e.AddParameter(new Parameter(new InternalDefinition("Type", BuiltInParameter.ELEM_TYPE_PARAM), StorageType.ElementId, type.Id));
+            Param(doc, e, "Comments", SpecTypeId.String, StorageType.String, "c" + i);
+            Param(doc, e, "Volume", SpecTypeId.Volume, StorageType.Double, 2.0).IsReadOnly = true;
+            elems.Add(e);
+        }
+        var vs = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        foreach (var name in new[] { "Type", "Comments", "Volume" })
+            vs.Definition.AddField(vs.Definition.GetSchedulableFields().First(f => f.GetName(doc) == name));
+
+        var (ids, names) = new GetElementsForExport(doc, vs).GetScheduleElementsInfo(out _, out var multiCat, out var unDeleted);
+        Assert.Equal(elems.Select(e => e.Id.Value.ToString()), ids);
+        var cmd = new ExportScheduleDataCmd();
+        typeof(ExportScheduleDataCmd).GetField("_unDelRows", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(cmd, unDeleted);
+        var fields = (List<ScheduleField>)Call(cmd, "CheckField", vs);
+        var prList = fields.Select(f => elems[0].Parameters.First(p => p.Id == f.ParameterId)).ToList();
+        using var wb = new XLWorkbook();
+        var ws = wb.AddWorksheet("S");
+        Call(cmd, "SetExcelLanvoroInfo", ws, prList, new List<int>(), fields.Count, vs, ids, names, fields, false, multiCat);
+
+        Assert.Equal("LanvoRo", ws.Cell(1, 1).GetString());
+        Assert.Equal("ElementId", ws.Cell(8, 1).GetString());
+        Assert.Equal(new[] { "Type", "Comments", "Volume" }, Enumerable.Range(2, 3).Select(c => ws.Cell(1, c).GetString()));
+        Assert.Equal(prList[1].Id.Value.ToString(), ws.Cell(2, 3).GetString());
+        Assert.Equal(new[] { "ElementId", "Modifiable", "Unmodifiable" }, Enumerable.Range(2, 3).Select(c => ws.Cell(6, c).GetString()));
+        Assert.Equal(ids, new[] { ws.Cell(9, 1).GetString(), ws.Cell(10, 1).GetString() });
+    }
+
+    [Fact]
+    public void ImportReadsIdsNumbersAndTypeParameters()
+    {
+        var ids = (List<ElementId>)CallStatic<ImportScheduleData>("ParseElementIds", "12345|x||67890");
+        Assert.Equal(new long[] { 12345, 67890 }, ids.Select(i => i.Value));
+        var args = new object[] { "1200 mm", 0.0 };
+        Assert.True((bool)Call(new ImportScheduleData(), "TryParseNumber", args));
+        Assert.Equal(1200.0, args[1]);
+        Assert.Equal("Yes", CallStatic<ImportScheduleData>("GetTrueDisplay", "Yes/No"));
+
+        // A parameter missing on the instance is looked up on the type.
+        var doc = new Document();
+        var type = doc.AddElement(new FamilySymbol());
+        var inst = doc.AddElement(new FamilyInstance());
+        var width = Param(doc, type, "Width", SpecTypeId.Length, StorageType.Double, 1.0);
+        object Map(Element e) => CallStatic<ImportScheduleData>("BuildParameterMap", e.Parameters);
+        Assert.Same(width, CallStatic<ImportScheduleData>("GetParameterById", Map(inst), Map(type), width.Id.Value.ToString()));
+    }
+
+    [Fact]
+    public void SyncPathIsSavedBesideTheBoxTab()
+    {
+        using (new TempSettings())
+        {
+            var file = AppConfig.Instance.Paths.DynamicDataSettingsPath;
+            File.WriteAllText(file, "{\"TabCheck1\":false,\"TabCheck2\":true,\"PathX\":\"old.xlsx\"}");
+
+            var cmd = new ExportScheduleDataCmd();
+            Call(cmd, "SaveLastPath", "/tmp/Door Schedule.xlsx");
+            var saved = JsonConvert.DeserializeObject<DynamicDataSettings>(File.ReadAllText(file));
+            Assert.True(saved.TabCheck2);
+            Assert.False(saved.TabCheck1);
+            Assert.Equal("/tmp/Door Schedule.xlsx", saved.PathX);
+
+            ExportScheduleDataCmd.OutputPath = null;
+            Call(cmd, "ReadPathJson");
+            Assert.Equal("/tmp/Door Schedule.xlsx", ExportScheduleDataCmd.OutputPath);
+        }
+    }
+
+    [Fact]
+    public void ParserReadsServicesLayout()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "services.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Doors");
+            string[] meta = { "Comments", "-1010106", "Text", "autodesk.spec:spec.string-2.0.0", "String", "Modifiable", "Default" };
+            ws.Cell(1, 1).Value = "LanvoRo";
+            for (var r = 0; r < meta.Length; r++) ws.Cell(r + 1, 2).Value = meta[r];
+            ws.Cell(8, 1).Value = "✌\uFE0E㋡";
+            ws.Cell(9, 1).Value = "🍀"; ws.Cell(9, 2).Value = "hello";
+            ws.Cell(10, 2).Value = "spacer";
+            ws.Cell(11, 1).Value = "🍀"; ws.Cell(11, 2).Value = "no element";
+            var ids = wb.AddWorksheet("Id");
+            ids.Cell(9, 1).Value = "101|"; ids.Cell(9, 2).Value = "102";
+            ids.Cell(11, 1).Value = "-";
+            wb.SaveAs(path);
+        }
+
+        using var data = ExcelDataParser.Parse(path, out var temp);
+        Assert.True(data.IsValid, data.ErrorMessage);
+        Assert.Null(temp);
+        Assert.Equal("Modifiable", data.ParameterDescriptors.Single().CanModify);
+        var row = Assert.Single(data.Rows);
+        Assert.Equal(new long[] { 101, 102 }, row.ElementIds.Select(i => i.Value));
+        Assert.Equal("hello", row.CellValues.Single());
+        Assert.Equal(2, data.AllElementIds.Count);
+        Assert.Null(data.ElementMappingSheet);
+    }
+}
