@@ -45,7 +45,7 @@ public partial class ExportExcelRevitWindow
     {
         InitializeComponent();
         _viewModel = viewModel;
-        InitCultureComboBox();
+        InitCultureComboBox(); // items before the bound SelectedIndex reads them
         DataContext = viewModel;
         SetupLanguage();
         InitWindowTitle();
