@@ -1,15 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using ClosedXML.Excel;
+using LanvoRo.LanvoRoConnect;
 using LanvoRo.Others;
 using LanvoRo.ThisApp;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LanvoRo.Tests;
 
+[Collection("Settings")]
 public class SharedTests
 {
     [Fact]
@@ -76,5 +81,16 @@ public class SharedTests
         Assert.Empty(seen);
         Assert.Equal(TransactionStatus.RolledBack, Run(warning, error));
         Assert.Equal(new[] { FailureSeverity.Error }, seen);
+    }
+
+    [Fact]
+    public void PluginActivityService_CountsRunsInTheRateUsFile()
+    {
+        using var settings = new TempSettings();
+        File.WriteAllText(settings.Paths.RateUsFilePath, "{\"DoNotShowAgain\":false,\"CountLanvoRo\":4}");
+        var uiapp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+        new PluginActivityService(uiapp, "Test");
+        new PluginActivityService(uiapp, "Test");
+        Assert.Equal(6, (int)JObject.Parse(File.ReadAllText(settings.Paths.RateUsFilePath))["CountLanvoRo"]);
     }
 }
