@@ -27,6 +27,7 @@ namespace LanvoRo.SheetManager.Dialogs.AlignViews
             TxtSubtitle.Text = LanvoRo.Localization.TranslationManager.Translate("AlignViewsPreview_Subtitle", "Review the source and target sheets for each alignment group before running.");
             BtnCancel.Content = TranslationManager.Translate("General_Cancel", "Cancel");
             BtnRun.Content = TranslationManager.Translate("AlignViewsPreview_BtnRun", "Align Views");
+            Resources["SourceLabel"] = TranslationManager.Translate("AlignViewsPreview_Source", "Source:");
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Windows;
 using LanvoRo.Localization;
-using LanvoRo.Others;
 using LanvoRo.SheetManager.Dialogs.Common;
 
 namespace LanvoRo.SheetManager.Dialogs.Common
