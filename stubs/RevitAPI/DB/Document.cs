@@ -63,8 +63,6 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) => id != null && _byId.TryGetValue(id.Value, out var e) ? e : null;
 
-        public Element GetElement(string uniqueId) => long.TryParse(uniqueId, out var v) ? GetElement(new ElementId(v)) : null;
-
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             var element = GetElement(elementId);
@@ -99,16 +97,26 @@ namespace Autodesk.Revit.DB
         {
             if (loadedFamily == null || !loadedFamily.IsEditable || loadedFamily.IsInPlace)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
-            return loadedFamily.FamilyDocument ??= new Document(Application, loadedFamily.Name + ".rfa", true) { SourceFamily = loadedFamily };
+            // The same family document comes back each time, reopened if it was closed.
+            var familyDocument = loadedFamily.FamilyDocument ??= new Document(Application, loadedFamily.Name, true) { SourceFamily = loadedFamily };
+            familyDocument.Reopen();
+            return familyDocument;
         }
 
-        public Family LoadFamily(Document familyDocument, IFamilyLoadOptions familyLoadOptions)
+        // Loads this family document into targetDocument; a family already there is updated when the options allow.
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
         {
-            var family = familyDocument.SourceFamily;
-            if (family != null && family.Document == this)
-                return familyLoadOptions == null || familyLoadOptions.OnFamilyFound(true, out _) ? family : null;
-            family = AddElement(new Family { Name = System.IO.Path.GetFileNameWithoutExtension(familyDocument.Title) });
-            family.FamilyDocument = familyDocument;
+            if (!IsFamilyDocument) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a family document can be loaded.");
+            var family = SourceFamily;
+            if (family != null && family.Document == targetDocument)
+            {
+                familyLoadOptions?.OnFamilyFound(true, out _);
+                return family;
+            }
+            string name = Title.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase) ? Title.Substring(0, Title.Length - 4) : Title;
+            family = targetDocument.AddElement(new Family { Name = name });
+            family.FamilyDocument = this;
+            SourceFamily = family;
             return family;
         }
 
@@ -121,6 +129,7 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(filepath, Title);
             PathName = filepath;
             Title = System.IO.Path.GetFileName(filepath);
+            Application.Saved[filepath] = this;
             IsModified = false;
         }
 
@@ -133,6 +142,13 @@ namespace Autodesk.Revit.DB
         }
 
         public void Dispose() { }
+
+        internal void Reopen()
+        {
+            if (IsValidObject) return;
+            IsValidObject = true;
+            Application.Documents.Add(this);
+        }
 
         internal void Undoable(Action undo)
         {
