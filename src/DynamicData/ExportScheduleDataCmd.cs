@@ -615,10 +615,7 @@ namespace LanvoRo.DynamicData
                     ws.Cell(4, j).Value = spId.ElementAtOrDefault(j-1) ?? string.Empty;
                     ws.Cell(5, j).Value = dataType.ElementAtOrDefault(j-1) ?? string.Empty;
                     ws.Cell(6, j).Value = modifiable.ElementAtOrDefault(j - 1) ?? "Unmodifiable";
-                    // This assumes columns map to field indices 0..nColumns-1, including hidden
-                    // fields. Hidden fields are absent from the sheet, so a hidden field before a
-                    // visible one shifts this mapping.
-                    var field = viewSchedule.Definition.GetField ( j - 1 ) ;
+                    var field = scheduleFields [ j - 1 ] ;
                     var fm = field.GetFormatOptions () ;
                     if ( fm.UseDefault ) {
 	                    ws.Cell ( 7 , j ).Value = "Default" ;

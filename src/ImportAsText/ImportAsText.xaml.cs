@@ -100,7 +100,7 @@ namespace LanvoRo.ImportAsText
             try
             {
                 _viewModel.BrowseExcelPath(out string iPath);
-                if (iPath!= null)
+                if (!string.IsNullOrEmpty(iPath))
                 {
                     // Only the file name is displayed. The empty check above looks only at whether
                     // this box has text.

@@ -235,7 +235,6 @@ namespace LanvoRo.ImportAsText
                 }
 
                 // BƯỚC 2: XỬ LÝ KHI CHƯA ĐẶT PRINT AREA (Logic mặc định + Vẽ hình)
-                if (AutoArea)
                 {
                     // Tìm Cell dữ liệu đã nhập cuối cùng
                     var lastCellUsed = worksheet.LastCellUsed();

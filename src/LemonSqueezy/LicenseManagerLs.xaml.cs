@@ -37,7 +37,7 @@ namespace LanvoRo.LemonSqueezy
             try
             {
                 LsActivateResponse result = await LicenseActivation.ActivateAsync(key, Environment.MachineName);
-                if (result != null && result.Activated && result.Valid)
+                if (result != null && result.Activated)
                 {
                     MyMsgBox.Show(TranslationManager.Translate("Msg_LicenseActivated", "LanvoRo Pass activated. Please restart Revit."),
                         "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -65,7 +65,7 @@ namespace LanvoRo.LemonSqueezy
     }
 
     /// <summary>
-    /// The activation request; the answer is saved only when the key is activated and valid.
+    /// The activation request; the answer is saved only when the key is activated.
     /// </summary>
     public static class LicenseActivation
     {
@@ -82,7 +82,7 @@ namespace LanvoRo.LemonSqueezy
                 string jsonResponse = await response.Content.ReadAsStringAsync();
                 var result = JsonConvert.DeserializeObject<LsActivateResponse>(jsonResponse);
 
-                if (result != null && result.Activated && result.Valid)
+                if (result != null && result.Activated)
                 {
                     File.WriteAllText(AppConfig.Instance.Paths.AccessLicenseLsFilePath, jsonResponse);
                 }

@@ -77,6 +77,7 @@ namespace LanvoRo.SheetManager
             
             BtnApply.Content = TranslationManager.Translate("General_Apply", "Apply");
             BtnApply.ToolTip = TranslationManager.Translate("SheetManager_TipApply", "Apply all changes to Revit model");
+            BtnCancel.Content = TranslationManager.Translate("General_Cancel", "Cancel");
 
             BtnSortingRules.Content = TranslationManager.Translate("ExportExcel_BtnSortingRules", "Sorting Rules");
             // A trailing space separates the label from the rule names shown beside it.

@@ -11,8 +11,7 @@ public partial class MlaDialogue
     {
         InitializeComponent();
         Icon = AppConfig.Instance.IconWindow;
-        string guide = Path.Combine(AppConfig.Instance.ImageFolder, "QuickExportGuide.png");
-        if (File.Exists(guide)) GuildImage.Source = new BitmapImage(new Uri(guide)); // a missing guide stays empty
+        GuildImage.Source = new BitmapImage(new Uri(Path.Combine(AppConfig.Instance.ImageFolder, "QuickExportGuide.png")));
 
         // Centres the window on the primary screen using the fixed XAML width of 600. Position is
         // set by hand because WindowStartupLocation is Manual.

@@ -56,6 +56,12 @@ public class ImportAsTextTests
         vm.AutoArea = true;
         Call(vm, "TryGetWorksheetSize", size);
         Assert.Equal(new object[] { 1, 1, 6, 4 }, size[1..]);
+        // Print-area mode on a sheet with no print area takes the used range too.
+        vm.AutoArea = false;
+        vm.PrintArea = true;
+        ws.PageSetup.PrintAreas.Clear();
+        Call(vm, "TryGetWorksheetSize", size);
+        Assert.Equal(new object[] { 1, 1, 6, 4 }, size[1..]);
 
         Assert.Equal((10 * 7.0 + 5) / 96 / 12 * 1.1, (double)Call(vm, "ConvertWidthToFeet", 10.0, 1.1), 9);
         Assert.Equal(15 / 72.0 / 12, (double)Call(vm, "ConvertRowHeightToFeet", 15.0), 9);

@@ -40,11 +40,16 @@ public class ScheduleLinkTests
             e.AddParameter(new Parameter(new InternalDefinition("Type", BuiltInParameter.ELEM_TYPE_PARAM), StorageType.ElementId, type.Id));
             Param(doc, e, "Comments", SpecTypeId.String, StorageType.String, "c" + i);
             Param(doc, e, "Volume", SpecTypeId.Volume, StorageType.Double, 2.0).IsReadOnly = true;
+            Param(doc, e, "Mark", SpecTypeId.String, StorageType.String, "m");
+            Param(doc, e, "Length", SpecTypeId.Length, StorageType.Double, 1100 / 304.8);
             elems.Add(e);
         }
         var vs = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_GenericModel));
-        foreach (var name in new[] { "Type", "Comments", "Volume" })
+        foreach (var name in new[] { "Mark", "Type", "Comments", "Volume", "Length" })
             vs.Definition.AddField(vs.Definition.GetSchedulableFields().First(f => f.GetName(doc) == name));
+        // A hidden field before a length shown in metres.
+        vs.Definition.GetField(0).IsHidden = true;
+        vs.Definition.GetField(4).SetFormatOptions(new FormatOptions(UnitTypeId.Meters));
 
         var (ids, names) = new GetElementsForExport(doc, vs).GetScheduleElementsInfo(out _, out var multiCat, out var unDeleted);
         Assert.Equal(elems.Select(e => e.Id.Value.ToString()), ids);
@@ -62,6 +67,13 @@ public class ScheduleLinkTests
         Assert.Equal(prList[1].Id.Value.ToString(), ws.Cell(2, 3).GetString());
         Assert.Equal(new[] { "ElementId", "Modifiable", "Unmodifiable" }, Enumerable.Range(2, 3).Select(c => ws.Cell(6, c).GetString()));
         Assert.Equal(ids, new[] { ws.Cell(9, 1).GetString(), ws.Cell(10, 1).GetString() });
+
+        // Row 7 holds the Length column's own unit, so importing the shown metres gives back 1100 mm.
+        Assert.Equal(UnitTypeId.Meters.TypeId, ws.Cell(7, 5).GetString());
+        var args = new object[] { vs.GetCellText(SectionType.Body, 2, 3), 0.0 };
+        Assert.True((bool)Call(new ImportScheduleData(), "TryParseNumber", args));
+        var unit = (ForgeTypeId)CallStatic<ImportScheduleData>("CreateUnitTypeId", ws.Cell(7, 5).GetString());
+        Assert.Equal(1100 / 304.8, UnitUtils.ConvertToInternalUnits((double)args[1], unit), 9);
     }
 
     [Fact]
