@@ -1,3 +1,4 @@
+using LanvoRo.SendError;
 using LanvoRo.ThisApp;
 using Newtonsoft.Json;
 using System;
@@ -8,7 +9,7 @@ namespace LanvoRo.Localization;
 
 public static class LanguageConfigHelper
 {
-    public static void SaveLanguage(string language)
+    public static bool SaveLanguage(string language)
     {
         try
         {
@@ -23,10 +24,12 @@ public static class LanguageConfigHelper
             var settings = new LanguageSettings { SelectedLanguage = language };
             string json = JsonConvert.SerializeObject(settings, Formatting.Indented);
             File.WriteAllText(filePath, json);
+            return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // ignored
+            ex.ShowError("Language");
+            return false;
         }
     }
 

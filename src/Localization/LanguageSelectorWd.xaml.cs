@@ -63,7 +63,11 @@ public partial class LanguageSelectorWd
             return;
         }
 
-        LanguageConfigHelper.SaveLanguage(_selectedLangCode);
+        // Nothing was saved when writing fails: the error is shown and no restart is asked for.
+        if (!LanguageConfigHelper.SaveLanguage(_selectedLangCode))
+        {
+            return;
+        }
 
         string restartMessage = GetRestartMessage(_selectedLangCode);
 
