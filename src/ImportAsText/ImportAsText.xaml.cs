@@ -68,8 +68,8 @@ namespace LanvoRo.ImportAsText
                 var result = _viewModel.ImportExcel();
                 if (!string.IsNullOrEmpty(_viewModel.TempFilePath))
                 {
-                    // The temp file is removed after both success and failure, but not when
-                    // ImportExcel throws.
+                    // The temp file is removed after both success and failure; the catch below
+                    // removes it when ImportExcel throws.
                     File.Delete(_viewModel.TempFilePath);
                 }
 
@@ -87,6 +87,8 @@ namespace LanvoRo.ImportAsText
                 // The window closes first, so ShowDialog returns false and the command rolls back
                 // before the error is shown.
                 Close();
+                if (File.Exists(_viewModel.TempFilePath))
+                    File.Delete(_viewModel.TempFilePath);
                 new ShowError(ex).Show();
             }
             finally
@@ -186,7 +188,6 @@ namespace LanvoRo.ImportAsText
             }
 
             _ = new PluginActivityService(uiapp, "ImportAsText");
-            doc.Dispose();
             return Result.Succeeded;
         }
     }

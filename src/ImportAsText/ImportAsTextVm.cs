@@ -349,6 +349,8 @@ namespace LanvoRo.ImportAsText
                 {
                     MyMsgBox.Show(viewSchedule.Name + ": " + ex.Message, "LanvoRo Notification!",
                         MessageBoxButton.OK, MessageBoxImage.None);
+                    // Its name stays taken, so no new schedule can be made in its place.
+                    return null;
                 }
             }
 
@@ -535,8 +537,10 @@ namespace LanvoRo.ImportAsText
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        MyMsgBox.Show(worksheet.Cell(excelRow, excelCol).Address + ": " + e.Message,
+                            "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
                     }
                 }
             }
