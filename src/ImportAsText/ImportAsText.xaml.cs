@@ -188,6 +188,7 @@ namespace LanvoRo.ImportAsText
             }
 
             _ = new PluginActivityService(uiapp, "ImportAsText");
+            doc.Dispose();
             return Result.Succeeded;
         }
     }
