@@ -197,10 +197,20 @@ namespace LanvoRo.SheetManager
                     }
 
                     ViewSheet newSheet = ViewSheet.Create(_doc, tblockId);
-                    // This assignment can throw when the number already exists. The whole
-                    // transaction then unwinds and no row is added.
-                    newSheet.SheetNumber = vm.SheetNumber;
-                    newSheet.Name = vm.SheetName;
+                    // These assignments throw when the number already exists or a value is not
+                    // allowed. The transaction is then rolled back, no row is added and the user
+                    // is told why.
+                    try
+                    {
+                        newSheet.SheetNumber = vm.SheetNumber;
+                        newSheet.Name = vm.SheetName;
+                    }
+                    catch (Exception ex)
+                    {
+                        t.RollBack();
+                        MessageBox.Show(ex.Message);
+                        return;
+                    }
 
                     var newItem = new SheetItemVm(
                         newSheet,
@@ -584,6 +594,7 @@ namespace LanvoRo.SheetManager
             using (Transaction t = new Transaction(_doc, "Apply Grid Edits"))
             {
                 t.Start();
+                var oldNumbers = new Dictionary<SheetItemVm, string>();
 
                 // First pass: change to temp numbers if needed
                 foreach (var item in Sheets)
@@ -600,6 +611,7 @@ namespace LanvoRo.SheetManager
                         // for both new and existing sheets, always use temporary names to avoid constraint errors
                         try
                         {
+                            oldNumbers[item] = sheet.SheetNumber;
                             // The value is "TEMP-" plus the first 8 hex characters of a new GUID,
                             // which makes a clash with a real or another temporary number
                             // unlikely.
@@ -618,8 +630,14 @@ namespace LanvoRo.SheetManager
                     if (sheet.SheetNumber != item.SheetNumber)
                     {
                         // If this fails, for example because the grid holds a duplicate number,
-                        // the sheet keeps its temporary number.
-                        try { sheet.SheetNumber = item.SheetNumber; } catch { }
+                        // the sheet gets its old number back and the row shows it again.
+                        try { sheet.SheetNumber = item.SheetNumber; }
+                        catch
+                        {
+                            if (oldNumbers.TryGetValue(item, out string oldNumber))
+                                try { sheet.SheetNumber = oldNumber; } catch { }
+                            item.SheetNumber = sheet.SheetNumber;
+                        }
                     }
                     if (sheet.Name != item.SheetName)
                     {
@@ -826,15 +844,16 @@ namespace LanvoRo.SheetManager
 
                             foreach (var merge in mergeList)
                             {
-                                // The row is updated even when the Revit assignment below fails,
-                                // for example when the number is used by a sheet outside the
-                                // selection.
-                                merge.item.SheetNumber = merge.newNum;
+                                // When the Revit assignment fails, for example because the number
+                                // is used by a sheet outside the selection, the sheet gets its old
+                                // number back and the row shows what the sheet holds.
                                 ViewSheet sheet = merge.item.Sheet;
                                 if (sheet != null)
                                 {
-                                    try { sheet.SheetNumber = merge.newNum; } catch { }
+                                    try { sheet.SheetNumber = merge.newNum; }
+                                    catch { try { sheet.SheetNumber = merge.item.SheetNumber; } catch { } }
                                 }
+                                merge.item.SheetNumber = sheet?.SheetNumber ?? merge.newNum;
                             }
                             t.Commit();
                         }
@@ -857,7 +876,7 @@ namespace LanvoRo.SheetManager
                     char lastLetter = filteredStr.LastOrDefault();
                     // The prefix is the raw input minus its last character, while the letter comes
                     // from the filtered string. For example, "A" over three rows gives "A", "B",
-                    // "C". Past 'Z' the character code keeps rising into non-letters.
+                    // "C". Past 'Z' the letters roll over, so "Z" is followed by "AA".
                     string prefix = startNum.Remove(startNum.Length - 1);
 
                     using (Transaction t = new Transaction(_doc, "Batch Re-Number Sheets"))
@@ -867,7 +886,7 @@ namespace LanvoRo.SheetManager
 
                         for (int i = 0; i < selectedSheets.Count; i++)
                         {
-                            string nextLetter = $"{prefix}{(char)(lastLetter + i)}";
+                            string nextLetter = prefix + IncrementSingleValue(lastLetter.ToString(), i);
                             mergeList.Add((selectedSheets[i], nextLetter));
 
                             // Move to temporary to avoid conflicts
@@ -880,12 +899,13 @@ namespace LanvoRo.SheetManager
 
                         foreach (var merge in mergeList)
                         {
-                            merge.item.SheetNumber = merge.newNum;
                             ViewSheet sheet = merge.item.Sheet;
                             if (sheet != null)
                             {
-                                try { sheet.SheetNumber = merge.newNum; } catch { }
+                                try { sheet.SheetNumber = merge.newNum; }
+                                catch { try { sheet.SheetNumber = merge.item.SheetNumber; } catch { } }
                             }
+                            merge.item.SheetNumber = sheet?.SheetNumber ?? merge.newNum;
                         }
                         t.Commit();
                     }
@@ -1077,6 +1097,8 @@ namespace LanvoRo.SheetManager
             using (Transaction t = new Transaction(_doc, "Rename Sections"))
             {
                 t.Start();
+                // Old detail numbers, put back where a new one is refused.
+                var oldDetailNums = renameList.ToDictionary(e => e.viewport, e => e.viewport.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.AsString());
 
                 // Step 1: To resolve "Must be unique" overlap constraints,
                 // rename ALL target detail numbers to temporary values within the single transaction.
@@ -1098,7 +1120,11 @@ namespace LanvoRo.SheetManager
                     {
                         entry.viewport.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.Set(entry.newDetailNum);
                     }
-                    catch { }
+                    catch
+                    {
+                        // The number is used by another viewport on the sheet: the old one returns.
+                        try { entry.viewport.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.Set(oldDetailNums[entry.viewport]); } catch { }
+                    }
 
                     try
                     {
@@ -1603,9 +1629,11 @@ namespace LanvoRo.SheetManager
                         catch { }
 
                         // Retrieve source viewport title position parameter
-                        var propCollection = new FilteredElementCollector(_doc, sourceView.Id)
-                            .OfCategory(BuiltInCategory.OST_Viewports)
-                            .ToElements();
+                        // Viewports belong to the sheet, so they are found by the view they show.
+                        var propCollection = new FilteredElementCollector(_doc)
+                            .OfClass(typeof(Viewport))
+                            .Cast<Viewport>()
+                            .Where(vp => vp.ViewId == sourceView.Id);
 
                         var vp_props = propCollection.FirstOrDefault();
                         var titleParam = vp_props?.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
@@ -1696,9 +1724,10 @@ namespace LanvoRo.SheetManager
                                     // Restore viewport title position
                                     if (sourceTitlePos != ElementId.InvalidElementId)
                                     {
-                                        var targetVcs = new FilteredElementCollector(_doc, targetView.Id)
-                                            .OfCategory(BuiltInCategory.OST_Viewports)
-                                            .ToElements();
+                                        var targetVcs = new FilteredElementCollector(_doc)
+                                            .OfClass(typeof(Viewport))
+                                            .Cast<Viewport>()
+                                            .Where(vp => vp.ViewId == targetView.Id);
 
                                         foreach (var vc in targetVcs)
                                         {

@@ -93,6 +93,22 @@ namespace LanvoRo.Tests
             Assert.Single(new FilteredElementCollector(doc, a102.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).OfClass(typeof(FamilyInstance)));
         }
 
+        [Fact]
+        public void ApplyGridEdits_ClashingNumberKeepsTheOldOne()
+        {
+            var doc = Doc(out var titleblock, out var a101, out var a102);
+            var vm = Vm(doc);
+            var row1 = new SheetItemVm(a101, vm.AvailableTitleblocks, titleblock, null, null, null);
+            vm.Sheets.Add(row1);
+            vm.Sheets.Add(new SheetItemVm(a102, vm.AvailableTitleblocks, null, null, null, null));
+
+            // A102 is held by the other sheet: the sheet and its row keep A101.
+            row1.SheetNumber = "A102";
+            Call(vm, "ApplyGridEditsToRevit");
+
+            Assert.Equal(("A101", "A101", "A102"), (a101.SheetNumber, row1.SheetNumber, a102.SheetNumber));
+        }
+
         [Theory]
         [InlineData("A1", 1, "A2")]
         [InlineData("A-A", 2, "C-C")]

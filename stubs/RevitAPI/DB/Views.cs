@@ -111,7 +111,13 @@ namespace Autodesk.Revit.DB
         public string SheetNumber
         {
             get => get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString();
-            set => get_Parameter(BuiltInParameter.SHEET_NUMBER).Set(value);
+            set
+            {
+                // Sheet numbers are unique in a document.
+                if (Document != null && Document.Elements.OfType<ViewSheet>().Any(s => s != this && s.SheetNumber == value))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The sheet number is already in use.");
+                get_Parameter(BuiltInParameter.SHEET_NUMBER).Set(value);
+            }
         }
 
         public override string Name
