@@ -477,8 +477,8 @@ namespace LanvoRo.DynamicData
                     var w = new WaitingWindow();
                     w.Show();
                     w.GuideText.Text = Localization.TranslationManager.Translate("Msg_SavingProject", "Saving the project...");
-                    doc.Save();
-                    w.Close();
+                    try { doc.Save(); }
+                    finally { w.Close(); }
                 }
             }
 

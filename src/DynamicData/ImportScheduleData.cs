@@ -130,6 +130,9 @@ namespace LanvoRo.DynamicData
                     if (fi.LastWriteTime != timeLasttime)
                     {
                         var success = ImportExcel(doc, _pathX, ref tempFileCreated);
+                        // Recording the new write time, whatever the result, stops the same saved
+                        // version from being imported twice while the file stays open.
+                        timeLasttime = fi.LastWriteTime;
 
                         if (!success)
                         {
@@ -138,9 +141,6 @@ namespace LanvoRo.DynamicData
                         }
                         else
                         {
-                            // Recording the new write time here stops the same saved version from
-                            // being imported twice while the file stays open.
-                            timeLasttime = fi.LastWriteTime;
                             var autoCloseBox = new AutoCloseBox(1000);
                             autoCloseBox.WaitingTextBlock.Text = TranslationManager.Translate("Msg_TaskCompleted", "Task Completed!");
                             autoCloseBox.ShowDialog();
@@ -357,8 +357,9 @@ namespace LanvoRo.DynamicData
                                         return false;
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    MyMsgBox.Show($"SKIP element: {element.Name}\n----------\nERROR:\n{ex}");
                                     continue;
                                 }
 
@@ -514,7 +515,8 @@ namespace LanvoRo.DynamicData
                                                 if (string.IsNullOrWhiteSpace(rawExcelValue))
                                                 {
                                                     // An empty numeric cell clears the value to zero.
-                                                    elementParameter.Set(0);
+                                                    if (elementParameter.StorageType == StorageType.Double) elementParameter.Set(0.0);
+                                                    else elementParameter.Set(0);
                                                     continue;
                                                 }
 
@@ -587,6 +589,7 @@ namespace LanvoRo.DynamicData
 
                     // Regroup all recorded groups (including nested) using final cloned elements.
                     RegroupProcessedGroups(doc, subProcessBarWindow);
+                    _processedGroups.Clear();
                 }
 
                 return true;
@@ -598,6 +601,8 @@ namespace LanvoRo.DynamicData
             }
             finally
             {
+                // An import stopped early still rebuilds the groups ungrouped in committed chunks.
+                try { RegroupProcessedGroups(doc, subProcessBarWindow); } catch { }
                 try
                 {
                     // The group records are cleared even when the import fails, so a later import
@@ -833,6 +838,8 @@ namespace LanvoRo.DynamicData
             // Original group type id -> new group type id
             var newGroupTypeIds = new Dictionary<ElementId, ElementId>();
             var renamedOldTypeIds = new HashSet<ElementId>();
+            // Group types this import may leave unused: the old types and the types made below.
+            var importTypeIds = new HashSet<ElementId>(orderedGroups.Select(g => g.GroupTypeId));
             var totalGroups = orderedGroups.Count;
             var groupCounter = 0;
 
@@ -866,6 +873,9 @@ namespace LanvoRo.DynamicData
 
                     try
                     {
+                        // A group whose ungrouping was rolled back with its chunk still exists.
+                        if (doc.GetElement(gInfo.OriginalGroupId) != null) continue;
+
                         var memberIds = new List<ElementId>();
                         foreach (var memberId in gInfo.MemberIds)
                         {
@@ -887,6 +897,7 @@ namespace LanvoRo.DynamicData
                         // name.
                         FreeOriginalGroupTypeName(doc, gInfo, renamedOldTypeIds);
                         var newGroup = doc.Create.NewGroup(memberIds);
+                        importTypeIds.Add(newGroup.GetTypeId());
                         newGroupIds[gInfo.OriginalGroupId] = newGroup.Id;
 
                         // Groups that shared a type before share the first rebuilt type again. If
@@ -917,17 +928,16 @@ namespace LanvoRo.DynamicData
                 }
 
                 regroupTrans.Commit();
-                // This runs after the commit. It deletes every group type with no placed group in
-                // the whole document, including the renamed "_old_" types and types not touched by
-                // this import.
-                DeleteEmptyGroupTypes(doc);
+                // This runs after the commit. It deletes those of this import's group types that no
+                // placed group uses, such as the renamed "_old_" types; other types are kept.
+                DeleteEmptyGroupTypes(doc, importTypeIds);
             }
         }
 
         /// <summary>
-        /// Delete group types that no group uses anymore
+        /// Delete the given group types that no group uses anymore
         /// </summary>
-        private void DeleteEmptyGroupTypes(Document doc)
+        private void DeleteEmptyGroupTypes(Document doc, ICollection<ElementId> candidateTypeIds)
         {
             using (var trans = new Transaction(doc, "Remove unused Group Types"))
             {
@@ -948,7 +958,7 @@ namespace LanvoRo.DynamicData
                     var toDelete = new List<ElementId>();
                     foreach (var groupType in groupTypes)
                     {
-                        if (!usedTypeIds.Contains(groupType.Id))
+                        if (!usedTypeIds.Contains(groupType.Id) && candidateTypeIds.Contains(groupType.Id))
                         {
                             toDelete.Add(groupType.Id);
                         }

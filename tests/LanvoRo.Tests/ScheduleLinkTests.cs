@@ -146,4 +146,19 @@ public class ScheduleLinkTests
         Assert.Equal(2, data.AllElementIds.Count);
         Assert.Null(data.ElementMappingSheet);
     }
+
+    [Fact]
+    public void RegroupCleanupKeepsUnrelatedGroupTypes()
+    {
+        var doc = new Document();
+        var unrelated = doc.AddElement(new GroupType { Name = "User Type" });
+        var oldType = doc.AddElement(new GroupType { Name = "Desk_old_ab12" });
+        var placedType = doc.AddElement(new GroupType { Name = "Desk" });
+        doc.AddElement(new Group()).ChangeTypeId(placedType.Id);
+
+        Call(new ImportScheduleData(), "DeleteEmptyGroupTypes", doc, new HashSet<ElementId> { oldType.Id, placedType.Id });
+        Assert.NotNull(doc.GetElement(unrelated.Id));
+        Assert.Null(doc.GetElement(oldType.Id));
+        Assert.NotNull(doc.GetElement(placedType.Id));
+    }
 }

@@ -81,7 +81,8 @@ public class ExcelAutoSyncHandler : IExternalEventHandler
 
             // Leaves without work when another document is active, so edits never land in the
             // wrong model.
-            if (_targetDoc == null || !_targetDoc.IsValidObject || !string.Equals(activeDoc.Title, _targetDocTitle, StringComparison.OrdinalIgnoreCase))
+            if (_targetDoc == null || !_targetDoc.IsValidObject || !string.Equals(activeDoc.Title, _targetDocTitle, StringComparison.OrdinalIgnoreCase)
+                || !activeDoc.Equals(_targetDoc))
                 return;
 
             // [2] File tồn tại?
@@ -199,8 +200,13 @@ public class ExcelAutoSyncHandler : IExternalEventHandler
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MyMsgBox.Show(
+                TranslationManager.Translate("Msg_ImportError", "Unable to import data! The Excel file may be malformed!") + "\n" + ex.Message,
+                "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            // Marked as seen like the other failures, so the same write does not fail every second.
+            _lastSyncWriteTime = System.IO.File.GetLastWriteTime(_pathX);
         }
         finally
         {

@@ -421,7 +421,8 @@ public class ImportScheduleData
                                         {
                                             // An empty cell clears a numeric parameter to zero
                                             // rather than leaving the old value.
-                                            parameter.Set(0);
+                                            if (parameter.StorageType == StorageType.Double) parameter.Set(0.0);
+                                            else parameter.Set(0);
                                             continue;
                                         }
 

@@ -178,7 +178,9 @@ namespace LanvoRo.DynamicData.Services
                 progressCallback?.Invoke(i + 1, uniqueIds.Count, elementName);
             }
 
-            // Batch checkout ownership
+            // Batch checkout ownership. A type id queued for a grouped element may also be one the
+            // caller passed, so each id is requested and counted once.
+            idsToCheckout = idsToCheckout.Distinct().ToList();
             if (idsToCheckout.Count > 0)
             {
                 try
