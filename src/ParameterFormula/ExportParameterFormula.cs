@@ -90,9 +90,13 @@ namespace LanvoRo.ParameterFormula
 
                 }
             }
-            // A cancelled save dialog ends the export with nothing written and no family documents
-            // closed.
-            if (!success) return;
+            // A cancelled save dialog ends the export with nothing written; family documents opened
+            // with EditFamily are closed unsaved.
+            if (!success)
+            {
+                if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
+                return;
+            }
 
             _pathX = BrownSavePath.PathX;
             // An existing file that another program holds open would make SaveAs fail, so the user
@@ -101,7 +105,9 @@ namespace LanvoRo.ParameterFormula
                 if (IsFileInUseCmd.IsFileInUse(_pathX))
                 {
                     Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _pathX),
-                        "LanvoRo Notification!"); return;
+                        "LanvoRo Notification!");
+                    if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
+                    return;
                 }
 
             var prExtensions = GetNewSameParameters(famDocs);

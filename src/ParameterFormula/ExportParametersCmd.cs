@@ -136,8 +136,15 @@ namespace LanvoRo.ParameterFormula
 
                         // Overwrite is forced here because the user has already confirmed any
                         // existing file.
-                        familyDoc.SaveAs(rfaPath, new SaveAsOptions { OverwriteExistingFile = true });
-                        familyDoc.Close(false);
+                        // The edit copy is closed even when saving fails.
+                        try
+                        {
+                            familyDoc.SaveAs(rfaPath, new SaveAsOptions { OverwriteExistingFile = true });
+                        }
+                        finally
+                        {
+                            familyDoc.Close(false);
+                        }
 
                         uiDoc = uiapp.OpenAndActivateDocument(rfaPath);
                     }

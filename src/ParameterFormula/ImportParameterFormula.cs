@@ -115,7 +115,7 @@ public class ImportParameterFormula
             }
 
             // EditFamily opens a separate family document per symbol; each one is closed after its
-            // reload below.
+            // reload below, or unsaved when an error stops the import.
             edDocs = faSymbols.Select(symbol => doc.EditFamily(symbol.Family)).ToList();
         }
         else
@@ -131,106 +131,119 @@ public class ImportParameterFormula
             edDocs.Add(doc);
         }
 
-        foreach (var edDoc in edDocs)
+        try
         {
-            var faMt = edDoc.FamilyManager;
-            // Renames are committed before formulas run, so the formula pass can find parameters
-            // under the names from column 1.
-            using (var tx = new Transaction(edDoc))
+            foreach (var edDoc in edDocs)
             {
-                tx.Start("Add Loaded Pr");
+                var faMt = edDoc.FamilyManager;
+                // Renames are committed before formulas run, so the formula pass can find parameters
+                // under the names from column 1.
+                using (var tx = new Transaction(edDoc))
+                {
+                    tx.Start("Add Loaded Pr");
+                    for (var i = 1; i <= nPr; i++)
+                    {
+                        var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                        // Column 7 holds the parameter's current name and column 1 the wanted one.
+                        // Failed rows are kept in rePara so their old name is not overwritten in the
+                        // workbook.
+                        var colBi = ws.Cell(i + readPara, 7).Value.ToString();
+                        var fParameter = faMt.get_Parameter(colBi);
+                        if (string.IsNullOrEmpty(colA))
+                        {
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), colBi), "LanvoRo Notification!");
+                            rePara.Add(i);
+                        }
+                        else
+                        {
+                            if (colBi != colA)
+                                try
+                                {
+                                    faMt.RenameParameter(fParameter, colA);
+                                }
+                                catch (Exception ex)
+                                {
+                                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), colBi, ex.Message), "LanvoRo Notification!");
+                                    rePara.Add(i);
+                                }
+                        }
+                    }
+
+                    tx.Commit();
+                }
+            }
+
+            foreach (var edDoc in edDocs)
+            {
+                using var tx = new Transaction(edDoc, "set formula");
+                var faMt = edDoc.FamilyManager;
+                tx.Start();
+                //  Cancel Deleted Warning ==============================================================
+                var fho = tx.GetFailureHandlingOptions();
+                // Suppresses the delete warnings that changing formulas can raise, so the commit is
+                // not blocked by a dialog.
+                fho.SetFailuresPreprocessor(new DeleteWarningSuper());
+                tx.SetFailureHandlingOptions(fho);
                 for (var i = 1; i <= nPr; i++)
                 {
+                    var rowInt = i + readPara;
                     var colA = ws.Cell(i + readPara, 1).Value.ToString();
-                    // Column 7 holds the parameter's current name and column 1 the wanted one.
-                    // Failed rows are kept in rePara so their old name is not overwritten in the
-                    // workbook.
-                    var colBi = ws.Cell(i + readPara, 7).Value.ToString();
-                    var fParameter = faMt.get_Parameter(colBi);
-                    if (string.IsNullOrEmpty(colA))
-                        MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), colBi), "LanvoRo Notification!");
-                    else
+                    // Column 8 is the formula already in the family and column 6 the requested one. A
+                    // formula is only touched when they differ; an empty request clears it.
+                    var colBii = ws.Cell(rowInt, 8).Value.ToString();
+                    var colCii = ws.Cell(rowInt, 6).Value.ToString();
+                    // Looked up by the new name because the rename pass has already committed; a row
+                    // whose rename failed or was skipped is found under its current name (column 7).
+                    var fParameter = (rePara.Contains(i) ? faMt.get_Parameter(ws.Cell(rowInt, 7).Value.ToString()) : null) ?? faMt.get_Parameter(colA);
+                    if (string.IsNullOrEmpty(colCii) && colBii != colCii)
+                        try
+                        {
+                            faMt.SetFormula(fParameter, null);
+                        }
+                        catch (Exception ex)
+                        {
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormula", "Cannot set formula because of: \n{0}"), ex.Message), "LanvoRo Notification!");
+                            reForm.Add(i);
+                        }
+
+                    if (!string.IsNullOrEmpty(colCii) && colBii != colCii)
                     {
-                        if (colBi != colA)
-                            try
-                            {
-                                faMt.RenameParameter(fParameter, colA);
-                            }
-                            catch (Exception ex)
-                            {
-                                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), colBi, ex.Message), "LanvoRo Notification!");
-                                rePara.Add(i);
-                            }
+                        switch (ws.Cell(rowInt, colSymbol).Value.ToString())
+                        {
+                            case "Text":
+                                // Text formulas need to be quoted literals, so a bare value like Abc
+                                // becomes "Abc".
+                                colCii = AddQuotesIfNeeded(colCii);
+                                break;
+                        }
+                        try
+                        {
+                            faMt.SetFormula(fParameter, colCii);
+                        }
+                        catch (Exception ex)
+                        {
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), colCii, ex.Message), "LanvoRo Notification!");
+                            reForm.Add(i);
+                        }
                     }
                 }
 
                 tx.Commit();
-            }
-        }
-
-        foreach (var edDoc in edDocs)
-        {
-            using var tx = new Transaction(edDoc, "set formula");
-            var faMt = edDoc.FamilyManager;
-            tx.Start();
-            //  Cancel Deleted Warning ==============================================================
-            var fho = tx.GetFailureHandlingOptions();
-            // Suppresses the delete warnings that changing formulas can raise, so the commit is
-            // not blocked by a dialog.
-            fho.SetFailuresPreprocessor(new DeleteWarningSuper());
-            tx.SetFailureHandlingOptions(fho);
-            for (var i = 1; i <= nPr; i++)
-            {
-                var rowInt = i + readPara;
-                var colA = ws.Cell(i + readPara, 1).Value.ToString();
-                // Column 8 is the formula already in the family and column 6 the requested one. A
-                // formula is only touched when they differ; an empty request clears it.
-                var colBii = ws.Cell(rowInt, 8).Value.ToString();
-                var colCii = ws.Cell(rowInt, 6).Value.ToString();
-                // Looked up by the new name because the rename pass has already committed.
-                var fParameter = faMt.get_Parameter(colA);
-                if (string.IsNullOrEmpty(colCii) && colBii != colCii)
-                    try
-                    {
-                        faMt.SetFormula(fParameter, null);
-                    }
-                    catch (Exception ex)
-                    {
-                        MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormula", "Cannot set formula because of: \n{0}"), ex.Message), "LanvoRo Notification!");
-                        reForm.Add(i);
-                    }
-
-                if (!string.IsNullOrEmpty(colCii) && colBii != colCii)
+                //  Load to ===========================
+                if (!doc.IsFamilyDocument)
                 {
-                    switch (ws.Cell(rowInt, colSymbol).Value.ToString())
-                    {
-                        case "Text":
-                            // Text formulas need to be quoted literals, so a bare value like Abc
-                            // becomes "Abc".
-                            colCii = AddQuotesIfNeeded(colCii);
-                            break;
-                    }
-                    try
-                    {
-                        faMt.SetFormula(fParameter, colCii);
-                    }
-                    catch (Exception ex)
-                    {
-                        MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), colCii, ex.Message), "LanvoRo Notification!");
-                        reForm.Add(i);
-                    }
+                    // Reload happens only after the commit, so the project receives the changed
+                    // family. Closing without saving leaves the family file on disk unchanged.
+                    loadFamilies.Add(edDoc.LoadFamily(doc, new FamilyLoadOptions()));
+                    edDoc.Close(false);
                 }
             }
-
-            tx.Commit();
-            //  Load to ===========================
-            if (!doc.IsFamilyDocument)
-            {
-                // Reload happens only after the commit, so the project receives the changed
-                // family. Closing without saving leaves the family file on disk unchanged.
-                loadFamilies.Add(edDoc.LoadFamily(doc, new FamilyLoadOptions()));
-                edDoc.Close(false);
-            }
+        }
+        catch
+        {
+            // Family documents still open from EditFamily are closed unsaved before the error is shown.
+            if (!doc.IsFamilyDocument) edDocs.Where(edDoc => edDoc.IsValidObject).ToList().ForEach(edDoc => edDoc.Close(false));
+            throw;
         }
 
         ////   WRITE PARAMETER TO EXCEL

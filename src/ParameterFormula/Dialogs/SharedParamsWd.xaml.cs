@@ -158,7 +158,8 @@ namespace LanvoRo.ParameterFormula.Dialogs
                     out string specDiagnostic))
                 {
                     SharedParameters.Clear();
-                    bool isInstDefault = ChkAllHeader.IsChecked ?? true;
+                    // The header of an empty list is unticked by no choice of the user, so it is not followed.
+                    bool isInstDefault = !SharedParameters.Any() || (ChkAllHeader.IsChecked ?? true);
 
                     foreach (var item in parsedItems)
                     {

@@ -65,11 +65,11 @@ namespace LanvoRo.ParameterFormula.Services
             List<ElementId> familySymbolIds = new List<ElementId>();
             bool canIgo = false;
 
-            if (!string.IsNullOrEmpty(customExcelPath))
+            if (!string.IsNullOrEmpty(customExcelPath) && doc.IsFamilyDocument)
             {
-                // With an explicit path, a project document adds no family documents at all. The
-                // export then has zero parameters and zero families.
-                if (doc.IsFamilyDocument) famDocs.Add(doc);
+                // With an explicit path a family document is exported without the save dialog; a
+                // project document takes its families from the elements below.
+                famDocs.Add(doc);
                 _pathX = customExcelPath;
                 canIgo = true;
             }
@@ -135,7 +135,12 @@ namespace LanvoRo.ParameterFormula.Services
                 // above.
                 familySymbolIds = familySymbols.DistinctBy(symbol => symbol.Family.Name).Select(symbol => symbol.Id).ToList();
 
-                if (famDocs.Count == 1)
+                if (!string.IsNullOrEmpty(customExcelPath))
+                {
+                    _pathX = customExcelPath;
+                    canIgo = true;
+                }
+                else if (famDocs.Count == 1)
                 {
                     canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{famDocs.First().Title}_data");
                 }
@@ -145,9 +150,13 @@ namespace LanvoRo.ParameterFormula.Services
                 }
             }
 
-            // A cancelled save dialog stops everything before any family documents are read. Any
-            // documents already opened by EditFamily stay open in that case.
-            if (!canIgo) return;
+            // A cancelled save dialog stops everything before any family documents are read; the
+            // documents already opened by EditFamily are closed unsaved.
+            if (!canIgo)
+            {
+                if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
+                return;
+            }
 
             if (string.IsNullOrEmpty(customExcelPath))
             {
@@ -160,6 +169,7 @@ namespace LanvoRo.ParameterFormula.Services
                 if (_pathX.IsFileInUse())
                 {
                     MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _pathX), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
+                    if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                     return;
                 }
             }
