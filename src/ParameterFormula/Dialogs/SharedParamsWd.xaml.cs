@@ -157,9 +157,9 @@ namespace LanvoRo.ParameterFormula.Dialogs
                     out List<SharedParamItem> parsedItems,
                     out string specDiagnostic))
                 {
-                    SharedParameters.Clear();
                     // The header of an empty list is unticked by no choice of the user, so it is not followed.
                     bool isInstDefault = !SharedParameters.Any() || (ChkAllHeader.IsChecked ?? true);
+                    SharedParameters.Clear();
 
                     foreach (var item in parsedItems)
                     {
