@@ -147,8 +147,7 @@ namespace LanvoRo.DynamicData
         /// <summary>
         /// The first material element is the template for the parameters. Each visible field's
         /// parameter id is matched against that element's own parameters only. Fields the element
-        /// lacks are dropped, not kept as empty columns, so columns can shift against the
-        /// schedule's own column order.
+        /// lacks are kept as empty columns, so columns follow the schedule's own column order.
         /// </summary>
         public bool ExportMaterialTakeOffSchedules(Document doc, ViewSchedule viewSchedule, string pathX )
         {
@@ -192,12 +191,19 @@ namespace LanvoRo.DynamicData
 			var paraSet = firstEle.Parameters ;
 			foreach ( var paraId in _parameterIdList )
 			{
+				int prCount = prList.Count ;
 				foreach ( Parameter element in paraSet )
 				{
 					if(element.Id != paraId) continue ;
 					prList.Add ( element );
 					bdList.Add ( element.Definition ) ;
 					break ;
+				}
+
+				// Null keeps the column slot of a field the first element lacks.
+				if ( prCount == prList.Count ) {
+					prList.Add ( null ) ;
+					bdList.Add ( null ) ;
 				}
 			}
 
@@ -221,9 +227,8 @@ namespace LanvoRo.DynamicData
 				{
 					for ( int j = 1 ; j <= bdList.Count ; j ++ ) {
 						var cell = ws.Cell ( i + 1 , j ) ;
-						// This throws when an element lacks one of the definitions found on the
-						// first element.
-						string valueEle = materialElements[ i - 1 ].get_Parameter ( bdList[ j - 1 ] ).AsValueString () ;
+						// An element that lacks the parameter gets an empty cell.
+						string valueEle = bdList[ j - 1 ] == null ? null : materialElements[ i - 1 ].get_Parameter ( bdList[ j - 1 ] )?.AsValueString () ;
 						ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture )  ;
 					}
 				}
@@ -273,11 +278,13 @@ namespace LanvoRo.DynamicData
 						ScheduleField sf = def.GetField ( sfid ) ;
 						if ( sf.GetName () != "Key Name" ) {
 							def.ClearSortGroupFields () ;
+							sorGroupFiles = def.GetSortGroupFields ( ) ;
 						}
 					}
 					else
 					{
 						def.ClearSortGroupFields ( ) ;
+						sorGroupFiles = def.GetSortGroupFields ( ) ;
 					}
 				}
 
@@ -294,8 +301,7 @@ namespace LanvoRo.DynamicData
 						sortGroupField.ShowHeader = false ;
 				}
 
-				// This writes back the list read before the clear. In a key schedule that was just
-				// cleared, the original sort fields are restored with their group rows turned off.
+				// A key schedule that was just cleared writes back its empty list.
 				def.SetSortGroupFields ( sorGroupFiles ) ;
 			}
 

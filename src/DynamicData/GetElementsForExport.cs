@@ -236,6 +236,9 @@ public class GetElementsForExport
         catch (Exception ex)
         {
             MyMsgBox.Show(ex.ToString(), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
+            // A partial mapping would misalign rows, so the caller gets empty lists, as on cancel.
+            Ids.Clear();
+            unDeletableAspects.Clear();
         }
         finally
         {

@@ -77,6 +77,59 @@ public class ScheduleLinkTests
     }
 
     [Fact]
+    public void ServicesExportTakesUnitRowFromVisibleFields()
+    {
+        var doc = new Document();
+        var cat = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel);
+        var e = doc.AddElement(new FamilyInstance { Category = cat });
+        Param(doc, e, "Mark", SpecTypeId.String, StorageType.String, "m");
+        Param(doc, e, "Comments", SpecTypeId.String, StorageType.String, "c");
+        Param(doc, e, "Length", SpecTypeId.Length, StorageType.Double, 1.0);
+        var vs = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        foreach (var name in new[] { "Mark", "Comments", "Length" })
+            vs.Definition.AddField(vs.Definition.GetSchedulableFields().First(f => f.GetName(doc) == name));
+        vs.Definition.GetField(0).IsHidden = true;
+        vs.Definition.GetField(2).SetFormatOptions(new FormatOptions(UnitTypeId.Meters));
+
+        var cmd = new LanvoRo.DynamicData.Services.ExportScheduleDataCmd();
+        var fields = (List<ScheduleField>)Call(cmd, "CheckField", vs);
+        var prList = fields.Select(f => e.Parameters.First(p => p.Id == f.ParameterId)).ToList();
+        using var wb = new XLWorkbook();
+        var ws = wb.AddWorksheet("S");
+        Call(cmd, "SetExcelLanvoroInfo", ws, prList, new List<int>(), fields.Count, vs, new List<string> { e.Id.Value.ToString() }, fields, false, false, null);
+
+        // Column C is Length, the second visible field: its unit row holds its own unit.
+        Assert.Equal("Default", ws.Cell(7, 2).GetString());
+        Assert.Equal(UnitTypeId.Meters.TypeId, ws.Cell(7, 3).GetString());
+    }
+
+    [Fact]
+    public void ServicesSortReadsMaterialFields()
+    {
+        var doc = new Document();
+        var cat = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel);
+        var finishElem = doc.AddElement(new ParameterElement(new InternalDefinition("Finish", dataType: SpecTypeId.String)));
+        var finish = finishElem.GetDefinition();
+        var elems = new List<FamilyInstance>();
+        foreach (var value in new[] { "B", "A" })
+        {
+            var material = doc.AddElement(new Material { Name = value });
+            material.AddParameter(new Parameter(finish, StorageType.String, value));
+            var e = doc.AddElement(new FamilyInstance { Category = cat });
+            e.MaterialIds.Add(material.Id);
+            elems.Add(e);
+        }
+        var vs = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+        var field = vs.Definition.AddField(ScheduleFieldType.Material, finishElem.Id);
+        vs.Definition.AddSortGroupField(new ScheduleSortGroupField(field.FieldId));
+
+        var rows = 0;
+        var ids = new LanvoRo.DynamicData.Services.GetElementsForExport(doc, vs).GetScheduleElementsInfo(out _, ref rows, out _);
+        // Rows follow the material's Finish: "A" (second element) before "B".
+        Assert.Equal(new[] { elems[1].Id.Value.ToString(), elems[0].Id.Value.ToString() }, ids);
+    }
+
+    [Fact]
     public void ImportReadsIdsNumbersAndTypeParameters()
     {
         var ids = (List<ElementId>)CallStatic<ImportScheduleData>("ParseElementIds", "12345|x||67890");

@@ -192,15 +192,24 @@ namespace LanvoRo.DynamicData.Services
             var parameters = ele.Parameters;
 
             // For each schedule parameter id, takes the matching parameter of the first element;
-            // ids not found are skipped, so prList can be shorter than the column count here.
+            // ids not found get null, so prList keeps one entry per column.
             foreach (var id in _parameterIdList)
-            foreach (Parameter pr in parameters)
-                if (pr.Id == id)
+            {
+                var count = prList.Count;
+                foreach (Parameter pr in parameters)
+                    if (pr.Id == id)
+                    {
+                        prList.Add(pr);
+                        definitions.Add(pr.Definition);
+                        break;
+                    }
+
+                if (count == prList.Count)
                 {
-                    prList.Add(pr);
-                    definitions.Add(pr.Definition);
-                    break;
+                    prList.Add(null);
+                    definitions.Add(null);
                 }
+            }
 
             //-----Create sheets from the names
             var ws = _workbook.Worksheets.Add(sheetName);
@@ -226,9 +235,9 @@ namespace LanvoRo.DynamicData.Services
                 for (var j = 1; j <= definitions.Count; j++)
                 {
                     var wsCell = ws.Cell(i + 1, j);
-                    // Rows start at 2 to leave row 1 for the headers; get_Parameter may return
-                    // null for an element that lacks the definition.
-                    var valParam = elements[i - 1].get_Parameter(definitions[j - 1]).AsValueString();
+                    // Rows start at 2 to leave row 1 for the headers; an element that lacks the
+                    // definition gets an empty cell.
+                    var valParam = definitions[j - 1] == null ? null : elements[i - 1].get_Parameter(definitions[j - 1])?.AsValueString();
                     SwitchCellNumberFormat(wsCell, valParam, _tryNumberFormat,
                         AppJsonClass.Cultures[_cultureFormatIndex].Culture);
                 }
@@ -274,11 +283,16 @@ namespace LanvoRo.DynamicData.Services
                             var firstSortGroupField = sortGroupFields.First();
                             var fieldId = firstSortGroupField.FieldId;
                             var field = scheduleDefinition.GetField(fieldId);
-                            if (field.GetName() != "Key Name") scheduleDefinition.ClearSortGroupFields();
+                            if (field.GetName() != "Key Name")
+                            {
+                                scheduleDefinition.ClearSortGroupFields();
+                                sortGroupFields = scheduleDefinition.GetSortGroupFields();
+                            }
                         }
                         else
                         {
                             scheduleDefinition.ClearSortGroupFields();
+                            sortGroupFields = scheduleDefinition.GetSortGroupFields();
                         }
                     }
 
@@ -704,7 +718,7 @@ namespace LanvoRo.DynamicData.Services
                 ws.Cell(6, i).Value = (colUnmodifies.ElementAtOrDefault(i - 1) ?? "Unmodifiable");
 
                 // Row 7: Unit (ForgeTypeId của Unit mà Revit sẽ hiểu)
-                var viewField = viewSchedule.Definition.GetField(i - 1);
+                var viewField = scheduleFields[i - 1];
                 var fieldFormatOptions = viewField.GetFormatOptions();
                 if (fieldFormatOptions.UseDefault)
                 {
@@ -776,7 +790,7 @@ namespace LanvoRo.DynamicData.Services
                 {
                     var color = Color.Gray;
                     var colorFont = Color.Red;
-                    var rangeModify = ws.Range(ws.Cell(row, 1), ws.Cell(row, nColumns));
+                    var rangeModify = ws.Range(ws.Cell(row, 1), ws.Cell(row, nColumns + 1));
                     rangeModify.Style.Fill.BackgroundColor = XLColor.FromColor(color);
                     rangeModify.Style.Font.FontColor = XLColor.FromColor(colorFont);
                     idSheet.Cell(row, 1).Value = "-";

@@ -86,7 +86,9 @@ namespace LanvoRo.DynamicData.Services
                 if (!CanSortLocally(definition))
                     return GetElementInScheduleByDel(elems, ref unDeletedRows);
 
-                elems = SortElementsBySortGroupFields(definition, elems);
+                // A key schedule sorted on its one field keeps the natural name order set above.
+                if (!definition.IsKeySchedule || gcount != 1)
+                    elems = SortElementsBySortGroupFields(definition, elems);
                 elemsIdStr.AddRange(elems.Select(e => e.Id.Value.ToString()));
             }
             else if (!definition.IsItemized && gcount != 0)
@@ -178,11 +180,16 @@ namespace LanvoRo.DynamicData.Services
             Document doc = element.Document;
             Parameter parameter = null;
 
-            // tim parameter
-            parameter = GetElementParameter(element, field.ParameterId);
+            // tim parameter; a material field is read on the element's materials only
+            if (field.FieldType == ScheduleFieldType.Material)
+                parameter = element.GetMaterialIds(false)
+                    .Select(id => GetElementParameter(doc.GetElement(id), field.ParameterId))
+                    .FirstOrDefault(p => p != null && p.HasValue);
+            else
+                parameter = GetElementParameter(element, field.ParameterId);
 
             // Neu khong thay parameter trong truong hop parameter do type, dem gia tri parameter do type
-            if (parameter == null || !parameter.HasValue)
+            if ((parameter == null || !parameter.HasValue) && field.FieldType != ScheduleFieldType.Material)
             {
                 ElementId typeId = element.GetTypeId();
                 if (typeId != ElementId.InvalidElementId)
@@ -542,9 +549,9 @@ namespace LanvoRo.DynamicData.Services
             }
             catch (Exception ex)
             {
-                // Errors are shown and swallowed; the caller receives whatever rows were collected
-                // before the error.
+                // Errors are shown and the caller receives an empty list, as on cancel.
                 MyMsgBox.Show(ex.ToString(), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
+                result.Clear();
             }
             finally
             {
