@@ -121,7 +121,7 @@ namespace LanvoRo.ExportExcel
             {
                 try
                 {
-                    Bitmap image = imageType.GetImage(); //Gets Image
+                    using Bitmap image = imageType.GetImage(); //Gets Image
                     string imageName = imageType.Name; //Gets Image Name
                     string directoryName = MultiFile ? PathX : Path.GetDirectoryName(PathX); //The workbook's folder (PathX itself in multi-file mode)
                     DirectoryInfo dirInfo = Directory.CreateDirectory(Path.Combine(directoryName, Doc.Title + "_Images")); //Creates a Directory with the directory name + _Images
@@ -147,7 +147,7 @@ namespace LanvoRo.ExportExcel
                         var picture2 = picture.MoveTo(ws.Cell(cell.Address)); //Onto the Active Cell
 
                         var font = cell.Style.Font;
-                        Font font2 = new Font(font.FontName, (float)font.FontSize);
+                        using Font font2 = new Font(font.FontName, (float)font.FontSize);
                         var cellAddress = cell.Address.ToString();
                         var column = cell.Address.ColumnNumber;
                         var row = cell.Address.RowNumber; //Gets the Row, Column Number and Cell Address
@@ -163,8 +163,9 @@ namespace LanvoRo.ExportExcel
                         // The placeholder text is cleared so that only the picture shows in the
                         // cell.
                         cell.Value = "";
-                        // These rows and columns are recorded so that the summary auto-fit later
-                        // leaves image cells at their set size.
+                        // The summary sheet's image rows and columns are recorded so that its
+                        // auto-fit later leaves image cells at their set size.
+                        if (ws.Name != SheetName) continue;
                         _imageRows.Add(row);
                         _imageCols.Add(column);
                     }
@@ -357,7 +358,7 @@ namespace LanvoRo.ExportExcel
             {
                 // An extension is added when missing, so PathX ends up as the full workbook file
                 // name.
-                if (Path.GetExtension(PathX) != ".xlsx")
+                if (!string.Equals(Path.GetExtension(PathX), ".xlsx", StringComparison.OrdinalIgnoreCase))
                 {
                     PathX += ".xlsx";
                 }
@@ -389,7 +390,8 @@ namespace LanvoRo.ExportExcel
                 if (SeColorIndex == 0)
                 {
                     var rnd = new Random();
-                    int index = rnd.Next(ColorList.Count);
+                    // Index 0 is the RANDOM placeholder itself, so it is never picked.
+                    int index = rnd.Next(1, ColorList.Count);
                     color = ColorList[index].Color;
                 }
                 else
@@ -409,7 +411,7 @@ namespace LanvoRo.ExportExcel
                 _workbook = new XLWorkbook();
                 // Whitespace and the listed characters become spaces in the file name. In this
                 // mode PathX is used as a folder.
-                string sheetName = Regex.Replace(scheduleView.Name, @"(\s+|@|&|'|\(|\)|/|<|>|#)", " ");
+                string sheetName = Regex.Replace(scheduleView.Name, @"(\s+|@|&|'|\(|\)|/|<|>|#|\\|:|\*|\?|""|\|)", " ");
                 string fileName = Path.Combine(PathX, sheetName + ".xlsx");
                 _newFileInfo = new FileInfo(fileName);
                 try
@@ -590,7 +592,7 @@ namespace LanvoRo.ExportExcel
                 _doesSummaryHaveImages = true;
                 GetImageExcel(ws, imageTypes, imageOffset);
             }
-            AddUserNameOption(ws, color, cstColor);
+            AddUserNameOption(ws, color, cstColor, summarySheetLastCellUsedRow);
             // The offset grows by the rows written plus 10. For 25 rows of data it moves by 35.
             imageOffset += scheduleData.Count + 10;
         }
@@ -606,7 +608,9 @@ namespace LanvoRo.ExportExcel
         }
         string GetSafeSheetName(string name, int maxLength = 31)
         {
-            return FixLongPath.CutStringLength(name, maxLength);
+            // Excel forbids : \ / ? * [ ] in sheet names (they become spaces, as in file names) and
+            // an apostrophe at either end.
+            return FixLongPath.CutStringLength(Regex.Replace(name, @"[:\\/?*\[\]]", " "), maxLength).Trim('\'');
         }
         void SetStyleForSummarySheet(XLBorderStyleValues borderStyle, Color color)
         {
@@ -668,12 +672,15 @@ namespace LanvoRo.ExportExcel
                         ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, AppJsonClass.Cultures[CultureFormatIndex].Culture!);
                     }
         }
-        void AddUserNameOption(IXLWorksheet ws, Color color, double cstColor)
+        void AddUserNameOption(IXLWorksheet ws, Color color, double cstColor, int dimensionRows)
         {
-            if (AddUserName && _value == 1)
+            // The user name row is added once, above the first schedule of the summary.
+            if (AddUserName && dimensionRows == 0)
             {
                 ws.Row(1).InsertRowsAbove(1);
                 ws.Cell(1, 1).Value = UserNameText;
+                // Image rows recorded so far moved down with their cells.
+                for (int i = 0; i < _imageRows.Count; i++) _imageRows[i]++;
                 if (HeaderColorCheck)
                 {
                     IXLRange r1 = ws.Range(2, 1, 2, ws.LastColumnUsed().ColumnNumber());

@@ -387,10 +387,11 @@ public partial class ExportExcelRevitWindow
         else
         {
             FileName.IsEnabled = false;
-            FileName.Text = TranslationManager.Translate("Msg_SelectSchedule", "Please select at least 1 schedule!");
+            FileName.Text = _none;
             if (!string.IsNullOrWhiteSpace(_viewModel.PathX))
             {
-                Browse.Text = System.IO.Path.GetDirectoryName(_viewModel.PathX) ?? string.Empty;
+                // A PathX that is already a folder is kept; a file path gives its folder.
+                Browse.Text = Directory.Exists(_viewModel.PathX) ? _viewModel.PathX : System.IO.Path.GetDirectoryName(_viewModel.PathX) ?? string.Empty;
             }
         }
 

@@ -65,7 +65,7 @@ public class QuickExportCmd : IExternalCommand
                 }
                 else
                 {
-                    return Autodesk.Revit.UI.Result.Failed;
+                    return Autodesk.Revit.UI.Result.Cancelled;
                 }
             }
 

@@ -51,6 +51,21 @@ public class ExportExcelTests
     }
 
     [Fact]
+    public void ExportSchedule_NameWithForbiddenCharacters_StillGetsItsSheets()
+    {
+        var vm = new ExportExcelRevitViewModel(Project()) { SheetName = "All [Doors]" };
+        var doors = vm.AllViewsExtension[0];
+        doors.Name = doors.View.Name = "Doors 1/2'";
+        object[] args = { doors, 1, System.Drawing.Color.White, XLBorderStyleValues.Thin, new List<ImageType>(), 0 };
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        Assert.True((bool)typeof(ExportExcelRevitViewModel).GetMethod("ExportSingleSchedule", flags).Invoke(vm, args));
+
+        var wb = (XLWorkbook)typeof(ExportExcelRevitViewModel).GetField("_workbook", flags).GetValue(vm);
+        Assert.Equal("Doors 1/2'", wb.Worksheet("1.Doors 1 2").Cell(1, 1).GetString());
+        Assert.Equal("Doors 1/2'", wb.Worksheet("All  Doors ").Cell(1, 1).GetString());
+    }
+
+    [Fact]
     public void InitParameters_OffersNoneThenFirstScheduleParametersByName()
     {
         var doc = new Document();

@@ -54,7 +54,7 @@ public partial class SelectHeaderImageWindow
             {
                 // A null image still yields a list row with no preview, so the type stays
                 // selectable.
-                var bitmap = type.GetImage();
+                using var bitmap = type.GetImage();
                 ImageSource preview = null;
                 if (bitmap != null)
                 {
