@@ -145,20 +145,20 @@ public class PluginActivityService : AppConfig
                 return;
             }
 
-            OnCommandEnded();
+            PostUpgradeCommand();
             _ = new Adsense("Adsense", Instance.VersionWeb);
         }
     }
 
-    private void OnCommandEnded()
+    private void PostUpgradeCommand()
     {
         try
         {
             // 1. Tạo CommandId thủ công
-            var targetTab = $"CustomCtrl_%CustomCtrl_%{Instance.RibbonName}%{Localization.TranslationManager.Translate("Panel_About", "About")}%UpgradeLanvoRo"; // <--- ID Tĩnh
+            var upgradeCommandName = $"CustomCtrl_%CustomCtrl_%{Instance.RibbonName}%{Localization.TranslationManager.Translate("Panel_About", "About")}%UpgradeLanvoRo"; // <--- ID Tĩnh
 
             // 3. Chuyển đổi tên thành ID để Revit hiểu
-            RevitCommandId commandId = RevitCommandId.LookupCommandId(targetTab);
+            RevitCommandId commandId = RevitCommandId.LookupCommandId(upgradeCommandName);
 
             // 4. Yêu cầu Revit thực thi lệnh này (Bên ngoài Idling/Regeneration của lệnh cũ)
             _uiapp.PostCommand(commandId);
