@@ -32,7 +32,7 @@ namespace LanvoRo.SheetManager.Dialogs.Common
             // An empty or null default falls back to the last confirmed input.
             InputText = string.IsNullOrEmpty(defaultText) ? _lastInputText : defaultText;
             
-            OkCommand = new LanvoRo.Others.RelayCommand(new Action<object>(OnOk));
+            OkCommand = new RelayCommand(OnOk);
         }
 
         private void OnOk(object obj)

@@ -49,7 +49,7 @@ namespace LanvoRo.SheetManager.Dialogs.NewSheet
             // its items for the combo box to show it as selected.
             AvailableTitleblocks = titleblocks;
             SelectedTitleblock = defaultTitleblock;
-            OkCommand = new RelayCommand(new Action<object>(OnOk));
+            OkCommand = new RelayCommand(OnOk);
         }
 
         private void OnOk(object obj)

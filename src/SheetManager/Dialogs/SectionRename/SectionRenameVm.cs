@@ -40,7 +40,7 @@ namespace LanvoRo.SheetManager.Dialogs.SectionRename
         {
             SectionName = _lastSectionName;
             StartDetailNumber = _lastStartDetailNumber;
-            OkCommand = new RelayCommand(new Action<object>(OnOk));
+            OkCommand = new RelayCommand(OnOk);
         }
 
         private void OnOk(object obj)
