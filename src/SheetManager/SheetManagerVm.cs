@@ -1630,13 +1630,13 @@ namespace LanvoRo.SheetManager
 
                         // Retrieve source viewport title position parameter
                         // Viewports belong to the sheet, so they are found by the view they show.
-                        var propCollection = new FilteredElementCollector(_doc)
+                        var sourceViewports = new FilteredElementCollector(_doc)
                             .OfClass(typeof(Viewport))
                             .Cast<Viewport>()
                             .Where(vp => vp.ViewId == sourceView.Id);
 
-                        var vp_props = propCollection.FirstOrDefault();
-                        var titleParam = vp_props?.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
+                        var sourceViewport = sourceViewports.FirstOrDefault();
+                        var titleParam = sourceViewport?.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
                         ElementId sourceTitlePos = (titleParam != null && titleParam.HasValue) ? titleParam.AsElementId() : ElementId.InvalidElementId;
 
                         foreach (var targetView in checkedTargets)
@@ -1724,14 +1724,14 @@ namespace LanvoRo.SheetManager
                                     // Restore viewport title position
                                     if (sourceTitlePos != ElementId.InvalidElementId)
                                     {
-                                        var targetVcs = new FilteredElementCollector(_doc)
+                                        var targetViewports = new FilteredElementCollector(_doc)
                                             .OfClass(typeof(Viewport))
                                             .Cast<Viewport>()
                                             .Where(vp => vp.ViewId == targetView.Id);
 
-                                        foreach (var vc in targetVcs)
+                                        foreach (var targetViewport in targetViewports)
                                         {
-                                            var p = vc.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
+                                            var p = targetViewport.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
                                             if (p != null && !p.IsReadOnly)
                                             {
                                                 try { p.Set(sourceTitlePos); } catch { }
