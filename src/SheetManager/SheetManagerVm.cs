@@ -824,7 +824,7 @@ namespace LanvoRo.SheetManager
                         using (Transaction t = new Transaction(_doc, "Batch Re-Number Sheets"))
                         {
                             t.Start();
-                            var mergeList = new List<(SheetItemVm item, string newNum)>();
+                            var renumberList = new List<(SheetItemVm item, string newNum)>();
 
                             for (int i = 0; i < selectedSheets.Count; i++)
                             {
@@ -832,7 +832,7 @@ namespace LanvoRo.SheetManager
                                 string formatted = newVal.ToString().PadLeft(padding, '0');
                                 string finalStr = prefix + formatted;
 
-                                mergeList.Add((selectedSheets[i], finalStr));
+                                renumberList.Add((selectedSheets[i], finalStr));
 
                                 // Move to temporary to avoid conflicts
                                 ViewSheet sheet = selectedSheets[i].Sheet;
@@ -842,18 +842,18 @@ namespace LanvoRo.SheetManager
                                 }
                             }
 
-                            foreach (var merge in mergeList)
+                            foreach (var renumber in renumberList)
                             {
                                 // When the Revit assignment fails, for example because the number
                                 // is used by a sheet outside the selection, the sheet gets its old
                                 // number back and the row shows what the sheet holds.
-                                ViewSheet sheet = merge.item.Sheet;
+                                ViewSheet sheet = renumber.item.Sheet;
                                 if (sheet != null)
                                 {
-                                    try { sheet.SheetNumber = merge.newNum; }
-                                    catch { try { sheet.SheetNumber = merge.item.SheetNumber; } catch { } }
+                                    try { sheet.SheetNumber = renumber.newNum; }
+                                    catch { try { sheet.SheetNumber = renumber.item.SheetNumber; } catch { } }
                                 }
-                                merge.item.SheetNumber = sheet?.SheetNumber ?? merge.newNum;
+                                renumber.item.SheetNumber = sheet?.SheetNumber ?? renumber.newNum;
                             }
                             t.Commit();
                         }
@@ -882,12 +882,12 @@ namespace LanvoRo.SheetManager
                     using (Transaction t = new Transaction(_doc, "Batch Re-Number Sheets"))
                     {
                         t.Start();
-                        var mergeList = new List<(SheetItemVm item, string newNum)>();
+                        var renumberList = new List<(SheetItemVm item, string newNum)>();
 
                         for (int i = 0; i < selectedSheets.Count; i++)
                         {
                             string nextLetter = prefix + IncrementSingleValue(lastLetter.ToString(), i);
-                            mergeList.Add((selectedSheets[i], nextLetter));
+                            renumberList.Add((selectedSheets[i], nextLetter));
 
                             // Move to temporary to avoid conflicts
                             ViewSheet sheet = selectedSheets[i].Sheet;
@@ -897,15 +897,15 @@ namespace LanvoRo.SheetManager
                             }
                         }
 
-                        foreach (var merge in mergeList)
+                        foreach (var renumber in renumberList)
                         {
-                            ViewSheet sheet = merge.item.Sheet;
+                            ViewSheet sheet = renumber.item.Sheet;
                             if (sheet != null)
                             {
-                                try { sheet.SheetNumber = merge.newNum; }
-                                catch { try { sheet.SheetNumber = merge.item.SheetNumber; } catch { } }
+                                try { sheet.SheetNumber = renumber.newNum; }
+                                catch { try { sheet.SheetNumber = renumber.item.SheetNumber; } catch { } }
                             }
-                            merge.item.SheetNumber = sheet?.SheetNumber ?? merge.newNum;
+                            renumber.item.SheetNumber = sheet?.SheetNumber ?? renumber.newNum;
                         }
                         t.Commit();
                     }
