@@ -236,7 +236,7 @@ namespace LanvoRo.SheetManager
 
              // The ordering is materialised before the collection is cleared. The lazy query reads
              // from vm.Sheets, so clearing first would leave nothing to sort.
-             var s = orderedItems.ToList();
+             var sortedItems = orderedItems.ToList();
 
              // Update UI
              CurrentRules.Dispatcher.Invoke(() => 
@@ -247,7 +247,7 @@ namespace LanvoRo.SheetManager
              // Items are re-added one by one into the same collection instance rather than
              // replacing it, so the grid binding stays attached.
              vm.Sheets.Clear();
-             foreach (var item in s) vm.Sheets.Add(item);
+             foreach (var item in sortedItems) vm.Sheets.Add(item);
         }
 
         private string GetParamValue(SheetItemVm itemVm, SortParameter rule)
