@@ -824,7 +824,7 @@ namespace LanvoRo.SheetManager
                         using (Transaction t = new Transaction(_doc, "Batch Re-Number Sheets"))
                         {
                             t.Start();
-                            var mergeList = new List<(SheetItemVm item, string newNum)>();
+                            var renumberList = new List<(SheetItemVm item, string newNum)>();
 
                             for (int i = 0; i < selectedSheets.Count; i++)
                             {
@@ -832,7 +832,7 @@ namespace LanvoRo.SheetManager
                                 string formatted = newVal.ToString().PadLeft(padding, '0');
                                 string finalStr = prefix + formatted;
 
-                                mergeList.Add((selectedSheets[i], finalStr));
+                                renumberList.Add((selectedSheets[i], finalStr));
 
                                 // Move to temporary to avoid conflicts
                                 ViewSheet sheet = selectedSheets[i].Sheet;
@@ -842,18 +842,18 @@ namespace LanvoRo.SheetManager
                                 }
                             }
 
-                            foreach (var merge in mergeList)
+                            foreach (var renumber in renumberList)
                             {
                                 // When the Revit assignment fails, for example because the number
                                 // is used by a sheet outside the selection, the sheet gets its old
                                 // number back and the row shows what the sheet holds.
-                                ViewSheet sheet = merge.item.Sheet;
+                                ViewSheet sheet = renumber.item.Sheet;
                                 if (sheet != null)
                                 {
-                                    try { sheet.SheetNumber = merge.newNum; }
-                                    catch { try { sheet.SheetNumber = merge.item.SheetNumber; } catch { } }
+                                    try { sheet.SheetNumber = renumber.newNum; }
+                                    catch { try { sheet.SheetNumber = renumber.item.SheetNumber; } catch { } }
                                 }
-                                merge.item.SheetNumber = sheet?.SheetNumber ?? merge.newNum;
+                                renumber.item.SheetNumber = sheet?.SheetNumber ?? renumber.newNum;
                             }
                             t.Commit();
                         }
@@ -882,12 +882,12 @@ namespace LanvoRo.SheetManager
                     using (Transaction t = new Transaction(_doc, "Batch Re-Number Sheets"))
                     {
                         t.Start();
-                        var mergeList = new List<(SheetItemVm item, string newNum)>();
+                        var renumberList = new List<(SheetItemVm item, string newNum)>();
 
                         for (int i = 0; i < selectedSheets.Count; i++)
                         {
                             string nextLetter = prefix + IncrementSingleValue(lastLetter.ToString(), i);
-                            mergeList.Add((selectedSheets[i], nextLetter));
+                            renumberList.Add((selectedSheets[i], nextLetter));
 
                             // Move to temporary to avoid conflicts
                             ViewSheet sheet = selectedSheets[i].Sheet;
@@ -897,15 +897,15 @@ namespace LanvoRo.SheetManager
                             }
                         }
 
-                        foreach (var merge in mergeList)
+                        foreach (var renumber in renumberList)
                         {
-                            ViewSheet sheet = merge.item.Sheet;
+                            ViewSheet sheet = renumber.item.Sheet;
                             if (sheet != null)
                             {
-                                try { sheet.SheetNumber = merge.newNum; }
-                                catch { try { sheet.SheetNumber = merge.item.SheetNumber; } catch { } }
+                                try { sheet.SheetNumber = renumber.newNum; }
+                                catch { try { sheet.SheetNumber = renumber.item.SheetNumber; } catch { } }
                             }
-                            merge.item.SheetNumber = sheet?.SheetNumber ?? merge.newNum;
+                            renumber.item.SheetNumber = sheet?.SheetNumber ?? renumber.newNum;
                         }
                         t.Commit();
                     }
@@ -1630,13 +1630,13 @@ namespace LanvoRo.SheetManager
 
                         // Retrieve source viewport title position parameter
                         // Viewports belong to the sheet, so they are found by the view they show.
-                        var propCollection = new FilteredElementCollector(_doc)
+                        var sourceViewports = new FilteredElementCollector(_doc)
                             .OfClass(typeof(Viewport))
                             .Cast<Viewport>()
                             .Where(vp => vp.ViewId == sourceView.Id);
 
-                        var vp_props = propCollection.FirstOrDefault();
-                        var titleParam = vp_props?.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
+                        var sourceViewport = sourceViewports.FirstOrDefault();
+                        var titleParam = sourceViewport?.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
                         ElementId sourceTitlePos = (titleParam != null && titleParam.HasValue) ? titleParam.AsElementId() : ElementId.InvalidElementId;
 
                         foreach (var targetView in checkedTargets)
@@ -1724,14 +1724,14 @@ namespace LanvoRo.SheetManager
                                     // Restore viewport title position
                                     if (sourceTitlePos != ElementId.InvalidElementId)
                                     {
-                                        var targetVcs = new FilteredElementCollector(_doc)
+                                        var targetViewports = new FilteredElementCollector(_doc)
                                             .OfClass(typeof(Viewport))
                                             .Cast<Viewport>()
                                             .Where(vp => vp.ViewId == targetView.Id);
 
-                                        foreach (var vc in targetVcs)
+                                        foreach (var targetViewport in targetViewports)
                                         {
-                                            var p = vc.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
+                                            var p = targetViewport.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_LABELLINE_POSITION);
                                             if (p != null && !p.IsReadOnly)
                                             {
                                                 try { p.Set(sourceTitlePos); } catch { }
