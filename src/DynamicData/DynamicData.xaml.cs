@@ -138,12 +138,12 @@ namespace LanvoRo.DynamicData
 
                 // The save dialog is seeded with the schedule name, and a cancelled dialog ends
                 // the export with nothing written.
-                var isSave = new BrownSavePath().BrownSavePathX(false, selectedSched.Name);
+                var isSave = new BrowseSavePath().BrowseSaveFile(false, selectedSched.Name);
                 if (!isSave) return;
 
-                // The chosen path is read back from a static member of BrownSavePath rather than
+                // The chosen path is read back from a static member of BrowseSavePath rather than
                 // from the instance that showed the dialog.
-                PathX = BrownSavePath.PathX;
+                PathX = BrowseSavePath.SavePath;
                 bool isExportSuccess;
                 // Rolled back like Sync's export, so the schedule is left as it was.
                 using (var tg = new TransactionGroup(Doc, "Export Schedule"))

@@ -838,11 +838,11 @@ namespace LanvoRo.DynamicData
 
         private bool ChooseOutputPath( string fileName )
         {
-			var pathChosen = new BrownSavePath ( ) ;
-			var pick = pathChosen.BrownSavePathX ( false , fileName ) ;
+			var pathChosen = new BrowseSavePath ( ) ;
+			var pick = pathChosen.BrowseSaveFile ( false , fileName ) ;
 			if ( !pick )
 				return false ;
-			OutputPath = BrownSavePath.PathX ;
+			OutputPath = BrowseSavePath.SavePath ;
 			return true ;
 		}
     }

@@ -299,15 +299,15 @@ public partial class ExportExcelRevitWindow
         if (_viewModel.OneFile)
         {
             // A cancelled dialog returns false and aborts the export.
-            if (!new BrownSavePath().BrownSavePathX(false, _viewModel.Doc.Title)) return false;
-            _viewModel.PathX = BrownSavePath.PathX;
+            if (!new BrowseSavePath().BrowseSaveFile(false, _viewModel.Doc.Title)) return false;
+            _viewModel.PathX = BrowseSavePath.SavePath;
             Browse.Text = System.IO.Path.GetDirectoryName(_viewModel.PathX) ?? string.Empty;
             FileName.Text = System.IO.Path.GetFileNameWithoutExtension(_viewModel.PathX);
         }
         else
         {
-            if (!new BrownSavePath().BrownFolder()) return false;
-            _viewModel.PathX = BrownSavePath.FolderPathX;
+            if (!new BrowseSavePath().BrowseFolder()) return false;
+            _viewModel.PathX = BrowseSavePath.FolderPath;
             Browse.Text = _viewModel.PathX;
         }
 

@@ -89,22 +89,22 @@ public class QuickExportCmd : IExternalCommand
             if (ee.OneFile)
             {
                 // A false result means the user cancelled the save dialog, so nothing is exported.
-                bool pathX = new BrownSavePath().BrownSavePathX(false, ee.Doc.Title);
+                bool pathX = new BrowseSavePath().BrowseSaveFile(false, ee.Doc.Title);
                 if (pathX == false)
                 {
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
-                ee.PathX = BrownSavePath.PathX;
+                ee.PathX = BrowseSavePath.SavePath;
             }
             //Path - Multifile - MultiFile
             else
             {
-                bool folderPathX = new BrownSavePath().BrownFolder();
+                bool folderPathX = new BrowseSavePath().BrowseFolder();
                 if (folderPathX == false)
                 {
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
-                ee.PathX = BrownSavePath.FolderPathX;
+                ee.PathX = BrowseSavePath.FolderPath;
             }
             //Export
             bool export = ee.ExportSchedules(exportList);

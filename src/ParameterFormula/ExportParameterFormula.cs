@@ -38,7 +38,7 @@ namespace LanvoRo.ParameterFormula
             if (doc.IsFamilyDocument)
             {
                 famDocs.Add(doc);
-                success = new BrownSavePath().BrownSavePathX(false, Path.GetFileNameWithoutExtension(doc.Title) + "_data");
+                success = new BrowseSavePath().BrowseSaveFile(false, Path.GetFileNameWithoutExtension(doc.Title) + "_data");
             }
             else
             {
@@ -82,11 +82,11 @@ namespace LanvoRo.ParameterFormula
                 symbolIds = symbols.DistinctBy(symbol => symbol.Family.Name).Select(symbol => symbol.Id).ToList();
                 if (famDocs.Count == 1)
                 {
-                    success = new BrownSavePath().BrownSavePathX(false, famDocs.First().Title + "_data");
+                    success = new BrowseSavePath().BrowseSaveFile(false, famDocs.First().Title + "_data");
                 }
                 else
                 {
-                    success = new BrownSavePath().BrownSavePathX(false, "Multi_fam_(" + doc.Title + ")_data");
+                    success = new BrowseSavePath().BrowseSaveFile(false, "Multi_fam_(" + doc.Title + ")_data");
 
                 }
             }
@@ -98,7 +98,7 @@ namespace LanvoRo.ParameterFormula
                 return;
             }
 
-            _pathX = BrownSavePath.PathX;
+            _pathX = BrowseSavePath.SavePath;
             // An existing file that another program holds open would make SaveAs fail, so the user
             // is asked to close it first.
             if (File.Exists(_pathX))

@@ -67,16 +67,16 @@ namespace LanvoRo.ParameterFormula
                     }
 
                     // Show browse folder dialog
-                    BrownSavePath brownDialog = new BrownSavePath();
-                    // FolderPathX is static, so a path left from an earlier browse counts only if
+                    BrowseSavePath brownDialog = new BrowseSavePath();
+                    // FolderPath is static, so a path left from an earlier browse counts only if
                     // the dialog also returned true.
-                    if (!brownDialog.BrownFolder() || string.IsNullOrEmpty(BrownSavePath.FolderPathX))
+                    if (!brownDialog.BrowseFolder() || string.IsNullOrEmpty(BrowseSavePath.FolderPath))
                     {
                         familyDoc.Close(false);
                         return Result.Cancelled;
                     }
 
-                    string folderPath = BrownSavePath.FolderPathX;
+                    string folderPath = BrowseSavePath.FolderPath;
                     // Invalid file name characters become underscores, for example "A/B" gives
                     // "A_B_data.xlsx".
                     string safeFamilyName = string.Join("_", family.Name.Split(Path.GetInvalidFileNameChars()));

@@ -24,7 +24,7 @@ public class ImportParameterFormula
 
     public ImportParameterFormula(Document doc)
     {
-        var pathX = BrownSavePath.BrownExcelPath();
+        var pathX = BrowseSavePath.BrowseExcelPath();
         // A cancelled dialog gives no path: nothing to import.
         if (string.IsNullOrEmpty(pathX)) return;
         try

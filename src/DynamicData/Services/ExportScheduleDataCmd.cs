@@ -15,7 +15,7 @@ using LanvoRo.ParameterFormula.Helpers;
 using LanvoRo.ThisApp;
 using LanvoRo.WPF;
 using static LanvoRo.Others.ProcessStartWindows;
-using static LanvoRo.ThisApp.BrownSavePath;
+using static LanvoRo.ThisApp.BrowseSavePath;
 using static LanvoRo.ThisApp.ExcelStyle;
 using Color = System.Drawing.Color;
 
@@ -1155,13 +1155,13 @@ namespace LanvoRo.DynamicData.Services
 
         private bool ChooseOutputPath(string fileName)
         {
-            var bsPath = new BrownSavePath();
-            var output = bsPath.BrownSavePathX(false, fileName);
+            var bsPath = new BrowseSavePath();
+            var output = bsPath.BrowseSaveFile(false, fileName);
             if (!output)
                 return false;
 
-            // PathX is the static value set by BrownSavePath after the user picks a file.
-            OutputPath = PathX;
+            // SavePath is the static value set by BrowseSavePath after the user picks a file.
+            OutputPath = SavePath;
             return true;
         }
     }

@@ -76,7 +76,7 @@ namespace LanvoRo.ParameterFormula.Services
             else if (doc.IsFamilyDocument)
             {
                 famDocs.Add(doc);
-                canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{Path.GetFileNameWithoutExtension(doc.Title)}_data");
+                canIgo = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"{Path.GetFileNameWithoutExtension(doc.Title)}_data");
             }
             else
             {
@@ -142,11 +142,11 @@ namespace LanvoRo.ParameterFormula.Services
                 }
                 else if (famDocs.Count == 1)
                 {
-                    canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{famDocs.First().Title}_data");
+                    canIgo = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"{famDocs.First().Title}_data");
                 }
                 else
                 {
-                    canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"Multi_fam_({doc.Title})_data");
+                    canIgo = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"Multi_fam_({doc.Title})_data");
                 }
             }
 
@@ -160,7 +160,7 @@ namespace LanvoRo.ParameterFormula.Services
 
             if (string.IsNullOrEmpty(customExcelPath))
             {
-                _pathX = BrownSavePath.PathX;
+                _pathX = BrowseSavePath.SavePath;
             }
             // An existing file that another process holds open would make SaveAs fail, so the
             // check is made up front with a clearer message.

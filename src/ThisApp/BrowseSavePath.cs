@@ -6,15 +6,15 @@ namespace LanvoRo.ThisApp;
 /// <summary>
 /// File and folder pickers; the chosen paths are kept in the statics for the caller to read.
 /// </summary>
-public class BrownSavePath
+public class BrowseSavePath
 {
-    public static string PathX { get; set; }
-    public static string FolderPathX { get; set; }
+    public static string SavePath { get; set; }
+    public static string FolderPath { get; set; }
 
     /// <summary>
     /// Save As dialog seeded with fileName (.xlsx, or .rfa for a family file); false on cancel.
     /// </summary>
-    public bool BrownSavePathX(bool familyFile, string fileName)
+    public bool BrowseSaveFile(bool familyFile, string fileName)
     {
         var dialog = new SaveFileDialog
         {
@@ -27,25 +27,25 @@ public class BrownSavePath
             RestoreDirectory = true
         };
         if (dialog.ShowDialog() != true) return false;
-        PathX = dialog.FileName;
+        SavePath = dialog.FileName;
         return true;
     }
 
     /// <summary>
     /// Folder dialog; false on cancel.
     /// </summary>
-    public bool BrownFolder()
+    public bool BrowseFolder()
     {
-        var dialog = new VistaFolderBrowserDialog { SelectedPath = FolderPathX };
+        var dialog = new VistaFolderBrowserDialog { SelectedPath = FolderPath };
         if (dialog.ShowDialog() != true) return false;
-        FolderPathX = dialog.SelectedPath;
+        FolderPath = dialog.SelectedPath;
         return true;
     }
 
     /// <summary>
     /// Open dialog for an Excel file; the path, or null on cancel.
     /// </summary>
-    public static string BrownExcelPath()
+    public static string BrowseExcelPath()
     {
         var dialog = new OpenFileDialog
         {
