@@ -229,7 +229,7 @@ namespace LanvoRo.DynamicData
 						var cell = ws.Cell ( i + 1 , j ) ;
 						// An element that lacks the parameter gets an empty cell.
 						string valueEle = bdList[ j - 1 ] == null ? null : materialElements[ i - 1 ].get_Parameter ( bdList[ j - 1 ] )?.AsValueString () ;
-						ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture )  ;
+						ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle , _tryNumberFormat , NumberCultures.Cultures[ _cultureFormatIndex ].Culture )  ;
 					}
 				}
 			}
@@ -372,7 +372,7 @@ namespace LanvoRo.DynamicData
 						for ( int columnIndex = 1 ; columnIndex <= numberColumns ; ++columnIndex ) {
 							var cell = ws.Cell ( index1 , columnIndex ) ;
 							string valueEle2 = matrix [ index1 - 1 ] [ columnIndex - 1 ] ;
-							ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle2 , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture ) ;
+							ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle2 , _tryNumberFormat , NumberCultures.Cultures[ _cultureFormatIndex ].Culture ) ;
 						}
 					}
 				}

@@ -446,7 +446,7 @@ namespace LanvoRo.ExportExcel
                     {
                         IXLCell cell = ws.Cell(row, col);
                         string stringVal = scheduleData[row - 1][col - 1];
-                        ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, AppJsonClass.Cultures[CultureFormatIndex].Culture!);
+                        ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, NumberCultures.Cultures[CultureFormatIndex].Culture!);
                     }
             if (viewSchedule.Definition.ShowTitle)
                 for (int m = 1; m <= numberOfHeaderRow; m++)
@@ -669,7 +669,7 @@ namespace LanvoRo.ExportExcel
                     {
                         IXLCell cell = ws.Cell(dimensionRows + row, col);
                         string stringVal = scheduleData[row - 1][col - 1];
-                        ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, AppJsonClass.Cultures[CultureFormatIndex].Culture!);
+                        ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, NumberCultures.Cultures[CultureFormatIndex].Culture!);
                     }
         }
         void AddUserNameOption(IXLWorksheet ws, Color color, double cstColor, int dimensionRows)

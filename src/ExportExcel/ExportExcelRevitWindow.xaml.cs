@@ -186,7 +186,7 @@ public partial class ExportExcelRevitWindow
 
     private void InitCultureComboBox()
     {
-        CultureComboBox.ItemsSource = AppJsonClass.Cultures;
+        CultureComboBox.ItemsSource = NumberCultures.Cultures;
     }
 
     private void InitDefaultBorderStyle()

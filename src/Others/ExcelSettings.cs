@@ -24,6 +24,6 @@ public class ExcelSettings
     public string UserNameText { get; set; }
     public string SeStyle { get; set; }
     public int SeColorIndex { get; set; }
-    // Index into AppJsonClass.Cultures.
+    // Index into NumberCultures.Cultures.
     public int CultureFormatIndex { get; set; }
 }

@@ -239,7 +239,7 @@ namespace LanvoRo.DynamicData.Services
                     // definition gets an empty cell.
                     var valParam = definitions[j - 1] == null ? null : elements[i - 1].get_Parameter(definitions[j - 1])?.AsValueString();
                     SwitchCellNumberFormat(wsCell, valParam, _tryNumberFormat,
-                        AppJsonClass.Cultures[_cultureFormatIndex].Culture);
+                        NumberCultures.Cultures[_cultureFormatIndex].Culture);
                 }
 
             #endregion
@@ -381,7 +381,7 @@ namespace LanvoRo.DynamicData.Services
                         var wsCell = ws.Cell(i, j);
                         var valCell = tableSectionText[i - 1][j - 1];
                         SwitchCellNumberFormat(wsCell, valCell, _tryNumberFormat,
-                            AppJsonClass.Cultures[_cultureFormatIndex].Culture);
+                            NumberCultures.Cultures[_cultureFormatIndex].Culture);
                     }
 
                 //-----Tự động điều chỉnh độ rộng cột sao cho vừa vặn nội dung (ref: https://github.com/ClosedXML/ClosedXML/wiki/Column)

@@ -6,7 +6,7 @@ namespace LanvoRo.ThisApp;
 /// <summary>
 /// Number cultures offered by the Export Excel window; index 0 is the computer's own culture.
 /// </summary>
-public static class AppJsonClass
+public static class NumberCultures
 {
     public static IList<CultureFormat> Cultures { get; } = new List<CultureFormat>
     {
