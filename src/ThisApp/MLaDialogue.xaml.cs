@@ -11,13 +11,13 @@ public partial class MlaDialogue
     {
         InitializeComponent();
         Icon = AppConfig.Instance.IconWindow;
-        GuildImage.Source = new BitmapImage(new Uri(Path.Combine(AppConfig.Instance.ImageFolder, "QuickExportGuide.png")));
+        GuideImage.Source = new BitmapImage(new Uri(Path.Combine(AppConfig.Instance.ImageFolder, "QuickExportGuide.png")));
 
         // Centres the window on the primary screen using the fixed XAML width of 600. Position is
         // set by hand because WindowStartupLocation is Manual.
         var s = SystemParameters.PrimaryScreenWidth;
-        WaitingWd.Left = (s / 2) - (WaitingWd.Width / 2);
-        WaitingWd.Top = 150;
+        DialogueWd.Left = (s / 2) - (DialogueWd.Width / 2);
+        DialogueWd.Top = 150;
     }
 
     private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
