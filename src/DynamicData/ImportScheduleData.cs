@@ -142,7 +142,7 @@ namespace LanvoRo.DynamicData
                         else
                         {
                             var autoCloseBox = new AutoCloseBox(1000);
-                            autoCloseBox.WaitingTextBlock.Text = TranslationManager.Translate("Msg_TaskCompleted", "Task Completed!");
+                            autoCloseBox.MessageTextBlock.Text = TranslationManager.Translate("Msg_TaskCompleted", "Task Completed!");
                             autoCloseBox.ShowDialog();
                         }
                     }

@@ -4,7 +4,7 @@ using System.Windows.Threading;
 namespace LanvoRo.WPF;
 
 /// <summary>
-/// Modal message box that closes itself after the given time; callers set WaitingTextBlock.
+/// Modal message box that closes itself after the given time; callers set MessageTextBlock.
 /// </summary>
 public partial class AutoCloseBox
 {
