@@ -13,10 +13,8 @@ namespace LanvoRo.ThisApp {
             int pixelSize = TextRenderer.MeasureText("abcdefghijklmnopqrstuvwxyz", font).Width / 27;
 
             var imageWidth = image.Size.Width;
-            var imageHorizontalResolutionDpi = image.HorizontalResolution;
 
-            var points = (float)(imageWidth / pixelSize);
-            return (int)points;
+            return imageWidth / pixelSize;
         }
 
         public static int PixelsToPointsHeight(Bitmap image)
