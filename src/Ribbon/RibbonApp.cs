@@ -172,48 +172,48 @@ public static class RibbonHelpers
         // second argument unchanged, so the DLL folder is not applied twice.
         string dll = Path.Combine(AppConfig.Instance.DllFolder, AppConfig.Instance.AppName + ".dll");
 
-        PushButtonData itemData =
+        PushButtonData exportExcelData =
             ru.CreatePushButtonData("ExportExcel", TranslationManager.Translate("Ribbon_BtnExportExcel", "Export Excel"), dll,
                 "LanvoRo.ExportExcel.ExportExcelRevitCmd", "MLApps32x32.png",
                 TranslationManager.Translate("Ribbon_TooltipExportExcel", "Fast export Revit schedules to Excel (include Image if any)"),
                 AppConfig.Instance.HelperPath);
-        p1.AddItem(itemData);
+        p1.AddItem(exportExcelData);
 
-        PushButtonData itemData3 =
+        PushButtonData importExcelData =
             ru.CreatePushButtonData("ImportExcelAsText", TranslationManager.Translate("Ribbon_BtnImportExcel", "Import Excel"), dll,
                 "LanvoRo.ImportAsText.ImportExcelAsTextCmd", "ImportLegend32x32.png",
                 TranslationManager.Translate("Ribbon_TooltipImportExcel", "Import Excel as Text data"),
                 AppConfig.Instance.HelperPath);
-        p1.AddItem(itemData3);
+        p1.AddItem(importExcelData);
 
 
-        PushButtonData itemData4 =
+        PushButtonData scheduleLinkBoxData =
             ru.CreatePushButtonData("DynamicDataTable", TranslationManager.Translate("Ribbon_BtnScheduleLinkBox", "Schedule Link\n(Box)"), dll,
                 "LanvoRo.DynamicData.DynamicDataExcelCmd", "Table Dynamic Data.png",
                 TranslationManager.Translate("Ribbon_TooltipScheduleLink", "Modify data easily in Excel"),
                 AppConfig.Instance.HelperPath);
-        p2.AddItem(itemData4);
+        p2.AddItem(scheduleLinkBoxData);
         // Shares the tooltip key with the Box button, so both show the same text.
-        PushButtonData itemData5 =
+        PushButtonData scheduleLinkSyncData =
             ru.CreatePushButtonData("DynamicDataSync", TranslationManager.Translate("Ribbon_BtnScheduleLinkSync", "Schedule Link\n(Sync)"), dll,
                 "LanvoRo.DynamicData.ExportImportDataCmd", "Sync Dynamic Data.png",
                 TranslationManager.Translate("Ribbon_TooltipScheduleLink", "Modify data easily in Excel"),
                 AppConfig.Instance.HelperPath);
-        p2.AddItem(itemData5);
+        p2.AddItem(scheduleLinkSyncData);
 
-        PushButtonData itemDataPrE =
+        PushButtonData exportParamsData =
             ru.CreatePushButtonData("ExportPr", TranslationManager.Translate("Ribbon_BtnExportParams", "Export\nParameters"), dll,
                 "LanvoRo.ParameterFormula.ExportParameterFormulaCmd", "ExportPara.png",
                 TranslationManager.Translate("Ribbon_TooltipExportParams", "Export Family parameter formula to Excel"),
                 AppConfig.Instance.HelperPath);
-        p3.AddItem(itemDataPrE);
+        p3.AddItem(exportParamsData);
 
-        PushButtonData itemDataPrI =
+        PushButtonData importParamsData =
             ru.CreatePushButtonData("ImportPr", TranslationManager.Translate("Ribbon_BtnImportParams", "Import\nParameters"), dll,
                 "LanvoRo.ParameterFormula.ImportParameterFormulaCmd", "ImportPara.png",
                 TranslationManager.Translate("Ribbon_TooltipImportParams", "Import Family parameter formula from Excel"),
                 AppConfig.Instance.HelperPath);
-        p3.AddItem(itemDataPrI);
+        p3.AddItem(importParamsData);
 
 
         // 3. "About" group
