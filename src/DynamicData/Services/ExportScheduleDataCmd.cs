@@ -15,7 +15,7 @@ using LanvoRo.ParameterFormula.Helpers;
 using LanvoRo.ThisApp;
 using LanvoRo.WPF;
 using static LanvoRo.Others.ProcessStartWindows;
-using static LanvoRo.ThisApp.BrownSavePath;
+using static LanvoRo.ThisApp.BrowseSavePath;
 using static LanvoRo.ThisApp.ExcelStyle;
 using Color = System.Drawing.Color;
 
@@ -239,7 +239,7 @@ namespace LanvoRo.DynamicData.Services
                     // definition gets an empty cell.
                     var valParam = definitions[j - 1] == null ? null : elements[i - 1].get_Parameter(definitions[j - 1])?.AsValueString();
                     SwitchCellNumberFormat(wsCell, valParam, _tryNumberFormat,
-                        AppJsonClass.Cultures[_cultureFormatIndex].Culture);
+                        NumberCultures.Cultures[_cultureFormatIndex].Culture);
                 }
 
             #endregion
@@ -381,7 +381,7 @@ namespace LanvoRo.DynamicData.Services
                         var wsCell = ws.Cell(i, j);
                         var valCell = tableSectionText[i - 1][j - 1];
                         SwitchCellNumberFormat(wsCell, valCell, _tryNumberFormat,
-                            AppJsonClass.Cultures[_cultureFormatIndex].Culture);
+                            NumberCultures.Cultures[_cultureFormatIndex].Culture);
                     }
 
                 //-----Tự động điều chỉnh độ rộng cột sao cho vừa vặn nội dung (ref: https://github.com/ClosedXML/ClosedXML/wiki/Column)
@@ -1155,13 +1155,13 @@ namespace LanvoRo.DynamicData.Services
 
         private bool ChooseOutputPath(string fileName)
         {
-            var bsPath = new BrownSavePath();
-            var output = bsPath.BrownSavePathX(false, fileName);
+            var bsPath = new BrowseSavePath();
+            var output = bsPath.BrowseSaveFile(false, fileName);
             if (!output)
                 return false;
 
-            // PathX is the static value set by BrownSavePath after the user picks a file.
-            OutputPath = PathX;
+            // SavePath is the static value set by BrowseSavePath after the user picks a file.
+            OutputPath = SavePath;
             return true;
         }
     }
