@@ -82,9 +82,9 @@ namespace LanvoRo.DynamicData
                     match =>
                         match.Value.PadLeft(10, '0'))).ToList();
 
-            foreach (var storageDataView in AllScheduleViews)
+            foreach (var schedule in AllScheduleViews)
             {
-                var extension = new ViewScheduleExtension(storageDataView);
+                var extension = new ViewScheduleExtension(schedule);
                 AllViewsExtension.Add(extension);
             }
 
@@ -239,8 +239,8 @@ namespace LanvoRo.DynamicData
         {
             var saveExcelFile = new SaveFileDialog();
             // Browsing starts in the FQUL subfolder of the user's temp folder.
-            var excelPath1 = Path.GetTempPath() + "\\FQUL";
-            saveExcelFile.InitialDirectory = Path.GetFullPath(excelPath1);
+            var initialFolder = Path.GetTempPath() + "\\FQUL";
+            saveExcelFile.InitialDirectory = Path.GetFullPath(initialFolder);
             saveExcelFile.Title = "Import Excel Files";
             // A SaveFileDialog is used as an open dialog here: CheckFileExists forces the user to
             // pick an existing file, and OverwritePrompt is turned off so picking one raises no
