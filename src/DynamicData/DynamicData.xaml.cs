@@ -353,10 +353,9 @@ namespace LanvoRo.DynamicData
         private void ReadJson()
         {
             var json = File.ReadAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath);
-            var tabCheck = new DynamicDataSettings();
             // A file whose content is the JSON literal null gives a null tabCheck. The dereference
             // below then throws, and the constructor's catch handles it.
-            tabCheck = _settings = JsonConvert.DeserializeObject<DynamicDataSettings>(json);
+            var tabCheck = _settings = JsonConvert.DeserializeObject<DynamicDataSettings>(json);
 
 
             TabItem1.IsSelected = tabCheck.TabCheck1;
@@ -488,7 +487,7 @@ namespace LanvoRo.DynamicData
             {
                 // The import runs from its constructor. The instance is not used after that, and
                 // it runs only when the export reported success.
-                var import = new ImportScheduleData(uIApp, isExportSuccess);
+                new ImportScheduleData(uIApp, isExportSuccess);
             }
 
             new PluginActivityService(uIApp, "DynamicData-Sync");

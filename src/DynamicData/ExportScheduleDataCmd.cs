@@ -171,7 +171,6 @@ namespace LanvoRo.DynamicData
 			var tableSection = tableData.GetSectionData ( SectionType.Body ) ;
 			int numberRows = tableSection.NumberOfRows ;
 			int numberColumns = tableSection.NumberOfColumns ;
-			bool export = true;
 			// Excel limits sheet names to 31 characters.
 			var worksheetName =  FixLongPath.CutStringLength (  viewSchedule.Name  , 31 );
 			var scheduleFields = CheckField ( viewSchedule ) ;
@@ -185,8 +184,7 @@ namespace LanvoRo.DynamicData
 			_unDelRows = undeletedRows ;
 			var prList = new List<Parameter> ( ) ;
 			var bdList = new List<Definition> ( ) ;
-			Element firstEle = null ;
-			firstEle = materialElements.FirstOrDefault ( ) ;
+			Element firstEle = materialElements.FirstOrDefault ( ) ;
 			// This throws if the takeoff returned no material elements.
 			var paraSet = firstEle.Parameters ;
 			foreach ( var paraId in _parameterIdList )
@@ -243,7 +241,7 @@ namespace LanvoRo.DynamicData
 			ExcelStyle.AddLanvoroInfo ( _workbook ) ;
 			_workbook.SaveAs ( outputFileInfo.FullName ) ;
 
-			return export ;
+			return true ;
 		}
 
 		/// <summary>
@@ -359,7 +357,6 @@ namespace LanvoRo.DynamicData
 				i++ ;
 			}
 
-			bool flag = true ;
 			var curWb = _workbook.Worksheets.ToList ( ) ;
 			var worksheetName =  FixLongPath.CutStringLength (  viewSchedule.Name  , 31 );
 			// This compares the untruncated name. A name longer than 31 characters never matches,
@@ -455,8 +452,7 @@ namespace LanvoRo.DynamicData
 			_workbook.SaveAs ( outputFileInfo.FullName ) ;
 			// A sheet whose name already exists is skipped, and the workbook is still saved and
 			// reported as a success.
-			flag = true ;
-			return flag ;
+			return true ;
 		}
 
         /// <summary>
@@ -556,8 +552,7 @@ namespace LanvoRo.DynamicData
                             var spec = pr.Definition.GetDataType();
                             storageType = pr.StorageType.ToString();
                             spIdx = spec.TypeId ;
-                            Boolean getIsReadOnly = pr.IsReadOnly;
-                            if (getIsReadOnly == true)
+                            if (pr.IsReadOnly)
                             {
                                 labelForSpec = "<Read Only>";
                                 isModifiable = "Unmodifiable";

@@ -422,10 +422,9 @@ namespace LanvoRo.DynamicData
                                         if (string.Equals(currentValueString, rawExcelValue, StringComparison.Ordinal) && createdType == null)
                                             continue;   // Không thay đổi gì → bỏ qua, không tính progress
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
                                         // AsValueString có thể fail với một số parameter đặc biệt → để tiếp tục bình thường
-                                        var message = ex.Message;
                                     }
 
                                     try

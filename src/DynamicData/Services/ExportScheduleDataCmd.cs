@@ -186,8 +186,7 @@ namespace LanvoRo.DynamicData.Services
 
             var prList = new List<Parameter>();
             var definitions = new List<Definition>();
-            Element ele = null;
-            ele = elements.FirstOrDefault();
+            Element ele = elements.FirstOrDefault();
             // Throws if elements is empty; the check above only tests the id strings.
             var parameters = ele.Parameters;
 
@@ -405,18 +404,16 @@ namespace LanvoRo.DynamicData.Services
                 }
 
                 var prList = new List<Parameter>();
-                Element ele = null;
                 // Sample element supplying the Parameter objects for each column; a deletable
                 // element is preferred, and with several categories one from the largest category.
                 // Throws below if the element list is empty.
-                ele = FindTheFirstEle(doc, elements, multiCat);
+                Element ele = FindTheFirstEle(doc, elements, multiCat);
 
                 var parameters = ele.Parameters;
                 var nSch = prList.Count;
 
                 // TypeId của TypeElement hỗ trợ fetch thêm parameter
-                ElementType eleType = null;
-                eleType = doc.GetElement(ele.GetTypeId()) as ElementType;
+                ElementType eleType = doc.GetElement(ele.GetTypeId()) as ElementType;
                 var scheduleFields = CheckField(viewSchedule);
 
                 ParameterSet parametersOfType = null;

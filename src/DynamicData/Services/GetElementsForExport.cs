@@ -567,7 +567,6 @@ namespace LanvoRo.DynamicData.Services
         public List<string> GetElementIdMaterialTakeOff(out List<Element> elems, ref int unDeletedRows)
         {
             unDeletedRows = 0;
-            List<string> elemsIdStr = new List<string>();
             // To make sure the schedule not showup list material
             // Kiem tra de chi them nhung dong chi co material
             elems = new FilteredElementCollector(doc, viewSchedule.Id)
@@ -607,8 +606,7 @@ namespace LanvoRo.DynamicData.Services
             }
 
             // ElementId.ToString is used here, unlike the Value strings used in the other methods.
-            elemsIdStr = elems.Select(ele => ele.Id.ToString()).ToList();
-            return elemsIdStr;
+            return elems.Select(ele => ele.Id.ToString()).ToList();
         }
 
         // Dung de fix thread block
