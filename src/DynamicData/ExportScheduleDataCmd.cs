@@ -174,8 +174,8 @@ namespace LanvoRo.DynamicData
 			// Excel limits sheet names to 31 characters.
 			var worksheetName =  FixLongPath.CutStringLength (  viewSchedule.Name  , 31 );
 			var scheduleFields = CheckField ( viewSchedule ) ;
-			var (rankInGroup  , ids ) = new GetElementsForExport ( doc , viewSchedule ).GetElementIdMaterialTakeOff ( out var materialElements ,out int undeletedRows  );
-			if ( rankInGroup == null || rankInGroup.Count == 0 )
+			var (elementIds  , elementNames ) = new GetElementsForExport ( doc , viewSchedule ).GetElementIdMaterialTakeOff ( out var materialElements ,out int undeletedRows  );
+			if ( elementIds == null || elementIds.Count == 0 )
 			{
 				MyMsgBox.Show ( "Oops...! Something went wrong!" , string.Empty , MessageBoxButton.OK, MessageBoxImage.Warning);
 				return false ;
@@ -183,25 +183,25 @@ namespace LanvoRo.DynamicData
 			
 			_unDelRows = undeletedRows ;
 			var prList = new List<Parameter> ( ) ;
-			var bdList = new List<Definition> ( ) ;
+			var definitions = new List<Definition> ( ) ;
 			Element firstEle = materialElements.FirstOrDefault ( ) ;
 			// This throws if the takeoff returned no material elements.
 			var paraSet = firstEle.Parameters ;
 			foreach ( var paraId in _parameterIdList )
 			{
 				int prCount = prList.Count ;
-				foreach ( Parameter element in paraSet )
+				foreach ( Parameter parameter in paraSet )
 				{
-					if(element.Id != paraId) continue ;
-					prList.Add ( element );
-					bdList.Add ( element.Definition ) ;
+					if(parameter.Id != paraId) continue ;
+					prList.Add ( parameter );
+					definitions.Add ( parameter.Definition ) ;
 					break ;
 				}
 
 				// Null keeps the column slot of a field the first element lacks.
 				if ( prCount == prList.Count ) {
 					prList.Add ( null ) ;
-					bdList.Add ( null ) ;
+					definitions.Add ( null ) ;
 				}
 			}
 
@@ -223,17 +223,17 @@ namespace LanvoRo.DynamicData
 				// inserted above it later.
 				for ( int i = 1 ; i <= materialElements.Count ; i ++ )
 				{
-					for ( int j = 1 ; j <= bdList.Count ; j ++ ) {
+					for ( int j = 1 ; j <= definitions.Count ; j ++ ) {
 						var cell = ws.Cell ( i + 1 , j ) ;
 						// An element that lacks the parameter gets an empty cell.
-						string valueEle = bdList[ j - 1 ] == null ? null : materialElements[ i - 1 ].get_Parameter ( bdList[ j - 1 ] )?.AsValueString () ;
-						ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture )  ;
+						string cellText = definitions[ j - 1 ] == null ? null : materialElements[ i - 1 ].get_Parameter ( definitions[ j - 1 ] )?.AsValueString () ;
+						ExcelStyle.SwitchCellNumberFormat ( cell  , cellText , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture )  ;
 					}
 				}
 			}
 
 			//Lanvoro-Info
-			SetExcelLanvoroInfo ( ws , prList , new List<int> ( ) , numberColumns , viewSchedule , rankInGroup , ids , scheduleFields , true );
+			SetExcelLanvoroInfo ( ws , prList , new List<int> ( ) , numberColumns , viewSchedule , elementIds , elementNames , scheduleFields , true );
 			// The hidden comment column sits at nColumns+2. After column A is inserted it is the
 			// column right after the data.
 			AddComment ( ws , numberRows ,numberColumns+2) ;
@@ -253,40 +253,40 @@ namespace LanvoRo.DynamicData
 		private void ShowSortOptions(Document doc , ViewSchedule viewSchedule )
 		{
 			var def = viewSchedule.Definition ;
-			using var transactionX = new Transaction ( doc , "ShowHeaders" ) ;
-			transactionX.Start() ;
+			using var transaction = new Transaction ( doc , "ShowHeaders" ) ;
+			transaction.Start() ;
 			if ( !def.ShowHeaders )
 				def.ShowHeaders = true ;
 			if ( def.ShowGrandTotal )
 				def.ShowGrandTotal = false ;
 
-			int numSorFields = def.GetSortGroupFieldCount () ;
+			int numSortFields = def.GetSortGroupFieldCount () ;
 
-			if ( numSorFields != 0 )
+			if ( numSortFields != 0 )
 			{
-				var sorGroupFiles = def.GetSortGroupFields ( ) ;
+				var sortGroupFields = def.GetSortGroupFields ( ) ;
 				// A key schedule keeps its sorting only when it sorts on the single field "Key
 				// Name". Any other sorting is cleared.
 				if ( def.IsKeySchedule )
 				{
-					if ( numSorFields == 1 )
+					if ( numSortFields == 1 )
 					{
-						ScheduleSortGroupField ssgf = sorGroupFiles.First () ;
+						ScheduleSortGroupField ssgf = sortGroupFields.First () ;
 						ScheduleFieldId sfid = ssgf.FieldId ;
 						ScheduleField sf = def.GetField ( sfid ) ;
 						if ( sf.GetName () != "Key Name" ) {
 							def.ClearSortGroupFields () ;
-							sorGroupFiles = def.GetSortGroupFields ( ) ;
+							sortGroupFields = def.GetSortGroupFields ( ) ;
 						}
 					}
 					else
 					{
 						def.ClearSortGroupFields ( ) ;
-						sorGroupFiles = def.GetSortGroupFields ( ) ;
+						sortGroupFields = def.GetSortGroupFields ( ) ;
 					}
 				}
 
-				foreach ( var sortGroupField in sorGroupFiles ) {
+				foreach ( var sortGroupField in sortGroupFields ) {
 					if ( sortGroupField.ShowBlankLine )
 						sortGroupField.ShowBlankLine = false ;
 					if ( sortGroupField.ShowFooter )
@@ -300,10 +300,10 @@ namespace LanvoRo.DynamicData
 				}
 
 				// A key schedule that was just cleared writes back its empty list.
-				def.SetSortGroupFields ( sorGroupFiles ) ;
+				def.SetSortGroupFields ( sortGroupFields ) ;
 			}
 
-			transactionX.Commit () ;
+			transaction.Commit () ;
 
 		}
 		public bool ExportScheduleData(Document doc, ViewSchedule viewSchedule , string pathX )
@@ -336,8 +336,8 @@ namespace LanvoRo.DynamicData
 			// between the headings and the data. All other rows, including row 0 with the
 			// headings, are copied. numberRows is reduced to match.
 			while ( i < tableSection.NumberOfRows ) {
-				var d = tableSection.CanRemoveRow ( i ) ;
-				if ( !d )
+				var canRemove = tableSection.CanRemoveRow ( i ) ;
+				if ( !canRemove )
 				{
 					if ( i == 1 ) {
 						numberRows-- ;
@@ -348,8 +348,8 @@ namespace LanvoRo.DynamicData
 
 				var row = new List<string> ( ) ;
 				for ( int j = 0 ; j < numberColumns ; j++) {
-					var v = viewSchedule.GetCellText ( SectionType.Body , i , j ) ;
-					row.Add ( v );
+					var cellText = viewSchedule.GetCellText ( SectionType.Body , i , j ) ;
+					row.Add ( cellText );
 				}
 
 				matrix.Add ( row ) ;
@@ -357,36 +357,36 @@ namespace LanvoRo.DynamicData
 				i++ ;
 			}
 
-			var curWb = _workbook.Worksheets.ToList ( ) ;
+			var sheets = _workbook.Worksheets.ToList ( ) ;
 			var worksheetName =  FixLongPath.CutStringLength (  viewSchedule.Name  , 31 );
 			// This compares the untruncated name. A name longer than 31 characters never matches,
 			// so Add would throw on a second export of the same schedule in this workbook.
-			if ( curWb.All ( sheet => sheet.Name != viewSchedule.Name ) ) {
+			if ( sheets.All ( sheet => sheet.Name != viewSchedule.Name ) ) {
 				var ws = _workbook.Worksheets.Add ( worksheetName ) ;
 				
 				if ( numberRows >= 1 ) {
-					for ( int index1 = 1 ; index1 <= numberRows ; ++index1 ) {
+					for ( int rowIndex = 1 ; rowIndex <= numberRows ; ++rowIndex ) {
 						for ( int columnIndex = 1 ; columnIndex <= numberColumns ; ++columnIndex ) {
-							var cell = ws.Cell ( index1 , columnIndex ) ;
-							string valueEle2 = matrix [ index1 - 1 ] [ columnIndex - 1 ] ;
-							ExcelStyle.SwitchCellNumberFormat ( cell  , valueEle2 , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture ) ;
+							var cell = ws.Cell ( rowIndex , columnIndex ) ;
+							string cellText = matrix [ rowIndex - 1 ] [ columnIndex - 1 ] ;
+							ExcelStyle.SwitchCellNumberFormat ( cell  , cellText , _tryNumberFormat , AppJsonClass.Cultures[ _cultureFormatIndex ].Culture ) ;
 						}
 					}
 				}
 				
 				// Column width is fitted to the first 200 rows only, to limit the cost on long
 				// schedules.
-				var wsCols = Math.Min ( numberRows ,  200 ) ;
-				if ( (wsCols > 0)  && ( numberColumns > 0 ) )
+				var fitRows = Math.Min ( numberRows ,  200 ) ;
+				if ( (fitRows > 0)  && ( numberColumns > 0 ) )
 				{
 					for ( int index = 1 ; index <= numberColumns ; index++ )
 					{
-						ws.Column ( index ).AdjustToContents ( 1 , wsCols ) ;
+						ws.Column ( index ).AdjustToContents ( 1 , fitRows ) ;
 					}
 				}
 				
-				var (rankInGroup  , ids ) = new GetElementsForExport ( doc , viewSchedule ).GetScheduleElementsInfo ( out var elements , out bool multiCat , out int undRows);
-				if ( rankInGroup == null || rankInGroup.Count == 0 )
+				var (elementIds  , elementNames ) = new GetElementsForExport ( doc , viewSchedule ).GetScheduleElementsInfo ( out var elements , out bool multiCat , out int undRows);
+				if ( elementIds == null || elementIds.Count == 0 )
 				{
 					MyMsgBox.Show ( TranslationManager.Translate("Msg_SomethingWentWrong", "Oops...! Something went wrong!") , "LanvoRo Notification!" , MessageBoxButton.OK, MessageBoxImage.None);
 					return false ;
@@ -412,10 +412,10 @@ namespace LanvoRo.DynamicData
 
 				var indexOfTypePara = new List<int> ( ) ;
 				foreach ( var paraId in _parameterIdList ) {
-					foreach ( Parameter element1 in paraSet ) {
-						if ( element1.Id != paraId )
+					foreach ( Parameter instanceParam in paraSet ) {
+						if ( instanceParam.Id != paraId )
 							continue ;
-						prList.Add ( element1 );
+						prList.Add ( instanceParam );
 						break ;
 					}
 
@@ -424,10 +424,10 @@ namespace LanvoRo.DynamicData
 					// parameter.
 					if ( prCount == prList.Count ) {
 						if ( paraSetType != null ) {
-							foreach ( Parameter element2 in paraSetType ) {
-								if ( element2.Id != paraId )
+							foreach ( Parameter typeParam in paraSetType ) {
+								if ( typeParam.Id != paraId )
 									continue;
-								prList.Add ( element2 );
+								prList.Add ( typeParam );
 								indexOfTypePara.Add ( prList.Count - 1 );
 								break;
 							}
@@ -443,7 +443,7 @@ namespace LanvoRo.DynamicData
 					prCount = prList.Count;
 				}
 
-				SetExcelLanvoroInfo ( ws , prList , indexOfTypePara , numberColumns , viewSchedule , rankInGroup , ids , scheduleFields , multiCat: multiCat );
+				SetExcelLanvoroInfo ( ws , prList , indexOfTypePara , numberColumns , viewSchedule , elementIds , elementNames , scheduleFields , multiCat: multiCat );
 				AddComment ( ws , numberRows ,numberColumns+2) ;
 				AddNote ( ws , numberRows , 2 ) ;
 			}
@@ -462,7 +462,7 @@ namespace LanvoRo.DynamicData
         private List<ScheduleField> CheckField ( ViewSchedule viewSchedule )
         {
 			
-			var disArr = new List<ScheduleField> ( ) ; 
+			var visibleFields = new List<ScheduleField> ( ) ; 
 			var fieldCount = viewSchedule.Definition.GetFieldCount () ;
 			for ( int index = 0 ; index < fieldCount ; ++index )
 			{
@@ -471,10 +471,10 @@ namespace LanvoRo.DynamicData
 				if ( field.IsHidden ) continue ;
 
 				_parameterIdList.Add ( field.ParameterId ) ;
-				disArr.Add ( field ) ;
+				visibleFields.Add ( field ) ;
 			}
 
-			return disArr ;
+			return visibleFields ;
         }
 
 		/// <summary>
@@ -500,12 +500,12 @@ namespace LanvoRo.DynamicData
 		/// </summary>
 		private void AddComment(IXLWorksheet ws , int row , int col )
         {
-            string txx = "Wish you and the world peace" ;
+            string commentText = "Wish you and the world peace" ;
             ws.Column ( col ).Hide () ;
             var comment = ws.Cell ( row , col ).CreateComment () ;
             comment.SetAuthor ( "LanvoRo" ) ;
             comment.AddSignature () ;
-            comment.AddText ( txx ) ;
+            comment.AddText ( commentText ) ;
             comment.Visible = false ;
         }
         /// <summary>
@@ -542,7 +542,7 @@ namespace LanvoRo.DynamicData
 					string labelForSpec = "<Read Only>";
                     string storageType = "None";
 					string isModifiable = "Unmodifiable";
-					string spIdx = string.Empty;
+					string specTypeId = string.Empty;
                     try
 					{
 	                    // ReSharper disable once MergeSequentialPatterns
@@ -551,7 +551,7 @@ namespace LanvoRo.DynamicData
                         {
                             var spec = pr.Definition.GetDataType();
                             storageType = pr.StorageType.ToString();
-                            spIdx = spec.TypeId ;
+                            specTypeId = spec.TypeId ;
                             if (pr.IsReadOnly)
                             {
                                 labelForSpec = "<Read Only>";
@@ -592,14 +592,14 @@ namespace LanvoRo.DynamicData
                     catch
                     {
                         isModifiable = "Unmodifiable";
-                        spIdx = string.Empty;
+                        specTypeId = string.Empty;
                     }
 	                finally
 	                {
 		                labelName.Add( labelForSpec );
 		                dataType.Add( storageType );
 		                modifiable.Add(isModifiable);
-		                spId.Add(spIdx);
+		                spId.Add(specTypeId);
 	                }
                 }
 
@@ -639,28 +639,28 @@ namespace LanvoRo.DynamicData
                 // schedule's own header rows and any rows that cannot be deleted.
                 int rankRow = _headerRowsCount + row7 + _unDelRows ;
                 int lastRow = rankRow + elementIdString.Count;
-                int colI = nColumns + 1;
+                int lastColumn = nColumns + 1;
                 for (var index = 1; index <= elementIdString.Count; index++)
                 {
-                    var valueElement = elementIdString[index - 1] ;
-                    var rowX = index + rankRow ;
-                    ws.Cell ( rowX , 1 ).Value = valueElement ;
+                    var elementId = elementIdString[index - 1] ;
+                    var row = index + rankRow ;
+                    ws.Cell ( row , 1 ).Value = elementId ;
                     // An empty id marks a row with no element behind it. The whole row is greyed
                     // out and shown in red as not editable.
-                    if ( !string.IsNullOrEmpty ( valueElement ) ) continue ;
+                    if ( !string.IsNullOrEmpty ( elementId ) ) continue ;
                     var fill = System.Drawing.Color.Gray ;
                     var font = System.Drawing.Color.Red ;
-                    var excelCell = ws.Range ( ws.Cell ( rowX , 1 ) , ws.Cell ( rowX , nColumns + 1 ) ) ;
-                    excelCell.Style.Fill.BackgroundColor = XLColor.FromColor ( fill ) ;
-                    excelCell.Style.Font.FontColor = XLColor.FromColor ( font ) ;
+                    var rowRange = ws.Range ( ws.Cell ( row , 1 ) , ws.Cell ( row , nColumns + 1 ) ) ;
+                    rowRange.Style.Fill.BackgroundColor = XLColor.FromColor ( fill ) ;
+                    rowRange.Style.Font.FontColor = XLColor.FromColor ( font ) ;
                 }
                 
 
                 // Every metadata row except row 3, the data-type row, is hidden.
-                var deRow = 3 ; 
+                var dataTypeRow = 3 ; 
                 for(var index = 1; index <= row7 ; index++)
                 {
-	                if ( index == deRow ) continue ;
+	                if ( index == dataTypeRow ) continue ;
                     ws.Row(index).Hide();
                 }
 
@@ -672,7 +672,7 @@ namespace LanvoRo.DynamicData
                 ws.Cell(5, 1).Value = "StorageType";
                 ws.Cell(6, 1).Value = "Modifiable?";
                 ws.Cell(7, 1).Value = "UnitId";
-                ApplyColorCoding(ws, row7 , lastRow , colI);
+                ApplyColorCoding(ws, row7 , lastRow , lastColumn);
 
                 // Font colour for each column follows the row 6 flag, which gives the red, blue
                 // and purple in the legend.
@@ -696,21 +696,21 @@ namespace LanvoRo.DynamicData
                 }
 
                 ExcelStyle.SetExcelStyle ( ws ) ;
-                int columnI = nColumns + 3;
+                int nameColumn = nColumns + 3;
                 ws.Cell(rankRow, nColumns + 2).Value = "Comment";
-                ws.Cell(rankRow, columnI).Value = "{ID} - {Element name}";
+                ws.Cell(rankRow, nameColumn).Value = "{ID} - {Element name}";
                 for (var index = 1; index <= elementNameString.Count; index++)
                 {
-                    var valueEle2 = elementNameString[index - 1] ;
-                    int rowX = index + rankRow ;
+                    var elementName = elementNameString[index - 1] ;
+                    int row = index + rankRow ;
                     // 32767 is the maximum number of characters in an Excel cell.
-                    ws.Cell(rowX, columnI).Value = LimitString ( valueEle2 , 32767 ) ;
+                    ws.Cell(row, nameColumn).Value = LimitString ( elementName , 32767 ) ;
                 }
 
                 if ( lastRow >= rankRow )
                 {
-					var excelCell = ws.Range ( ws.Cell ( rankRow , columnI ) , ws.Cell ( lastRow , columnI ) ) ;
-					excelCell.Style.Font.FontColor = XLColor.Gray ;
+					var nameRange = ws.Range ( ws.Cell ( rankRow , nameColumn ) , ws.Cell ( lastRow , nameColumn ) ) ;
+					nameRange.Style.Font.FontColor = XLColor.Gray ;
 				}
             }
 
@@ -726,46 +726,46 @@ namespace LanvoRo.DynamicData
             // empty sheet.
             lastRow = Math.Max ( lastRow , metaRows + 1 ) ;
             lastColumn = Math.Max ( lastColumn , 2 ) ;
-            var colorX = System.Drawing.Color.LightCoral;
+            var color = System.Drawing.Color.LightCoral;
             var rangeA = ws.Range ( ws.Cell ( 1 , 1 ) , ws.Cell ( 1 , lastColumn ) ) ;
-            rangeA.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeA.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
             var rangeB = ws.Range ( ws.Cell ( 1 , 1 ) , ws.Cell ( lastRow , 1 ) ) ;
-            rangeB.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeB.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 
-            colorX = System.Drawing.Color.LightCoral;
+            color = System.Drawing.Color.LightCoral;
             var rangeC = ws.Range ( ws.Cell ( 2 , 2 ) , ws.Cell ( 2 , lastColumn ) ) ;
-            rangeC.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeC.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 
-            colorX = System.Drawing.Color.SteelBlue;
+            color = System.Drawing.Color.SteelBlue;
             var rangeD = ws.Range ( ws.Cell ( 3 , 2 ) , ws.Cell ( 3 , lastColumn ) ) ;
-            rangeD.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeD.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 
-            colorX = System.Drawing.Color.LightGoldenrodYellow;
+            color = System.Drawing.Color.LightGoldenrodYellow;
             var rangeI = ws.Range ( ws.Cell ( 4 , 2 ) , ws.Cell ( 4 , lastColumn ) ) ;
-            rangeI.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeI.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 
-            colorX = System.Drawing.Color.LightGreen;
+            color = System.Drawing.Color.LightGreen;
             var rangeK = ws.Range ( ws.Cell ( 5 , 2 ) , ws.Cell ( 5 , lastColumn ) ) ;
-            rangeK.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeK.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 
-            colorX = System.Drawing.Color.LightPink;
+            color = System.Drawing.Color.LightPink;
             var rangeE = ws.Range ( ws.Cell ( 6 , 2 ) , ws.Cell ( 6 , lastColumn ) ) ;
-            rangeE.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeE.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 
-            colorX = System.Drawing.Color.LightSeaGreen;
+            color = System.Drawing.Color.LightSeaGreen;
             var rangeF = ws.Range ( ws.Cell ( metaRows , 2 ) , ws.Cell ( metaRows, lastColumn ) ) ;
-            rangeF.Style.Fill.BackgroundColor = XLColor.FromColor ( colorX ) ;
+            rangeF.Style.Fill.BackgroundColor = XLColor.FromColor ( color ) ;
 			// A worksheet always has a name, so this branch always runs and labels row metaRows+1
 			// with "ElementId".
 			if ( ws.Name != null ) {
-                colorX = System.Drawing.Color.LightSalmon;
+                color = System.Drawing.Color.LightSalmon;
 				ws.Cell ( metaRows + 1 , 1 ).Value = "ElementId" ;
 			}
 			else {
-				colorX = System.Drawing.Color.White ;
+				color = System.Drawing.Color.White ;
 			}
 			var rangeG = ws.Range(ws.Cell(metaRows + 1, 2), ws.Cell(metaRows + 1, lastColumn));
-            rangeG.Style.Fill.BackgroundColor = XLColor.FromColor(colorX);
+            rangeG.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
         }
         
