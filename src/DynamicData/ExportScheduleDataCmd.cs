@@ -478,12 +478,12 @@ namespace LanvoRo.DynamicData
         }
 
 		/// <summary>
-		/// The legend starts two rows below the data. The 7 accounts for the header rows inserted
+		/// The legend starts two rows below the data. META_ROWS accounts for the header rows inserted
 		/// above the data, for example 10 data rows put the legend at row 19.
 		/// </summary>
 		private void AddNote ( IXLWorksheet ws , int row , int col )
         {
-            row = row + 7 + 2 ;
+            row = row + MetaNames.META_ROWS + 2 ;
             ws.Cell ( row , col ).Value = string.Format(TranslationManager.Translate("Excel_LegendModifiable", "({0}) = Modifiable"), "Default");
             ws.Cell ( row + 1 , col ).Value = TranslationManager.Translate("Excel_LegendReadOnly", "{Red} = Read Only");
             ws.Cell ( row + 2 , col ).Value = TranslationManager.Translate("Excel_LegendTypeParam", "{Blue} = Type Parameters + Modifiable");
@@ -605,8 +605,7 @@ namespace LanvoRo.DynamicData
 
                 // Shifts the exported block down seven rows to make room for the metadata. Row 7
                 // is the unit-id row and also the last header row.
-                ws.Row(1).InsertRowsAbove(7);
-                var row7 = 7;
+                ws.Row(1).InsertRowsAbove(MetaNames.META_ROWS);
 
                 for (var j = 1; j <= nColumns; j++)
                 {
@@ -637,7 +636,7 @@ namespace LanvoRo.DynamicData
                 ws.Column(1).InsertColumnsBefore(1);
                 // Element ids start just below rankRow. That is after the seven header rows, the
                 // schedule's own header rows and any rows that cannot be deleted.
-                int rankRow = _headerRowsCount + row7 + _unDelRows ;
+                int rankRow = _headerRowsCount + MetaNames.META_ROWS + _unDelRows ;
                 int lastRow = rankRow + elementIdString.Count;
                 int lastColumn = nColumns + 1;
                 for (var index = 1; index <= elementIdString.Count; index++)
@@ -658,7 +657,7 @@ namespace LanvoRo.DynamicData
 
                 // Every metadata row except row 3, the data-type row, is hidden.
                 var dataTypeRow = 3 ; 
-                for(var index = 1; index <= row7 ; index++)
+                for(var index = 1; index <= MetaNames.META_ROWS ; index++)
                 {
 	                if ( index == dataTypeRow ) continue ;
                     ws.Row(index).Hide();
@@ -672,7 +671,7 @@ namespace LanvoRo.DynamicData
                 ws.Cell(5, 1).Value = "StorageType";
                 ws.Cell(6, 1).Value = "Modifiable?";
                 ws.Cell(7, 1).Value = "UnitId";
-                ApplyColorCoding(ws, row7 , lastRow , lastColumn);
+                ApplyColorCoding(ws, MetaNames.META_ROWS , lastRow , lastColumn);
 
                 // Font colour for each column follows the row 6 flag, which gives the red, blue
                 // and purple in the legend.

@@ -124,7 +124,7 @@ namespace LanvoRo.DynamicData
                 // imported into the same transaction group.
                 while (IsFileInUseCmd.IsFileInUse(_pathX))
                 {
-                    Thread.Sleep(1000);
+                    Thread.Sleep(checkInterval);
                     fi.Refresh();
 
                     if (fi.LastWriteTime != timeLasttime)

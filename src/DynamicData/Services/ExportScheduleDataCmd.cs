@@ -494,7 +494,7 @@ namespace LanvoRo.DynamicData.Services
         {
             // Places the legend below the data: the last table row plus the 7 metadata rows
             // inserted later plus a gap of 2.
-            row = row + 7 + 2;
+            row = row + MetaNames.META_ROWS + 2;
 
             ws.Cell(row, col).Value = string.Format(TranslationManager.Translate("Excel_LegendModifiable", "({0}) = Modifiable"), "Default");
             ws.Cell(row + 1, col).Value = TranslationManager.Translate("Excel_LegendReadOnly", "{Red} = Read Only");
@@ -692,7 +692,7 @@ namespace LanvoRo.DynamicData.Services
             // ==============================
 
             // Dành 7 dòng trên cùng cho metadata (rows 1..7)
-            ws.Row(1).InsertRowsAbove(7);
+            ws.Row(1).InsertRowsAbove(MetaNames.META_ROWS);
 
             for (var i = 1; i <= nColumns; i++)
             {
@@ -740,7 +740,7 @@ namespace LanvoRo.DynamicData.Services
             // ==========================================
 
             // Tổng số dòng đã dùng ở phía trên (metadata + header)
-            var headerRowsCount = _headerRowsCount + 7 + _unDelRows;
+            var headerRowsCount = _headerRowsCount + MetaNames.META_ROWS + _unDelRows;
 
             // Dòng kết thúc phần dữ liệu chính
             var endOfListRowsCount = headerRowsCount + elementIdString.Count;
@@ -797,7 +797,7 @@ namespace LanvoRo.DynamicData.Services
 
             var colorRow = 3;
             // Hides metadata rows 1 to 7 except row 3 (DataType), which stays visible as a guide.
-            for (var i = 1; i <= 7; i++)
+            for (var i = 1; i <= MetaNames.META_ROWS; i++)
                 if (i != colorRow)
                     ws.Row(i).Hide();
 
@@ -813,7 +813,7 @@ namespace LanvoRo.DynamicData.Services
             ws.Cell(7, 1).Value = "UnitId";
 
             // Bôi màu vùng metadata / header / dữ liệu
-            ApplyColorCoding(ws, 7, endOfListRowsCount, idColumnIndex);
+            ApplyColorCoding(ws, MetaNames.META_ROWS, endOfListRowsCount, idColumnIndex);
 
             // Tô màu chữ cho Unmodifiable / Modifiable (Type) / cột dropdown
             for (var i = 2; i <= nColumns + 1; i++)

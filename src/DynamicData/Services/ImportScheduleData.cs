@@ -341,11 +341,11 @@ public class ImportScheduleData
 
                                 // Special type-pointer handling for "Type" parameter
                                 InternalDefinition def = parameter.Definition as InternalDefinition;
-                                // BuiltInParameter values are negative integers; this one marks
+                                // This built-in parameter is
                                 // the parameter that points an element at its type, so it is
                                 // matched by type name among the element's valid types instead of
                                 // through the mapping sheet.
-                                if (def != null && (long)def.BuiltInParameter == -1002050) // ELEM_TYPE_PARAM (SYMBOL_ID_PARAM)
+                                if (def != null && def.BuiltInParameter == BuiltInParameter.SYMBOL_ID_PARAM) // ELEM_TYPE_PARAM (SYMBOL_ID_PARAM)
                                 {
                                     var validTypes = element.GetValidTypes().ToList();
                                     string targetName = CleanName(cellValue);
@@ -521,7 +521,7 @@ public class ImportScheduleData
                         if (isWhiteSpace) return false;
 
                         InternalDefinition def = parameter.Definition as InternalDefinition;
-                        if (def != null && (long)def.BuiltInParameter == -1002050)
+                        if (def != null && def.BuiltInParameter == BuiltInParameter.SYMBOL_ID_PARAM)
                         {
                             // Compare as Type
                             var currentType = doc.GetElement(element.GetTypeId()) as ElementType;
