@@ -410,7 +410,7 @@ namespace LanvoRo.DynamicData.Services
                 Element ele = FindTheFirstEle(doc, elements, multiCat);
 
                 var parameters = ele.Parameters;
-                var nSch = prList.Count;
+                var prCount = prList.Count;
 
                 // TypeId của TypeElement hỗ trợ fetch thêm parameter
                 ElementType eleType = doc.GetElement(ele.GetTypeId()) as ElementType;
@@ -434,7 +434,7 @@ namespace LanvoRo.DynamicData.Services
 
                     // Nếu Parameter trên Element hiện tại không tìm thấy tương đương
                     // Tìm thêm trên Parameter của TypeElement (nếu có)
-                    if (nSch == prList.Count && parametersOfType != null)
+                    if (prCount == prList.Count && parametersOfType != null)
                         foreach (Parameter pr in parametersOfType)
                             if (pr.Id == id)
                             {
@@ -446,10 +446,10 @@ namespace LanvoRo.DynamicData.Services
                             }
 
                     // Thêm Parameter null là sẽ ghi trống
-                    if (nSch == prList.Count)
+                    if (prCount == prList.Count)
                         prList.Add(null);
 
-                    nSch = prList.Count;
+                    prCount = prList.Count;
                 }
 
                 SetExcelLanvoroInfo(ws, prList, indexOfTypePr, nColumns, viewSchedule,
@@ -588,9 +588,9 @@ namespace LanvoRo.DynamicData.Services
             }
 
             // Các hàng metadata mặc định
-            List<string> columnIds = new();         // Nhãn DataType / Spec của Parameter
-            List<string> vStorageTypes = new();     // StorageType
-            List<string> colUnmodifies = new();     // Editable? (Modifiable/Unmodifiable/Modifiable(Type))
+            List<string> dataTypeLabels = new();         // Nhãn DataType / Spec của Parameter
+            List<string> storageTypes = new();     // StorageType
+            List<string> modifiableFlags = new();     // Editable? (Modifiable/Unmodifiable/Modifiable(Type))
             List<string> typeIds = new();           // TypeId của DataType
 
             // ========================================
@@ -598,11 +598,11 @@ namespace LanvoRo.DynamicData.Services
             // ========================================
             foreach (var pr in prList)
             {
-                // colUnmod becomes metadata row 3, vColUnmodify row 5 (StorageType name) and
-                // colUnmodify row 6 (editability). Defaults hold for a null parameter.
-                var colUnmod = "Unmodifiable";
-                var vColUnmodify = "None";
-                var colUnmodify = "Unmodifiable";
+                // dataTypeLabel becomes metadata row 3, storageType row 5 (StorageType name) and
+                // modifiable row 6 (editability). Defaults hold for a null parameter.
+                var dataTypeLabel = "Unmodifiable";
+                var storageType = "None";
+                var modifiable = "Unmodifiable";
                 var typeId = string.Empty;
 
                 try
@@ -610,9 +610,9 @@ namespace LanvoRo.DynamicData.Services
                     if (pr != null)
                     {
                         // Spec (DataType) của Parameter
-                        var ids = pr.Definition.GetDataType();
-                        vColUnmodify = pr.StorageType.ToString();
-                        typeId = ids.TypeId;
+                        var spec = pr.Definition.GetDataType();
+                        storageType = pr.StorageType.ToString();
+                        typeId = spec.TypeId;
 
                         var isReadOnly = pr.IsReadOnly;
 
@@ -620,15 +620,15 @@ namespace LanvoRo.DynamicData.Services
                         if (isReadOnly)
                         {
                             // Ghi <Read Only> vào hàng DataType
-                            colUnmod = "<Read Only>";
-                            colUnmodify = "Unmodifiable";
+                            dataTypeLabel = "<Read Only>";
+                            modifiable = "Unmodifiable";
                             // continue still runs the finally block, so every parameter adds
                             // exactly one entry to each list, keeping them column-aligned.
                             continue;
                         }
 
                         // Kiểu Element Id
-                        if (vColUnmodify == StorageType.ElementId.ToString())
+                        if (storageType == StorageType.ElementId.ToString())
                         {
                             // Phát hiện đây có phải Type/Material/Category/Level... parameter
                             // bằng cách thử build mapping.
@@ -637,52 +637,52 @@ namespace LanvoRo.DynamicData.Services
                                 mappingItems != null && mappingItems.Count > 0)
                             {
                                 // Hàng 6: đánh dấu cột cho phép chọn giá trị bằng dropdown
-                                colUnmodify = MappingMark;
+                                modifiable = MappingMark;
 
                                 // Hàng 3: tham số tên Family/Type được ghi dạng Text
                                 var internalDef = pr.Definition as InternalDefinition;
                                 if (internalDef != null &&
                                     internalDef.BuiltInParameter == BuiltInParameter.SYMBOL_FAMILY_AND_TYPE_NAMES_PARAM)
                                 {
-                                    colUnmod = "Type Name (Text)";
+                                    dataTypeLabel = "Type Name (Text)";
                                 }
                                 else
                                 {
-                                    colUnmod = MappingMark;
+                                    dataTypeLabel = MappingMark;
                                 }
                             }
                             else
                             {
                                 // Không tìm được danh sách mapping từ Revit
-                                colUnmodify = "Unmodifiable";
-                                colUnmod = MappingMark;
+                                modifiable = "Unmodifiable";
+                                dataTypeLabel = MappingMark;
                             }
 
                             continue;
                         }
 
                         // Storage type khác ElementId (Double, Int, String...)
-                        if (vColUnmodify != StorageType.None.ToString())
-                            colUnmodify = "Modifiable";
+                        if (storageType != StorageType.None.ToString())
+                            modifiable = "Modifiable";
 
                         // Nếu parameter type sử dụng để fetch thông tin Parameter trên Type
                         if (indexOfTypePr.Contains(prList.IndexOf(pr)))
-                            colUnmodify = "Modifiable (Type)";
+                            modifiable = "Modifiable (Type)";
 
-                        colUnmod = LabelUtils.GetLabelForSpec(ids);
+                        dataTypeLabel = LabelUtils.GetLabelForSpec(spec);
                     }
                 }
                 catch
                 {
                     // Nếu lỗi gì đó trong lúc lấy Parameter metadata => đánh dấu unmodifiable
-                    colUnmodify = "Unmodifiable";
+                    modifiable = "Unmodifiable";
                     typeId = string.Empty;
                 }
                 finally
                 {
-                    columnIds.Add(colUnmod);            // Nhãn Spec (DataType)
-                    vStorageTypes.Add(vColUnmodify);    // StorageType (String, Int, Double, ElementId, None,...)
-                    colUnmodifies.Add(colUnmodify);     // Editable?
+                    dataTypeLabels.Add(dataTypeLabel);            // Nhãn Spec (DataType)
+                    storageTypes.Add(storageType);    // StorageType (String, Int, Double, ElementId, None,...)
+                    modifiableFlags.Add(modifiable);     // Editable?
                     typeIds.Add(typeId);                // TypeId của DataType
                 }
             }
@@ -703,16 +703,16 @@ namespace LanvoRo.DynamicData.Services
                 ws.Cell(2, i).Value = (columnParameterIds.ElementAtOrDefault(i - 1) ?? string.Empty);
 
                 // Row 3: Nhãn DataType (Spec của Parameter)
-                ws.Cell(3, i).Value = (columnIds.ElementAtOrDefault(i - 1) ?? string.Empty);
+                ws.Cell(3, i).Value = (dataTypeLabels.ElementAtOrDefault(i - 1) ?? string.Empty);
 
                 // Row 4: TypeId của DataType
                 ws.Cell(4, i).Value = (typeIds.ElementAtOrDefault(i - 1) ?? string.Empty);
 
                 // Row 5: StorageType (String, Int, Double, ElementId, None, ...)
-                ws.Cell(5, i).Value = (vStorageTypes.ElementAtOrDefault(i - 1) ?? string.Empty);
+                ws.Cell(5, i).Value = (storageTypes.ElementAtOrDefault(i - 1) ?? string.Empty);
 
                 // Row 6: Editable? (Modifiable/Unmodifiable/Modifiable(Type))
-                ws.Cell(6, i).Value = (colUnmodifies.ElementAtOrDefault(i - 1) ?? "Unmodifiable");
+                ws.Cell(6, i).Value = (modifiableFlags.ElementAtOrDefault(i - 1) ?? "Unmodifiable");
 
                 // Row 7: Unit (ForgeTypeId của Unit mà Revit sẽ hiểu)
                 var viewField = scheduleFields[i - 1];
@@ -795,10 +795,10 @@ namespace LanvoRo.DynamicData.Services
                 }
             }
 
-            var colorRow = 3;
+            var dataTypeRow = 3;
             // Hides metadata rows 1 to 7 except row 3 (DataType), which stays visible as a guide.
             for (var i = 1; i <= MetaNames.META_ROWS; i++)
-                if (i != colorRow)
+                if (i != dataTypeRow)
                     ws.Row(i).Hide();
 
             ws.Column(1).Hide();
@@ -806,7 +806,7 @@ namespace LanvoRo.DynamicData.Services
             // DataType TypeId and row 7 the unit, while these labels read "Unit" and "UnitId".
             ws.Cell(1, 1).Value = "LanvoRo";
             ws.Cell(2, 1).Value = "ParameterId";
-            ws.Cell(colorRow, 1).Value = "DataType";
+            ws.Cell(dataTypeRow, 1).Value = "DataType";
             ws.Cell(4, 1).Value = "Unit";
             ws.Cell(5, 1).Value = "StorageType";
             ws.Cell(6, 1).Value = "Modifiable?";
@@ -818,12 +818,12 @@ namespace LanvoRo.DynamicData.Services
             // Tô màu chữ cho Unmodifiable / Modifiable (Type) / cột dropdown
             for (var i = 2; i <= nColumns + 1; i++)
             {
-                var colUnmodify = ws.Cell(6, i).GetValue<string>();
-                if (colUnmodify == "Unmodifiable")
+                var modifiable = ws.Cell(6, i).GetValue<string>();
+                if (modifiable == "Unmodifiable")
                     ws.Range(1, i, endOfListRowsCount, i).Style.Font.FontColor = XLColor.Red;
-                else if (colUnmodify == "Modifiable (Type)")
+                else if (modifiable == "Modifiable (Type)")
                     ws.Range(1, i, endOfListRowsCount, i).Style.Font.FontColor = XLColor.Blue;
-                else if (colUnmodify == MappingMark)
+                else if (modifiable == MappingMark)
                     ws.Range(1, i, endOfListRowsCount, i).Style.Font.FontColor = XLColor.Purple;
             }
 
@@ -831,26 +831,26 @@ namespace LanvoRo.DynamicData.Services
             IXLRange valueOption = null;
             for (var i = 2; i <= nColumns + 1; i++)
             {
-                var dataSheet = ws.Cell(4, i).GetValue<string>();
-                var columnHeader = ws.Cell(3, i).GetValue<string>();
-                var colUnmodify = ws.Cell(6, i).GetValue<string>();
+                var typeIdText = ws.Cell(4, i).GetValue<string>();
+                var dataTypeLabel = ws.Cell(3, i).GetValue<string>();
+                var modifiable = ws.Cell(6, i).GetValue<string>();
                 // A column is boolean if its TypeId contains "bool" or its row 3 label is "Yes/No"
                 // or "Boolean".
-                var isBool = (!string.IsNullOrEmpty(dataSheet) &&
-                              dataSheet.IndexOf("bool", StringComparison.OrdinalIgnoreCase) >= 0) ||
-                             (!string.IsNullOrEmpty(columnHeader) &&
-                              (columnHeader.Equals("Yes/No", StringComparison.OrdinalIgnoreCase) ||
-                               columnHeader.Equals("Boolean", StringComparison.OrdinalIgnoreCase)));
+                var isBool = (!string.IsNullOrEmpty(typeIdText) &&
+                              typeIdText.IndexOf("bool", StringComparison.OrdinalIgnoreCase) >= 0) ||
+                             (!string.IsNullOrEmpty(dataTypeLabel) &&
+                              (dataTypeLabel.Equals("Yes/No", StringComparison.OrdinalIgnoreCase) ||
+                               dataTypeLabel.Equals("Boolean", StringComparison.OrdinalIgnoreCase)));
 
                 if (!isBool) continue;
 
                 if (valueSheet == null)
                 {
-                    var valWs = ws.Workbook;
+                    var wsBook = ws.Workbook;
                     const string valueSheetName = "ValueMapping";
-                    if (!valWs.Worksheets.TryGetWorksheet(valueSheetName, out valueSheet))
+                    if (!wsBook.Worksheets.TryGetWorksheet(valueSheetName, out valueSheet))
                     {
-                        valueSheet = valWs.Worksheets.Add(valueSheetName);
+                        valueSheet = wsBook.Worksheets.Add(valueSheetName);
                         valueSheet.Cell(1, 1).Value = "✔"; // YES
                         valueSheet.Cell(2, 1).Value = "✖"; // NO
                         valueSheet.Visibility = XLWorksheetVisibility.Hidden;
@@ -878,7 +878,7 @@ namespace LanvoRo.DynamicData.Services
                         .Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
                 // Nếu cột không Unmodifiable thì tô chữ tím và tạo dropdown
-                if (colUnmodify != "Unmodifiable")
+                if (modifiable != "Unmodifiable")
                 {
                     ws.Range(1, i, endOfListRowsCount, i).Style.Font.FontColor = XLColor.Purple;
 
@@ -1032,38 +1032,38 @@ namespace LanvoRo.DynamicData.Services
             var color = Color.LightCoral;
             var headerColor = ws.Range(ws.Cell(1, 1), ws.Cell(1, lastColumn));
             headerColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
-            var colCexColor = ws.Range(ws.Cell(1, 1), ws.Cell(lastRow, 1));
-            colCexColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var columnAColor = ws.Range(ws.Cell(1, 1), ws.Cell(lastRow, 1));
+            columnAColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Row 2: ParameterId
             color = Color.LightCoral;
-            var spTypeColor = ws.Range(ws.Cell(2, 2), ws.Cell(2, lastColumn));
-            spTypeColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var parameterIdColor = ws.Range(ws.Cell(2, 2), ws.Cell(2, lastColumn));
+            parameterIdColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Row 3: DataType
             color = Color.SteelBlue;
-            var spForgeTypeColor = ws.Range(ws.Cell(3, 2), ws.Cell(3, lastColumn));
-            spForgeTypeColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var dataTypeColor = ws.Range(ws.Cell(3, 2), ws.Cell(3, lastColumn));
+            dataTypeColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Row 4: Unit
             color = Color.LightGoldenrodYellow;
-            var vColUnmodifyColor = ws.Range(ws.Cell(4, 2), ws.Cell(4, lastColumn));
-            vColUnmodifyColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var unitColor = ws.Range(ws.Cell(4, 2), ws.Cell(4, lastColumn));
+            unitColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Row 5: StorageType
             color = Color.LightGreen;
-            var editColor = ws.Range(ws.Cell(5, 2), ws.Cell(5, lastColumn));
-            editColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var storageTypeColor = ws.Range(ws.Cell(5, 2), ws.Cell(5, lastColumn));
+            storageTypeColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Row 6: Modifiable?
             color = Color.LightPink;
-            var fColUnmodiColor = ws.Range(ws.Cell(6, 2), ws.Cell(6, lastColumn));
-            fColUnmodiColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var modifiableColor = ws.Range(ws.Cell(6, 2), ws.Cell(6, lastColumn));
+            modifiableColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Row metaRows: UnitId
             color = Color.LightSeaGreen;
-            var rowUniqueIdColor = ws.Range(ws.Cell(metaRows, 2), ws.Cell(metaRows, lastColumn));
-            rowUniqueIdColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
+            var unitIdColor = ws.Range(ws.Cell(metaRows, 2), ws.Cell(metaRows, lastColumn));
+            unitIdColor.Style.Fill.BackgroundColor = XLColor.FromColor(color);
 
             // Dòng ngay dưới metadata
             if (ws.Name != null)
@@ -1101,8 +1101,8 @@ namespace LanvoRo.DynamicData.Services
 
                 root.PathX = path;
 
-                var rootNew = Newtonsoft.Json.JsonConvert.SerializeObject(root, Newtonsoft.Json.Formatting.Indented);
-                File.WriteAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath, rootNew);
+                var settingJson = Newtonsoft.Json.JsonConvert.SerializeObject(root, Newtonsoft.Json.Formatting.Indented);
+                File.WriteAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath, settingJson);
             }
             catch (Exception)
             {
@@ -1122,8 +1122,8 @@ namespace LanvoRo.DynamicData.Services
             {
                 if (!File.Exists(AppConfig.Instance.Paths.DynamicDataSettingsPath)) return;
 
-                var extSet = File.ReadAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath);
-                var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<DynamicDataSettings>(extSet);
+                var settingJson = File.ReadAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath);
+                var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<DynamicDataSettings>(settingJson);
                 OutputPath = settings?.PathX;
             }
             catch (Exception)
@@ -1138,8 +1138,8 @@ namespace LanvoRo.DynamicData.Services
             {
                 // A missing or invalid settings file falls back to culture index 0 and no number
                 // formatting.
-                var excelStSe = File.ReadAllText(AppConfig.Instance.Paths.ExportExcelPath);
-                var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<ExcelSettings>(excelStSe);
+                var settingJson = File.ReadAllText(AppConfig.Instance.Paths.ExportExcelPath);
+                var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<ExcelSettings>(settingJson);
                 _cultureFormatIndex = settings?.CultureFormatIndex ?? 0;
                 _tryNumberFormat = settings?.TryNumberFormat ?? false;
             }
@@ -1153,8 +1153,8 @@ namespace LanvoRo.DynamicData.Services
         private bool ChooseOutputPath(string fileName)
         {
             var bsPath = new BrownSavePath();
-            var output = bsPath.BrownSavePathX(false, fileName);
-            if (!output)
+            var picked = bsPath.BrownSavePathX(false, fileName);
+            if (!picked)
                 return false;
 
             // PathX is the static value set by BrownSavePath after the user picks a file.
