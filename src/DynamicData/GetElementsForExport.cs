@@ -51,10 +51,10 @@ public class GetElementsForExport
         else
         {
             // Check having more than one category
-            var count = elems.Select(ele => ele.Category.Id.Value).Distinct().ToList();
+            var categoryIds = elems.Select(ele => ele.Category.Id.Value).Distinct().ToList();
 
             // multiCat is reported for schedules whose elements come from more than one category.
-            if (count.Count > 1) multiCat = true;
+            if (categoryIds.Count > 1) multiCat = true;
         }
 
         // The temporary id column is tried first because it reads every row in one pass; any doubt
@@ -103,7 +103,7 @@ public class GetElementsForExport
         ProcessBarWindow progressBar = new();
 
         var Ids = new List<string>();
-        var unDeletableAspects = new List<string>();
+        var rowNames = new List<string>();
 
         // For fast access inside the loop
         var elementIds = elems.Select(el => el.Id.Value.ToString()).ToList();
@@ -174,7 +174,7 @@ public class GetElementsForExport
                         else
                         {
                             Ids.Add(string.Empty);
-                            unDeletableAspects.Add("(CAN'T DETECT!)");
+                            rowNames.Add("(CAN'T DETECT!)");
                         }
 
                         t.RollBack();
@@ -197,7 +197,7 @@ public class GetElementsForExport
                     if (!extraIdsList.Any())
                     {
                         Ids.Add(string.Empty);
-                        unDeletableAspects.Add("(CAN'T DETECT!)");
+                        rowNames.Add("(CAN'T DETECT!)");
 
                         t.RollBack();
                         continue;
@@ -212,7 +212,7 @@ public class GetElementsForExport
                         if (elementNames.TryGetValue(id, out var name)) names.Add("(" + id + ")-" + name);
                         else names.Add("(" + id + ")-UNKNOWN");
                     }
-                    unDeletableAspects.Add(string.Join("|", names));
+                    rowNames.Add(string.Join("|", names));
 
                     t.RollBack();
 
@@ -225,7 +225,7 @@ public class GetElementsForExport
             if (progressBar.IsCancellationRequested)
             {
                 Ids.Clear();
-                unDeletableAspects.Clear();
+                rowNames.Clear();
             }
             else
             {
@@ -238,7 +238,7 @@ public class GetElementsForExport
             MyMsgBox.Show(ex.ToString(), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
             // A partial mapping would misalign rows, so the caller gets empty lists, as on cancel.
             Ids.Clear();
-            unDeletableAspects.Clear();
+            rowNames.Clear();
         }
         finally
         {
@@ -246,7 +246,7 @@ public class GetElementsForExport
             catch { }
         }
 
-        return (Ids, unDeletableAspects);
+        return (Ids, rowNames);
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ namespace LanvoRo.DynamicData
         private void LoopBackground(Document doc)
         {
             var fi = new FileInfo(_pathX);
-            var timeLasttime = fi.LastWriteTime;
+            var lastWriteTime = fi.LastWriteTime;
 
 
             string tempFileCreated = null;
@@ -127,12 +127,12 @@ namespace LanvoRo.DynamicData
                     Thread.Sleep(checkInterval);
                     fi.Refresh();
 
-                    if (fi.LastWriteTime != timeLasttime)
+                    if (fi.LastWriteTime != lastWriteTime)
                     {
                         var success = ImportExcel(doc, _pathX, ref tempFileCreated);
                         // Recording the new write time, whatever the result, stops the same saved
                         // version from being imported twice while the file stays open.
-                        timeLasttime = fi.LastWriteTime;
+                        lastWriteTime = fi.LastWriteTime;
 
                         if (!success)
                         {
@@ -200,11 +200,11 @@ namespace LanvoRo.DynamicData
                     var nCol = 0;
                     var nRow = 0;
 
-                    var rangeIsMissing = wsExport.RangeUsed();
-                    if (rangeIsMissing != null)
+                    var usedRange = wsExport.RangeUsed();
+                    if (usedRange != null)
                     {
-                        nCol = rangeIsMissing.ColumnCount();
-                        nRow = rangeIsMissing.RowCount();
+                        nCol = usedRange.ColumnCount();
+                        nRow = usedRange.RowCount();
                     }
                     else return false;
 

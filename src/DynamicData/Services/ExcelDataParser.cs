@@ -192,8 +192,8 @@ namespace LanvoRo.DynamicData.Services
 
             // The Id sheet is read at the same row number as the data sheet, so both sheets must
             // keep their rows aligned.
-            var rowtValues = idSheet.Row(rowIndex);
-            var lastCell = rowtValues.LastCellUsed();
+            var idRow = idSheet.Row(rowIndex);
+            var lastCell = idRow.LastCellUsed();
             if (lastCell == null) return elementIds;
 
             // Gather text from all used cells in this row

@@ -45,11 +45,11 @@ namespace LanvoRo.DynamicData.Services
                 .Where(element => !(element is RevitLinkInstance))
                 .ToList();
 
-            int gcount = definition.GetSortGroupFieldCount();
+            int sortGroupCount = definition.GetSortGroupFieldCount();
 
             if (definition.IsKeySchedule)
             {
-                if (gcount == 1)
+                if (sortGroupCount == 1)
                 {
                     // Digit runs are padded to 10 places so names sort numerically, e.g. "Room 9"
                     // becomes "Room 0000000009" and so sorts before "Room 0000000010".
@@ -75,11 +75,11 @@ namespace LanvoRo.DynamicData.Services
 
             // Itemized with no sort/group fields: the collector order is taken as the row order,
             // one id per row.
-            if (definition.IsItemized && gcount == 0)
+            if (definition.IsItemized && sortGroupCount == 0)
             {
                 elemsIdStr.AddRange(elems.Select(e => e.Id.Value.ToString()));
             }
-            else if (definition.IsItemized && gcount != 0)
+            else if (definition.IsItemized && sortGroupCount != 0)
             {
                 // Fields that cannot be read as parameters fall back to the slow row-deletion
                 // method, since local sorting could not reproduce the schedule's order.
@@ -87,11 +87,11 @@ namespace LanvoRo.DynamicData.Services
                     return GetElementInScheduleByDel(elems, ref unDeletedRows);
 
                 // A key schedule sorted on its one field keeps the natural name order set above.
-                if (!definition.IsKeySchedule || gcount != 1)
+                if (!definition.IsKeySchedule || sortGroupCount != 1)
                     elems = SortElementsBySortGroupFields(definition, elems);
                 elemsIdStr.AddRange(elems.Select(e => e.Id.Value.ToString()));
             }
-            else if (!definition.IsItemized && gcount != 0)
+            else if (!definition.IsItemized && sortGroupCount != 0)
             {
                 if (!CanSortLocally(definition))
                     return GetElementInScheduleByDel(elems, ref unDeletedRows);
@@ -518,11 +518,11 @@ namespace LanvoRo.DynamicData.Services
 
                             // Ids missing after the removal are the elements that row represented;
                             // several ids mean a grouped row.
-                            List<string> compositeKeys = idElems
+                            List<string> removedIds = idElems
                                 .Where(id => !remainIds.Contains(id))
                                 .ToList();
                             // Khong xoa duoc nhung moi element deu xuat hien o chu khac
-                            if (!compositeKeys.Any())
+                            if (!removedIds.Any())
                             {
                                 result.Add(string.Empty);
                                 // Rolled back before continue so the model is unchanged; the using
@@ -531,7 +531,7 @@ namespace LanvoRo.DynamicData.Services
                                 continue;
                             }
 
-                            result.Add(string.Join("|", compositeKeys));
+                            result.Add(string.Join("|", removedIds));
                             trans.RollBack();
                         }
                     }
