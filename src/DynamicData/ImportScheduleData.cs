@@ -245,7 +245,7 @@ namespace LanvoRo.DynamicData
                     var totalDataRows = Math.Max(0, nRow - (firstDataRow - 1));
                     // The maximum never drops below 1, so the percent division further down never
                     // divides by zero.
-                    subProcessBarWindow.ProgressWindow.Maximum = totalDataRows > 0 ? totalDataRows : 1;
+                    subProcessBarWindow.MainProgressBar.Maximum = totalDataRows > 0 ? totalDataRows : 1;
                     var rowCounter = 0;
 
                     // Create Transaction
@@ -267,8 +267,8 @@ namespace LanvoRo.DynamicData
                             {
                                 subProcessBarWindow.Dispatcher.Invoke(() =>
                                 {
-                                    subProcessBarWindow.Percent.Text = "Starting transaction...";
-                                    subProcessBarWindow.Percent2.Text = $"Revit is processing the commit '{i}/{nRow}'. Please wait...";
+                                    subProcessBarWindow.MainProgressText.Text = "Starting transaction...";
+                                    subProcessBarWindow.SubProgressText.Text = $"Revit is processing the commit '{i}/{nRow}'. Please wait...";
                                 }, DispatcherPriority.Background);
                             }
 
@@ -279,11 +279,11 @@ namespace LanvoRo.DynamicData
                                 var currentRow = i - (firstDataRow - 1);
                                 subProcessBarWindow.Dispatcher.Invoke(() =>
                                 {
-                                    var progressPercent = subProcessBarWindow.ProgressWindow.Maximum > 0
-                                        ? Math.Round((rowCounter / subProcessBarWindow.ProgressWindow.Maximum) * 100)
+                                    var progressPercent = subProcessBarWindow.MainProgressBar.Maximum > 0
+                                        ? Math.Round((rowCounter / subProcessBarWindow.MainProgressBar.Maximum) * 100)
                                         : 100;
-                                    subProcessBarWindow.Percent.Text = $"{progressPercent}% | Row {currentRow}";
-                                    subProcessBarWindow.ProgressWindow.Value = rowCounter;
+                                    subProcessBarWindow.MainProgressText.Text = $"{progressPercent}% | Row {currentRow}";
+                                    subProcessBarWindow.MainProgressBar.Value = rowCounter;
                                 }, DispatcherPriority.Background);
                             }
 
@@ -308,7 +308,7 @@ namespace LanvoRo.DynamicData
                                 cellData[columnIndex] = excelCell.GetFormattedString(null);
                             }
 
-                            subProcessBarWindow.ProgressWindow2.Maximum = elementIds.Count > 0 ? elementIds.Count : 1;
+                            subProcessBarWindow.SubProgressBar.Maximum = elementIds.Count > 0 ? elementIds.Count : 1;
                             var elementCounter = 0;
                             // This is reset for each row. After a type is duplicated for the row,
                             // the later elements of that row write their type parameters to the
@@ -334,11 +334,11 @@ namespace LanvoRo.DynamicData
                                     var elementName = element.Name ?? "Unknown";
                                     subProcessBarWindow.Dispatcher.Invoke(() =>
                                     {
-                                        var progressPercent = subProcessBarWindow.ProgressWindow2.Maximum > 0
-                                            ? Math.Round((elementCounter / subProcessBarWindow.ProgressWindow2.Maximum) * 100)
+                                        var progressPercent = subProcessBarWindow.SubProgressBar.Maximum > 0
+                                            ? Math.Round((elementCounter / subProcessBarWindow.SubProgressBar.Maximum) * 100)
                                             : 100;
-                                        subProcessBarWindow.Percent2.Text = $"{progressPercent}% | {elementName}";
-                                        subProcessBarWindow.ProgressWindow2.Value = elementCounter;
+                                        subProcessBarWindow.SubProgressText.Text = $"{progressPercent}% | {elementName}";
+                                        subProcessBarWindow.SubProgressBar.Value = elementCounter;
                                     }, DispatcherPriority.Background);
                                 }
 
@@ -844,8 +844,8 @@ namespace LanvoRo.DynamicData
 
             subProcessBarWindow.Dispatcher.Invoke(() =>
             {
-                subProcessBarWindow.ProgressWindow2.Maximum = totalGroups > 0 ? totalGroups : 1;
-                subProcessBarWindow.Percent.Text = "Regrouping elements...";
+                subProcessBarWindow.SubProgressBar.Maximum = totalGroups > 0 ? totalGroups : 1;
+                subProcessBarWindow.MainProgressText.Text = "Regrouping elements...";
             }, DispatcherPriority.Background);
 
             using (var regroupTrans = new Transaction(doc, "Regroup chunk"))
@@ -865,8 +865,8 @@ namespace LanvoRo.DynamicData
                             var progressPercent = totalGroups > 0
                                 ? Math.Round((double)groupCounter / totalGroups * 100)
                                 : 100;
-                            subProcessBarWindow.Percent2.Text = $"{progressPercent}% | Group: {gInfo.GroupTypeName}";
-                            subProcessBarWindow.ProgressWindow2.Value = groupCounter;
+                            subProcessBarWindow.SubProgressText.Text = $"{progressPercent}% | Group: {gInfo.GroupTypeName}";
+                            subProcessBarWindow.SubProgressBar.Value = groupCounter;
                         }, DispatcherPriority.Background);
                     }
 

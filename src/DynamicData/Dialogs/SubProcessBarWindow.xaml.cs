@@ -22,8 +22,8 @@ namespace LanvoRo.DynamicData.Dialogs
 
         private void SetupLanguage()
         {
-            Percent.Text = TranslationManager.Translate("Import_Note", "Note:");
-            Percent2.Text = TranslationManager.Translate("Import_ScheduleLinkWarning", "Only imports data that was exported with the 'Schedule Link' command");
+            MainProgressText.Text = TranslationManager.Translate("Import_Note", "Note:");
+            SubProgressText.Text = TranslationManager.Translate("Import_ScheduleLinkWarning", "Only imports data that was exported with the 'Schedule Link' command");
         }
 
         /// <summary>

@@ -232,7 +232,7 @@ public class ImportScheduleData
             int totalRows = importRows.Count;
             // A zero maximum would make the percent calculation meaningless, so at least 1 is
             // used.
-            subProgressBar.ProgressWindow.Maximum = totalRows > 0 ? totalRows : 1;
+            subProgressBar.MainProgressBar.Maximum = totalRows > 0 ? totalRows : 1;
             int currentRow = 0;
 
             foreach (var row in importRows)
@@ -247,11 +247,11 @@ public class ImportScheduleData
                     int currentRowCapture = currentRow;
                     subProgressBar.Dispatcher.Invoke(() =>
                     {
-                        double progressPercent = subProgressBar.ProgressWindow.Maximum > 0
-                            ? Math.Round((currentRowCapture / subProgressBar.ProgressWindow.Maximum) * 100)
+                        double progressPercent = subProgressBar.MainProgressBar.Maximum > 0
+                            ? Math.Round((currentRowCapture / subProgressBar.MainProgressBar.Maximum) * 100)
                             : 100;
-                        subProgressBar.Percent.Text = $"{progressPercent}% | Row {currentRowCapture}";
-                        subProgressBar.ProgressWindow.Value = currentRowCapture;
+                        subProgressBar.MainProgressText.Text = $"{progressPercent}% | Row {currentRowCapture}";
+                        subProgressBar.MainProgressBar.Value = currentRowCapture;
                     }, System.Windows.Threading.DispatcherPriority.Background);
                 }
 
@@ -263,7 +263,7 @@ public class ImportScheduleData
                 string[] cellValues = row.CellValues;
 
                 // Nested progress: element count
-                subProgressBar.ProgressWindow2.Maximum = elementIds.Count > 0 ? elementIds.Count : 1;
+                subProgressBar.SubProgressBar.Maximum = elementIds.Count > 0 ? elementIds.Count : 1;
                 int elementCounter = 0;
 
                 foreach (var id in elementIds)
@@ -286,11 +286,11 @@ public class ImportScheduleData
                         string elementName = element.Name ?? "Unknown";
                         subProgressBar.Dispatcher.Invoke(() =>
                         {
-                            double progressPercent = subProgressBar.ProgressWindow2.Maximum > 0
-                                ? Math.Round((elementCounter / subProgressBar.ProgressWindow2.Maximum) * 100)
+                            double progressPercent = subProgressBar.SubProgressBar.Maximum > 0
+                                ? Math.Round((elementCounter / subProgressBar.SubProgressBar.Maximum) * 100)
                                 : 100;
-                            subProgressBar.Percent2.Text = $"{progressPercent}% | {elementName}";
-                            subProgressBar.ProgressWindow2.Value = elementCounter;
+                            subProgressBar.SubProgressText.Text = $"{progressPercent}% | {elementName}";
+                            subProgressBar.SubProgressBar.Value = elementCounter;
                         }, System.Windows.Threading.DispatcherPriority.Background);
                     }
 
