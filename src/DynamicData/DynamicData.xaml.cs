@@ -82,9 +82,9 @@ namespace LanvoRo.DynamicData
                     match =>
                         match.Value.PadLeft(10, '0'))).ToList();
 
-            foreach (var storageDataView in AllScheduleViews)
+            foreach (var schedule in AllScheduleViews)
             {
-                var extension = new ViewScheduleExtension(storageDataView);
+                var extension = new ViewScheduleExtension(schedule);
                 AllViewsExtension.Add(extension);
             }
 
@@ -239,8 +239,8 @@ namespace LanvoRo.DynamicData
         {
             var saveExcelFile = new SaveFileDialog();
             // Browsing starts in the FQUL subfolder of the user's temp folder.
-            var excelPath1 = Path.GetTempPath() + "\\FQUL";
-            saveExcelFile.InitialDirectory = Path.GetFullPath(excelPath1);
+            var initialFolder = Path.GetTempPath() + "\\FQUL";
+            saveExcelFile.InitialDirectory = Path.GetFullPath(initialFolder);
             saveExcelFile.Title = "Import Excel Files";
             // A SaveFileDialog is used as an open dialog here: CheckFileExists forces the user to
             // pick an existing file, and OverwritePrompt is turned off so picking one raises no
@@ -353,10 +353,9 @@ namespace LanvoRo.DynamicData
         private void ReadJson()
         {
             var json = File.ReadAllText(AppConfig.Instance.Paths.DynamicDataSettingsPath);
-            var tabCheck = new DynamicDataSettings();
             // A file whose content is the JSON literal null gives a null tabCheck. The dereference
             // below then throws, and the constructor's catch handles it.
-            tabCheck = _settings = JsonConvert.DeserializeObject<DynamicDataSettings>(json);
+            var tabCheck = _settings = JsonConvert.DeserializeObject<DynamicDataSettings>(json);
 
 
             TabItem1.IsSelected = tabCheck.TabCheck1;
@@ -488,7 +487,7 @@ namespace LanvoRo.DynamicData
             {
                 // The import runs from its constructor. The instance is not used after that, and
                 // it runs only when the export reported success.
-                var import = new ImportScheduleData(uIApp, isExportSuccess);
+                new ImportScheduleData(uIApp, isExportSuccess);
             }
 
             new PluginActivityService(uIApp, "DynamicData-Sync");
