@@ -25,7 +25,7 @@ namespace LanvoRo.ParameterFormula
     /// </summary>
     public class ExportParameterFormula
     {
-        private string _pathX;
+        private string _excelPath;
         private const string LanvoRoFa = "LanvoRoFa";
 
         public ExportParameterFormula(UIDocument uidoc)
@@ -98,13 +98,13 @@ namespace LanvoRo.ParameterFormula
                 return;
             }
 
-            _pathX = BrownSavePath.PathX;
+            _excelPath = BrownSavePath.PathX;
             // An existing file that another program holds open would make SaveAs fail, so the user
             // is asked to close it first.
-            if (File.Exists(_pathX))
-                if (IsFileInUseCmd.IsFileInUse(_pathX))
+            if (File.Exists(_excelPath))
+                if (IsFileInUseCmd.IsFileInUse(_excelPath))
                 {
-                    Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _pathX),
+                    Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _excelPath),
                         "LanvoRo Notification!");
                     if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                     return;
@@ -120,7 +120,7 @@ namespace LanvoRo.ParameterFormula
                 famDocs.ForEach(document => document.Close(false));
             }
 
-            Process.Start(ProcessStartWindows.GetExplorerExe(), _pathX);
+            Process.Start(ProcessStartWindows.GetExplorerExe(), _excelPath);
 
         }
         private void ExportParameters(List<ParameterExtension> parameterExtensions, List<Document> famDocs, List<ElementId> symbolIds)
@@ -287,7 +287,7 @@ namespace LanvoRo.ParameterFormula
             // closes the family documents.
             try
             {
-                workbook.SaveAs(_pathX);
+                workbook.SaveAs(_excelPath);
             }
             catch (Exception e)
             {

@@ -24,14 +24,14 @@ public class ImportParameterFormula
 
     public ImportParameterFormula(Document doc)
     {
-        var pathX = BrownSavePath.BrownExcelPath();
+        var excelPath = BrownSavePath.BrownExcelPath();
         // A cancelled dialog gives no path: nothing to import.
-        if (string.IsNullOrEmpty(pathX)) return;
+        if (string.IsNullOrEmpty(excelPath)) return;
         try
         {
             // A false result means the import stopped early with nothing saved to the workbook;
             // the reason has already been shown.
-            var complete = ImportParameterFormula_Load(doc, pathX, out var loadFamilies);
+            var complete = ImportParameterFormula_Load(doc, excelPath, out var loadFamilies);
             if (!complete)
             {
                 MyMsgBox.Show(TranslationManager.Translate("Msg_LoadCancelled", "Load cancelled!"), "LanvoRo Notification!");
@@ -55,10 +55,10 @@ public class ImportParameterFormula
     /// run in every family before any formula, because formulas are looked up by the new name.
     /// Returns true only after the workbook is saved.
     /// </summary>
-    private bool ImportParameterFormula_Load(Document doc, string pathX, out List<Family> loadFamilies)
+    private bool ImportParameterFormula_Load(Document doc, string excelPath, out List<Family> loadFamilies)
     {
         loadFamilies = [];
-        var fileInfo = new FileInfo(pathX);
+        var fileInfo = new FileInfo(excelPath);
         var fullPath = fileInfo.FullName;
         // Checked before opening because the workbook is saved back at the end; that save would
         // fail while another program holds the file.

@@ -22,7 +22,7 @@ namespace LanvoRo.ParameterFormula.Services
         /// This is the output path. It is set either from the caller's path or from the save
         /// dialog, before ExportParameters uses it.
         /// </summary>
-        private string _pathX = null;
+        private string _excelPath = null;
         private const string LanvoRoFa = "LanvoRoFa";
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace LanvoRo.ParameterFormula.Services
                 // With an explicit path a family document is exported without the save dialog; a
                 // project document takes its families from the elements below.
                 famDocs.Add(doc);
-                _pathX = customExcelPath;
+                _excelPath = customExcelPath;
                 canIgo = true;
             }
             else if (doc.IsFamilyDocument)
@@ -137,7 +137,7 @@ namespace LanvoRo.ParameterFormula.Services
 
                 if (!string.IsNullOrEmpty(customExcelPath))
                 {
-                    _pathX = customExcelPath;
+                    _excelPath = customExcelPath;
                     canIgo = true;
                 }
                 else if (famDocs.Count == 1)
@@ -160,15 +160,15 @@ namespace LanvoRo.ParameterFormula.Services
 
             if (string.IsNullOrEmpty(customExcelPath))
             {
-                _pathX = BrownSavePath.PathX;
+                _excelPath = BrownSavePath.PathX;
             }
             // An existing file that another process holds open would make SaveAs fail, so the
             // check is made up front with a clearer message.
-            if (File.Exists(_pathX))
+            if (File.Exists(_excelPath))
             {
-                if (_pathX.IsFileInUse())
+                if (_excelPath.IsFileInUse())
                 {
-                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _pathX), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
+                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _excelPath), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
                     if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                     return;
                 }
@@ -185,13 +185,13 @@ namespace LanvoRo.ParameterFormula.Services
             }
 
             // Explorer receives the file path as its argument.
-            Process.Start(ProcessStartWindows.GetExplorerExe(), _pathX);
+            Process.Start(ProcessStartWindows.GetExplorerExe(), _excelPath);
         }
 
         /// <summary>
         /// Builds the workbook. The sheets are the main sheet, hidden _Metadata, hidden GroupList
         /// and hidden _ElementMapping, plus "Family Types" when the first document has types. The
-        /// workbook is then saved to _pathX. A save failure is shown to the user and not rethrown.
+        /// workbook is then saved to _excelPath. A save failure is shown to the user and not rethrown.
         /// </summary>
         private void ExportParameters(List<ParameterExtension> parameterExtensions, List<Document> famDocs, List<ElementId> symbolIds)
         {
@@ -738,7 +738,7 @@ namespace LanvoRo.ParameterFormula.Services
             workbook.AddLanvoroInfo();
             try
             {
-                workbook.SaveAs(_pathX);
+                workbook.SaveAs(_excelPath);
             }
             catch (Exception exception)
             {
