@@ -63,7 +63,7 @@ namespace LanvoRo.ParameterFormula.Services
             List<Document> famDocs = new List<Document>();
             List<FamilySymbol> familySymbols = new List<FamilySymbol>();
             List<ElementId> familySymbolIds = new List<ElementId>();
-            bool canIgo = false;
+            bool canExport = false;
 
             if (!string.IsNullOrEmpty(customExcelPath) && doc.IsFamilyDocument)
             {
@@ -71,12 +71,12 @@ namespace LanvoRo.ParameterFormula.Services
                 // project document takes its families from the elements below.
                 famDocs.Add(doc);
                 _excelPath = customExcelPath;
-                canIgo = true;
+                canExport = true;
             }
             else if (doc.IsFamilyDocument)
             {
                 famDocs.Add(doc);
-                canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{Path.GetFileNameWithoutExtension(doc.Title)}_data");
+                canExport = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{Path.GetFileNameWithoutExtension(doc.Title)}_data");
             }
             else
             {
@@ -138,21 +138,21 @@ namespace LanvoRo.ParameterFormula.Services
                 if (!string.IsNullOrEmpty(customExcelPath))
                 {
                     _excelPath = customExcelPath;
-                    canIgo = true;
+                    canExport = true;
                 }
                 else if (famDocs.Count == 1)
                 {
-                    canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{famDocs.First().Title}_data");
+                    canExport = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"{famDocs.First().Title}_data");
                 }
                 else
                 {
-                    canIgo = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"Multi_fam_({doc.Title})_data");
+                    canExport = new BrownSavePath().BrownSavePathX(familyFile: false, fileName: $"Multi_fam_({doc.Title})_data");
                 }
             }
 
             // A cancelled save dialog stops everything before any family documents are read; the
             // documents already opened by EditFamily are closed unsaved.
-            if (!canIgo)
+            if (!canExport)
             {
                 if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                 return;
@@ -840,7 +840,7 @@ namespace LanvoRo.ParameterFormula.Services
             // Only parameters whose name exists in every family document are kept. DistinctBy then
             // keeps the first document's FamilyParameter for each name. With one document this is
             // simply all of its parameters.
-            List<FamilyParameter> fa_prList = nestedPrList
+            List<FamilyParameter> familyParameters = nestedPrList
                 .SelectMany(list => list)
                 .Where(pr => nestedPrList.TrueForAll(list => list.Select(prc => prc.Definition.Name).Contains(pr.Definition.Name)))
                 .DistinctBy(pr => pr.Definition.Name)
@@ -849,7 +849,7 @@ namespace LanvoRo.ParameterFormula.Services
             var primaryFamDoc = famDocs.FirstOrDefault();
             // Every extension is built against the first document, even when several families were
             // gathered.
-            fa_prList.ForEach(pr => parameterExtensions.Add(new ParameterExtension(pr, primaryFamDoc)));
+            familyParameters.ForEach(pr => parameterExtensions.Add(new ParameterExtension(pr, primaryFamDoc)));
             return SortPrExtensions(parameterExtensions);
         }
 
