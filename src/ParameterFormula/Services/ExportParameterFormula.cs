@@ -348,8 +348,8 @@ namespace LanvoRo.ParameterFormula.Services
 
                     // The row height comes from the longer of the value and the formula text,
                     // using the same estimate as the width clamp below.
-                    double rowHeightPx = CalculateRowHeight(pr.PrValue, pr.PrFormula);
-                    worksheet.Row(currentRow).Height = rowHeightPx;
+                    double rowHeight = CalculateRowHeight(pr.PrValue, pr.PrFormula);
+                    worksheet.Row(currentRow).Height = rowHeight;
 
                     var rowBgColor = globalDataIndex % 2 == 0 ? System.Drawing.Color.FromArgb(248, 250, 252) : System.Drawing.Color.White;
 
@@ -531,19 +531,19 @@ namespace LanvoRo.ParameterFormula.Services
             worksheet.Columns().AdjustToContents();
 
             // Apply width constraints to Value/Formula columns (6 and 7)
-            double minPxWidth = 25;
-            double maxPxWidth = 50;
+            double minColumnWidth = 25;
+            double maxColumnWidth = 50;
 
             foreach (int colNum in new[] { 6, 7 })
             {
                 var col = worksheet.Column(colNum);
-                if (col.Width > maxPxWidth)
+                if (col.Width > maxColumnWidth)
                 {
-                    col.Width = maxPxWidth;
+                    col.Width = maxColumnWidth;
                 }
-                else if (col.Width < minPxWidth)
+                else if (col.Width < minColumnWidth)
                 {
-                    col.Width = minPxWidth;
+                    col.Width = minColumnWidth;
                 }
                 col.Style.Alignment.WrapText = true;
             }
