@@ -271,13 +271,13 @@ namespace LanvoRo.ParameterFormula
             ws.Column(8).Hide();
             // The legend comment is attached to the blank row between parameters and families, in
             // the last used column.
-            var commentCell = GetStatusCell(ws.Cell(firstFamRow, ws.Columns().Count()));
-            commentCell.SetAuthor(LanvoRoFa);
-            commentCell.AddSignature();
-            commentCell.AddText(TranslationManager.Translate("Excel_CommentLegend",
+            var comment = CreateCellComment(ws.Cell(firstFamRow, ws.Columns().Count()));
+            comment.SetAuthor(LanvoRoFa);
+            comment.AddSignature();
+            comment.AddText(TranslationManager.Translate("Excel_CommentLegend",
                 "Blue font: can change parameter name\nRed & Green font: can't change value\nLight blue background: can change formula\nLight red background: can't change formula"));
-            commentCell.AddNewLine();
-            commentCell.Visible = true;
+            comment.AddNewLine();
+            comment.Visible = true;
             var c = System.Drawing.Color.Orange;
             ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Fill.BackgroundColor = XLColor.FromColor(c);
             ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Font.Bold = true;
@@ -334,7 +334,7 @@ namespace LanvoRo.ParameterFormula
                     .ThenByDescending(ex => ex.ReadOnly)
                     .ToList());
         }
-        internal static IXLComment GetStatusCell(IXLCell cell)
+        internal static IXLComment CreateCellComment(IXLCell cell)
         {
             return cell.CreateComment();
         }
