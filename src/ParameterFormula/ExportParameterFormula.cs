@@ -278,8 +278,7 @@ namespace LanvoRo.ParameterFormula
                 "Blue font: can change parameter name\nRed & Green font: can't change value\nLight blue background: can change formula\nLight red background: can't change formula"));
             comment.AddNewLine();
             comment.Visible = true;
-            var c = System.Drawing.Color.Orange;
-            ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Fill.BackgroundColor = XLColor.FromColor(c);
+            ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Fill.BackgroundColor = XLColor.FromColor(System.Drawing.Color.Orange);
             ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Font.Bold = true;
 
             ExcelStyle.AddLanvoroInfo(workbook);
@@ -318,9 +317,7 @@ namespace LanvoRo.ParameterFormula
                 ?.DistinctBy(pr => pr.Definition.Name)?.ToList();
 
             listPr.ForEach(pr => parameterExtensions.Add(new ParameterExtension(pr)));
-            var sortPrExtensions = SortPrExtensions(parameterExtensions);
-
-            return sortPrExtensions;
+            return SortPrExtensions(parameterExtensions);
         }
 
         private static List<ParameterExtension> SortPrExtensions(List<ParameterExtension> prExtensions)
