@@ -70,8 +70,8 @@ public class ImportParameterFormula
 
         using var wb = new XLWorkbook(fullPath);
         var ws = wb.Worksheet(1);
-        var isFa = ws.Cell(1, 1).Value.ToString();
-        if (isFa != LanvoRoFa)
+        var marker = ws.Cell(1, 1).Value.ToString();
+        if (marker != LanvoRoFa)
         {
             MyMsgBox.Show(TranslationManager.Translate("Msg_ExportParametersOnly", "Only Excel files exported using the Export Parameters command can be imported!"), "LanvoRo Notification!");
             return false;
@@ -99,17 +99,17 @@ public class ImportParameterFormula
             {
                 // Always reads the first family row, so the error message names that family
                 // whatever row failed.
-                var colorC5 = ws.Cell(dataRow + 1, colFa).Value.ToString();
+                var familyTitle = ws.Cell(dataRow + 1, colFa).Value.ToString();
                 // Column 7 of a family row holds the symbol id. It is empty when the sheet came
                 // from a family document, which is why a blank here is reported as the wrong
                 // family.
-                var colorD5 = ws.Cell(dataRow + i, typeExParameter).Value.ToString();
-                if (string.IsNullOrEmpty(colorD5))
+                var symbolIdText = ws.Cell(dataRow + i, typeExParameter).Value.ToString();
+                if (string.IsNullOrEmpty(symbolIdText))
                 {
-                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), colorC5), "LanvoRo Notification!");
+                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), familyTitle), "LanvoRo Notification!");
                     return false;
                 }
-                var symbolId = new ElementId(long.Parse(colorD5));
+                var symbolId = new ElementId(long.Parse(symbolIdText));
                 var symbol = doc.GetElement(symbolId) as FamilySymbol;
                 faSymbols.Add(symbol);
             }
@@ -120,11 +120,11 @@ public class ImportParameterFormula
         }
         else
         {
-            var colorC5 = ws.Cell(dataRow + 1, colFa).Value.ToString();
+            var familyTitle = ws.Cell(dataRow + 1, colFa).Value.ToString();
 
-            if (!colorC5.Equals(doc.Title))
+            if (!familyTitle.Equals(doc.Title))
             {
-                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), colorC5), "LanvoRo Notification!");
+                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), familyTitle), "LanvoRo Notification!");
                 return false;
             }
 
@@ -143,27 +143,27 @@ public class ImportParameterFormula
                     tx.Start("Add Loaded Pr");
                     for (var i = 1; i <= nPr; i++)
                     {
-                        var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                        var newName = ws.Cell(i + readPara, 1).Value.ToString();
                         // Column 7 holds the parameter's current name and column 1 the wanted one.
                         // Failed rows are kept in rePara so their old name is not overwritten in the
                         // workbook.
-                        var colBi = ws.Cell(i + readPara, 7).Value.ToString();
-                        var fParameter = faMt.get_Parameter(colBi);
-                        if (string.IsNullOrEmpty(colA))
+                        var currentName = ws.Cell(i + readPara, 7).Value.ToString();
+                        var fParameter = faMt.get_Parameter(currentName);
+                        if (string.IsNullOrEmpty(newName))
                         {
-                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), colBi), "LanvoRo Notification!");
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), currentName), "LanvoRo Notification!");
                             rePara.Add(i);
                         }
                         else
                         {
-                            if (colBi != colA)
+                            if (currentName != newName)
                                 try
                                 {
-                                    faMt.RenameParameter(fParameter, colA);
+                                    faMt.RenameParameter(fParameter, newName);
                                 }
                                 catch (Exception ex)
                                 {
-                                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), colBi, ex.Message), "LanvoRo Notification!");
+                                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), currentName, ex.Message), "LanvoRo Notification!");
                                     rePara.Add(i);
                                 }
                         }
@@ -186,16 +186,16 @@ public class ImportParameterFormula
                 tx.SetFailureHandlingOptions(fho);
                 for (var i = 1; i <= nPr; i++)
                 {
-                    var rowInt = i + readPara;
-                    var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                    var row = i + readPara;
+                    var newName = ws.Cell(i + readPara, 1).Value.ToString();
                     // Column 8 is the formula already in the family and column 6 the requested one. A
                     // formula is only touched when they differ; an empty request clears it.
-                    var colBii = ws.Cell(rowInt, 8).Value.ToString();
-                    var colCii = ws.Cell(rowInt, 6).Value.ToString();
+                    var oldFormula = ws.Cell(row, 8).Value.ToString();
+                    var newFormula = ws.Cell(row, 6).Value.ToString();
                     // Looked up by the new name because the rename pass has already committed; a row
                     // whose rename failed or was skipped is found under its current name (column 7).
-                    var fParameter = (rePara.Contains(i) ? faMt.get_Parameter(ws.Cell(rowInt, 7).Value.ToString()) : null) ?? faMt.get_Parameter(colA);
-                    if (string.IsNullOrEmpty(colCii) && colBii != colCii)
+                    var fParameter = (rePara.Contains(i) ? faMt.get_Parameter(ws.Cell(row, 7).Value.ToString()) : null) ?? faMt.get_Parameter(newName);
+                    if (string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                         try
                         {
                             faMt.SetFormula(fParameter, null);
@@ -206,23 +206,23 @@ public class ImportParameterFormula
                             reForm.Add(i);
                         }
 
-                    if (!string.IsNullOrEmpty(colCii) && colBii != colCii)
+                    if (!string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                     {
-                        switch (ws.Cell(rowInt, colSymbol).Value.ToString())
+                        switch (ws.Cell(row, colSymbol).Value.ToString())
                         {
                             case "Text":
                                 // Text formulas need to be quoted literals, so a bare value like Abc
                                 // becomes "Abc".
-                                colCii = AddQuotesIfNeeded(colCii);
+                                newFormula = AddQuotesIfNeeded(newFormula);
                                 break;
                         }
                         try
                         {
-                            faMt.SetFormula(fParameter, colCii);
+                            faMt.SetFormula(fParameter, newFormula);
                         }
                         catch (Exception ex)
                         {
-                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), colCii, ex.Message), "LanvoRo Notification!");
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), newFormula, ex.Message), "LanvoRo Notification!");
                             reForm.Add(i);
                         }
                     }
