@@ -78,24 +78,24 @@ public class ImportParameterFormula
         }
         // int.Parse throws on a blank or non-numeric header cell; the constructor's catch turns
         // that into a cancelled-load message.
-        var nPr = int.Parse(ws.Cell(1, 3).Value.ToString());
-        var nCollum = int.Parse(ws.Cell(1, 4).Value.ToString());
-        var numberFa = int.Parse(ws.Cell(1, 5).Value.ToString());
-        const int readPara = 3;
-        const int startReadPara = 4;
-        // Family rows follow the parameter block: with nPr = 5 they start at row 10, so family i
-        // is on row 9 + i.
-        var dataRow = nPr + startReadPara;
-        const int typeExParameter = 7;
+        var parameterCount = int.Parse(ws.Cell(1, 3).Value.ToString());
+        var columnCount = int.Parse(ws.Cell(1, 4).Value.ToString());
+        var familyCount = int.Parse(ws.Cell(1, 5).Value.ToString());
+        const int parameterRowOffset = 3;
+        const int firstParameterRow = 4;
+        // Family rows follow the parameter block: with parameterCount = 5 they start at row 10, so
+        // family i is on row 9 + i.
+        var dataRow = parameterCount + firstParameterRow;
+        const int colSymbolId = 7;
         const int colFa = 1;
-        const int colSymbol = 2;
+        const int colType = 2;
         var rePara = new List<int>();
         var reForm = new List<int>();
         List<Document> edDocs = [];
         if (!doc.IsFamilyDocument)
         {
             var faSymbols = new List<FamilySymbol>();
-            for (var i = 1; i <= numberFa; i++)
+            for (var i = 1; i <= familyCount; i++)
             {
                 // Always reads the first family row, so the error message names that family
                 // whatever row failed.
@@ -103,7 +103,7 @@ public class ImportParameterFormula
                 // Column 7 of a family row holds the symbol id. It is empty when the sheet came
                 // from a family document, which is why a blank here is reported as the wrong
                 // family.
-                var symbolIdText = ws.Cell(dataRow + i, typeExParameter).Value.ToString();
+                var symbolIdText = ws.Cell(dataRow + i, colSymbolId).Value.ToString();
                 if (string.IsNullOrEmpty(symbolIdText))
                 {
                     MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), familyTitle), "LanvoRo Notification!");
@@ -135,20 +135,20 @@ public class ImportParameterFormula
         {
             foreach (var edDoc in edDocs)
             {
-                var faMt = edDoc.FamilyManager;
+                var familyManager = edDoc.FamilyManager;
                 // Renames are committed before formulas run, so the formula pass can find parameters
                 // under the names from column 1.
                 using (var tx = new Transaction(edDoc))
                 {
                     tx.Start("Add Loaded Pr");
-                    for (var i = 1; i <= nPr; i++)
+                    for (var i = 1; i <= parameterCount; i++)
                     {
-                        var newName = ws.Cell(i + readPara, 1).Value.ToString();
+                        var newName = ws.Cell(i + parameterRowOffset, 1).Value.ToString();
                         // Column 7 holds the parameter's current name and column 1 the wanted one.
                         // Failed rows are kept in rePara so their old name is not overwritten in the
                         // workbook.
-                        var currentName = ws.Cell(i + readPara, 7).Value.ToString();
-                        var fParameter = faMt.get_Parameter(currentName);
+                        var currentName = ws.Cell(i + parameterRowOffset, 7).Value.ToString();
+                        var fParameter = familyManager.get_Parameter(currentName);
                         if (string.IsNullOrEmpty(newName))
                         {
                             MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), currentName), "LanvoRo Notification!");
@@ -159,7 +159,7 @@ public class ImportParameterFormula
                             if (currentName != newName)
                                 try
                                 {
-                                    faMt.RenameParameter(fParameter, newName);
+                                    familyManager.RenameParameter(fParameter, newName);
                                 }
                                 catch (Exception ex)
                                 {
@@ -176,7 +176,7 @@ public class ImportParameterFormula
             foreach (var edDoc in edDocs)
             {
                 using var tx = new Transaction(edDoc, "set formula");
-                var faMt = edDoc.FamilyManager;
+                var familyManager = edDoc.FamilyManager;
                 tx.Start();
                 //  Cancel Deleted Warning ==============================================================
                 var fho = tx.GetFailureHandlingOptions();
@@ -184,21 +184,21 @@ public class ImportParameterFormula
                 // not blocked by a dialog.
                 fho.SetFailuresPreprocessor(new DeleteWarningSuper());
                 tx.SetFailureHandlingOptions(fho);
-                for (var i = 1; i <= nPr; i++)
+                for (var i = 1; i <= parameterCount; i++)
                 {
-                    var row = i + readPara;
-                    var newName = ws.Cell(i + readPara, 1).Value.ToString();
+                    var row = i + parameterRowOffset;
+                    var newName = ws.Cell(i + parameterRowOffset, 1).Value.ToString();
                     // Column 8 is the formula already in the family and column 6 the requested one. A
                     // formula is only touched when they differ; an empty request clears it.
                     var oldFormula = ws.Cell(row, 8).Value.ToString();
                     var newFormula = ws.Cell(row, 6).Value.ToString();
                     // Looked up by the new name because the rename pass has already committed; a row
                     // whose rename failed or was skipped is found under its current name (column 7).
-                    var fParameter = (rePara.Contains(i) ? faMt.get_Parameter(ws.Cell(row, 7).Value.ToString()) : null) ?? faMt.get_Parameter(newName);
+                    var fParameter = (rePara.Contains(i) ? familyManager.get_Parameter(ws.Cell(row, 7).Value.ToString()) : null) ?? familyManager.get_Parameter(newName);
                     if (string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                         try
                         {
-                            faMt.SetFormula(fParameter, null);
+                            familyManager.SetFormula(fParameter, null);
                         }
                         catch (Exception ex)
                         {
@@ -208,7 +208,7 @@ public class ImportParameterFormula
 
                     if (!string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                     {
-                        switch (ws.Cell(row, colSymbol).Value.ToString())
+                        switch (ws.Cell(row, colType).Value.ToString())
                         {
                             case "Text":
                                 // Text formulas need to be quoted literals, so a bare value like Abc
@@ -218,7 +218,7 @@ public class ImportParameterFormula
                         }
                         try
                         {
-                            faMt.SetFormula(fParameter, newFormula);
+                            familyManager.SetFormula(fParameter, newFormula);
                         }
                         catch (Exception ex)
                         {
@@ -247,8 +247,8 @@ public class ImportParameterFormula
         }
 
         ////   WRITE PARAMETER TO EXCEL
-        for (var i = 1; i <= nPr; i++)
-            for (var j = 1; j <= nCollum; j++)
+        for (var i = 1; i <= parameterCount; i++)
+            for (var j = 1; j <= columnCount; j++)
             {
                 var recell = ws.Cell(i + 3, j);
                 XLCellValue thisValue = default;
