@@ -89,8 +89,8 @@ public class ImportParameterFormula
         const int colSymbolId = 7;
         const int colFa = 1;
         const int colType = 2;
-        var rePara = new List<int>();
-        var reForm = new List<int>();
+        var failedRenameRows = new List<int>();
+        var failedFormulaRows = new List<int>();
         List<Document> edDocs = [];
         if (!doc.IsFamilyDocument)
         {
@@ -145,14 +145,14 @@ public class ImportParameterFormula
                     {
                         var newName = ws.Cell(i + parameterRowOffset, 1).Value.ToString();
                         // Column 7 holds the parameter's current name and column 1 the wanted one.
-                        // Failed rows are kept in rePara so their old name is not overwritten in the
-                        // workbook.
+                        // Failed rows are kept in failedRenameRows so their old name is not
+                        // overwritten in the workbook.
                         var currentName = ws.Cell(i + parameterRowOffset, 7).Value.ToString();
                         var fParameter = familyManager.get_Parameter(currentName);
                         if (string.IsNullOrEmpty(newName))
                         {
                             MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), currentName), "LanvoRo Notification!");
-                            rePara.Add(i);
+                            failedRenameRows.Add(i);
                         }
                         else
                         {
@@ -164,7 +164,7 @@ public class ImportParameterFormula
                                 catch (Exception ex)
                                 {
                                     MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), currentName, ex.Message), "LanvoRo Notification!");
-                                    rePara.Add(i);
+                                    failedRenameRows.Add(i);
                                 }
                         }
                     }
@@ -194,7 +194,7 @@ public class ImportParameterFormula
                     var newFormula = ws.Cell(row, 6).Value.ToString();
                     // Looked up by the new name because the rename pass has already committed; a row
                     // whose rename failed or was skipped is found under its current name (column 7).
-                    var fParameter = (rePara.Contains(i) ? familyManager.get_Parameter(ws.Cell(row, 7).Value.ToString()) : null) ?? familyManager.get_Parameter(newName);
+                    var fParameter = (failedRenameRows.Contains(i) ? familyManager.get_Parameter(ws.Cell(row, 7).Value.ToString()) : null) ?? familyManager.get_Parameter(newName);
                     if (string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                         try
                         {
@@ -203,7 +203,7 @@ public class ImportParameterFormula
                         catch (Exception ex)
                         {
                             MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormula", "Cannot set formula because of: \n{0}"), ex.Message), "LanvoRo Notification!");
-                            reForm.Add(i);
+                            failedFormulaRows.Add(i);
                         }
 
                     if (!string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
@@ -223,7 +223,7 @@ public class ImportParameterFormula
                         catch (Exception ex)
                         {
                             MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), newFormula, ex.Message), "LanvoRo Notification!");
-                            reForm.Add(i);
+                            failedFormulaRows.Add(i);
                         }
                     }
                 }
@@ -255,12 +255,12 @@ public class ImportParameterFormula
                 switch (j)
                 {
                     case 7:
-                        if (rePara.Contains(i)) continue;
+                        if (failedRenameRows.Contains(i)) continue;
                         thisValue = ws.Cell(i + 3, 1).Value;
                         recell.Value = thisValue;
                         break;
                     case 8:
-                        if (reForm.Contains(i)) continue;
+                        if (failedFormulaRows.Contains(i)) continue;
                         thisValue = ws.Cell(i + 3, 6).Value;
                         recell.Value = thisValue;
                         break;
