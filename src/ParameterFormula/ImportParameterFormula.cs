@@ -250,19 +250,16 @@ public class ImportParameterFormula
         for (var i = 1; i <= parameterCount; i++)
             for (var j = 1; j <= columnCount; j++)
             {
-                var recell = ws.Cell(i + 3, j);
-                XLCellValue thisValue = default;
+                var recell = ws.Cell(i + parameterRowOffset, j);
                 switch (j)
                 {
                     case 7:
                         if (failedRenameRows.Contains(i)) continue;
-                        thisValue = ws.Cell(i + 3, 1).Value;
-                        recell.Value = thisValue;
+                        recell.Value = ws.Cell(i + parameterRowOffset, 1).Value;
                         break;
                     case 8:
                         if (failedFormulaRows.Contains(i)) continue;
-                        thisValue = ws.Cell(i + 3, 6).Value;
-                        recell.Value = thisValue;
+                        recell.Value = ws.Cell(i + parameterRowOffset, 6).Value;
                         break;
                 }
             }
