@@ -158,7 +158,7 @@ namespace LanvoRo.ParameterFormula.Dialogs
                     out string specDiagnostic))
                 {
                     // The header of an empty list is unticked by no choice of the user, so it is not followed.
-                    bool isInstDefault = !SharedParameters.Any() || (ChkAllHeader.IsChecked ?? true);
+                    bool selectByDefault = !SharedParameters.Any() || (ChkAllHeader.IsChecked ?? true);
                     SharedParameters.Clear();
 
                     foreach (var item in parsedItems)
@@ -174,7 +174,7 @@ namespace LanvoRo.ParameterFormula.Dialogs
                         else
                         {
                             // Fallback: no Excel —> tick all
-                            item.IsSelected = isInstDefault;
+                            item.IsSelected = selectByDefault;
                         }
                         SharedParameters.Add(item);
                     }
