@@ -25,7 +25,7 @@ namespace LanvoRo.ParameterFormula
     /// </summary>
     public class ExportParameterFormula
     {
-        private string _pathX;
+        private string _excelPath;
         private const string LanvoRoFa = "LanvoRoFa";
 
         public ExportParameterFormula(UIDocument uidoc)
@@ -98,13 +98,13 @@ namespace LanvoRo.ParameterFormula
                 return;
             }
 
-            _pathX = BrowseSavePath.SavePath;
+            _excelPath = BrowseSavePath.SavePath;
             // An existing file that another program holds open would make SaveAs fail, so the user
             // is asked to close it first.
-            if (File.Exists(_pathX))
-                if (IsFileInUseCmd.IsFileInUse(_pathX))
+            if (File.Exists(_excelPath))
+                if (IsFileInUseCmd.IsFileInUse(_excelPath))
                 {
-                    Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _pathX),
+                    Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _excelPath),
                         "LanvoRo Notification!");
                     if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                     return;
@@ -120,7 +120,7 @@ namespace LanvoRo.ParameterFormula
                 famDocs.ForEach(document => document.Close(false));
             }
 
-            Process.Start(ProcessStartWindows.GetExplorerExe(), _pathX);
+            Process.Start(ProcessStartWindows.GetExplorerExe(), _excelPath);
 
         }
         private void ExportParameters(List<ParameterExtension> parameterExtensions, List<Document> famDocs, List<ElementId> symbolIds)
@@ -271,15 +271,14 @@ namespace LanvoRo.ParameterFormula
             ws.Column(8).Hide();
             // The legend comment is attached to the blank row between parameters and families, in
             // the last used column.
-            var commentCell = GetStatusCell(ws.Cell(firstFamRow, ws.Columns().Count()));
-            commentCell.SetAuthor(LanvoRoFa);
-            commentCell.AddSignature();
-            commentCell.AddText(TranslationManager.Translate("Excel_CommentLegend",
+            var comment = CreateCellComment(ws.Cell(firstFamRow, ws.Columns().Count()));
+            comment.SetAuthor(LanvoRoFa);
+            comment.AddSignature();
+            comment.AddText(TranslationManager.Translate("Excel_CommentLegend",
                 "Blue font: can change parameter name\nRed & Green font: can't change value\nLight blue background: can change formula\nLight red background: can't change formula"));
-            commentCell.AddNewLine();
-            commentCell.Visible = true;
-            var c = System.Drawing.Color.Orange;
-            ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Fill.BackgroundColor = XLColor.FromColor(c);
+            comment.AddNewLine();
+            comment.Visible = true;
+            ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Fill.BackgroundColor = XLColor.FromColor(System.Drawing.Color.Orange);
             ws.Range(ws.Cell(2, 1), ws.Cell(2, ws.Columns().Count())).Style.Font.Bold = true;
 
             ExcelStyle.AddLanvoroInfo(workbook);
@@ -287,7 +286,7 @@ namespace LanvoRo.ParameterFormula
             // closes the family documents.
             try
             {
-                workbook.SaveAs(_pathX);
+                workbook.SaveAs(_excelPath);
             }
             catch (Exception e)
             {
@@ -318,9 +317,7 @@ namespace LanvoRo.ParameterFormula
                 ?.DistinctBy(pr => pr.Definition.Name)?.ToList();
 
             listPr.ForEach(pr => parameterExtensions.Add(new ParameterExtension(pr)));
-            var sortPrExtensions = SortPrExtensions(parameterExtensions);
-
-            return sortPrExtensions;
+            return SortPrExtensions(parameterExtensions);
         }
 
         private static List<ParameterExtension> SortPrExtensions(List<ParameterExtension> prExtensions)
@@ -334,7 +331,7 @@ namespace LanvoRo.ParameterFormula
                     .ThenByDescending(ex => ex.ReadOnly)
                     .ToList());
         }
-        internal static IXLComment GetStatusCell(IXLCell cell)
+        internal static IXLComment CreateCellComment(IXLCell cell)
         {
             return cell.CreateComment();
         }

@@ -24,14 +24,14 @@ public class ImportParameterFormula
 
     public ImportParameterFormula(Document doc)
     {
-        var pathX = BrowseSavePath.BrowseExcelPath();
+        var excelPath = BrowseSavePath.BrowseExcelPath();
         // A cancelled dialog gives no path: nothing to import.
-        if (string.IsNullOrEmpty(pathX)) return;
+        if (string.IsNullOrEmpty(excelPath)) return;
         try
         {
             // A false result means the import stopped early with nothing saved to the workbook;
             // the reason has already been shown.
-            var complete = ImportParameterFormula_Load(doc, pathX, out var loadFamilies);
+            var complete = ImportParameterFormula_Load(doc, excelPath, out var loadFamilies);
             if (!complete)
             {
                 MyMsgBox.Show(TranslationManager.Translate("Msg_LoadCancelled", "Load cancelled!"), "LanvoRo Notification!");
@@ -55,10 +55,10 @@ public class ImportParameterFormula
     /// run in every family before any formula, because formulas are looked up by the new name.
     /// Returns true only after the workbook is saved.
     /// </summary>
-    private bool ImportParameterFormula_Load(Document doc, string pathX, out List<Family> loadFamilies)
+    private bool ImportParameterFormula_Load(Document doc, string excelPath, out List<Family> loadFamilies)
     {
         loadFamilies = [];
-        var fileInfo = new FileInfo(pathX);
+        var fileInfo = new FileInfo(excelPath);
         var fullPath = fileInfo.FullName;
         // Checked before opening because the workbook is saved back at the end; that save would
         // fail while another program holds the file.
@@ -70,46 +70,46 @@ public class ImportParameterFormula
 
         using var wb = new XLWorkbook(fullPath);
         var ws = wb.Worksheet(1);
-        var isFa = ws.Cell(1, 1).Value.ToString();
-        if (isFa != LanvoRoFa)
+        var marker = ws.Cell(1, 1).Value.ToString();
+        if (marker != LanvoRoFa)
         {
             MyMsgBox.Show(TranslationManager.Translate("Msg_ExportParametersOnly", "Only Excel files exported using the Export Parameters command can be imported!"), "LanvoRo Notification!");
             return false;
         }
         // int.Parse throws on a blank or non-numeric header cell; the constructor's catch turns
         // that into a cancelled-load message.
-        var nPr = int.Parse(ws.Cell(1, 3).Value.ToString());
-        var nCollum = int.Parse(ws.Cell(1, 4).Value.ToString());
-        var numberFa = int.Parse(ws.Cell(1, 5).Value.ToString());
-        const int readPara = 3;
-        const int startReadPara = 4;
-        // Family rows follow the parameter block: with nPr = 5 they start at row 10, so family i
-        // is on row 9 + i.
-        var dataRow = nPr + startReadPara;
-        const int typeExParameter = 7;
+        var parameterCount = int.Parse(ws.Cell(1, 3).Value.ToString());
+        var columnCount = int.Parse(ws.Cell(1, 4).Value.ToString());
+        var familyCount = int.Parse(ws.Cell(1, 5).Value.ToString());
+        const int parameterRowOffset = 3;
+        const int firstParameterRow = 4;
+        // Family rows follow the parameter block: with parameterCount = 5 they start at row 10, so
+        // family i is on row 9 + i.
+        var dataRow = parameterCount + firstParameterRow;
+        const int colSymbolId = 7;
         const int colFa = 1;
-        const int colSymbol = 2;
-        var rePara = new List<int>();
-        var reForm = new List<int>();
+        const int colType = 2;
+        var failedRenameRows = new List<int>();
+        var failedFormulaRows = new List<int>();
         List<Document> edDocs = [];
         if (!doc.IsFamilyDocument)
         {
             var faSymbols = new List<FamilySymbol>();
-            for (var i = 1; i <= numberFa; i++)
+            for (var i = 1; i <= familyCount; i++)
             {
                 // Always reads the first family row, so the error message names that family
                 // whatever row failed.
-                var colorC5 = ws.Cell(dataRow + 1, colFa).Value.ToString();
+                var familyTitle = ws.Cell(dataRow + 1, colFa).Value.ToString();
                 // Column 7 of a family row holds the symbol id. It is empty when the sheet came
                 // from a family document, which is why a blank here is reported as the wrong
                 // family.
-                var colorD5 = ws.Cell(dataRow + i, typeExParameter).Value.ToString();
-                if (string.IsNullOrEmpty(colorD5))
+                var symbolIdText = ws.Cell(dataRow + i, colSymbolId).Value.ToString();
+                if (string.IsNullOrEmpty(symbolIdText))
                 {
-                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), colorC5), "LanvoRo Notification!");
+                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), familyTitle), "LanvoRo Notification!");
                     return false;
                 }
-                var symbolId = new ElementId(long.Parse(colorD5));
+                var symbolId = new ElementId(long.Parse(symbolIdText));
                 var symbol = doc.GetElement(symbolId) as FamilySymbol;
                 faSymbols.Add(symbol);
             }
@@ -120,11 +120,11 @@ public class ImportParameterFormula
         }
         else
         {
-            var colorC5 = ws.Cell(dataRow + 1, colFa).Value.ToString();
+            var familyTitle = ws.Cell(dataRow + 1, colFa).Value.ToString();
 
-            if (!colorC5.Equals(doc.Title))
+            if (!familyTitle.Equals(doc.Title))
             {
-                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), colorC5), "LanvoRo Notification!");
+                MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelWrongFamily", "The Excel file belong to family: {0}. Please check it again!"), familyTitle), "LanvoRo Notification!");
                 return false;
             }
 
@@ -135,36 +135,36 @@ public class ImportParameterFormula
         {
             foreach (var edDoc in edDocs)
             {
-                var faMt = edDoc.FamilyManager;
+                var familyManager = edDoc.FamilyManager;
                 // Renames are committed before formulas run, so the formula pass can find parameters
                 // under the names from column 1.
                 using (var tx = new Transaction(edDoc))
                 {
                     tx.Start("Add Loaded Pr");
-                    for (var i = 1; i <= nPr; i++)
+                    for (var i = 1; i <= parameterCount; i++)
                     {
-                        var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                        var newName = ws.Cell(i + parameterRowOffset, 1).Value.ToString();
                         // Column 7 holds the parameter's current name and column 1 the wanted one.
-                        // Failed rows are kept in rePara so their old name is not overwritten in the
-                        // workbook.
-                        var colBi = ws.Cell(i + readPara, 7).Value.ToString();
-                        var fParameter = faMt.get_Parameter(colBi);
-                        if (string.IsNullOrEmpty(colA))
+                        // Failed rows are kept in failedRenameRows so their old name is not
+                        // overwritten in the workbook.
+                        var currentName = ws.Cell(i + parameterRowOffset, 7).Value.ToString();
+                        var fParameter = familyManager.get_Parameter(currentName);
+                        if (string.IsNullOrEmpty(newName))
                         {
-                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), colBi), "LanvoRo Notification!");
-                            rePara.Add(i);
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ParamRenameEmpty", "Parameter {0} - new name is empty! The name is unchanged."), currentName), "LanvoRo Notification!");
+                            failedRenameRows.Add(i);
                         }
                         else
                         {
-                            if (colBi != colA)
+                            if (currentName != newName)
                                 try
                                 {
-                                    faMt.RenameParameter(fParameter, colA);
+                                    familyManager.RenameParameter(fParameter, newName);
                                 }
                                 catch (Exception ex)
                                 {
-                                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), colBi, ex.Message), "LanvoRo Notification!");
-                                    rePara.Add(i);
+                                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotRenameParam", "Cannot rename parameter: \n'{0}' because of: \n{1}"), currentName, ex.Message), "LanvoRo Notification!");
+                                    failedRenameRows.Add(i);
                                 }
                         }
                     }
@@ -176,7 +176,7 @@ public class ImportParameterFormula
             foreach (var edDoc in edDocs)
             {
                 using var tx = new Transaction(edDoc, "set formula");
-                var faMt = edDoc.FamilyManager;
+                var familyManager = edDoc.FamilyManager;
                 tx.Start();
                 //  Cancel Deleted Warning ==============================================================
                 var fho = tx.GetFailureHandlingOptions();
@@ -184,46 +184,46 @@ public class ImportParameterFormula
                 // not blocked by a dialog.
                 fho.SetFailuresPreprocessor(new DeleteWarningSuper());
                 tx.SetFailureHandlingOptions(fho);
-                for (var i = 1; i <= nPr; i++)
+                for (var i = 1; i <= parameterCount; i++)
                 {
-                    var rowInt = i + readPara;
-                    var colA = ws.Cell(i + readPara, 1).Value.ToString();
+                    var row = i + parameterRowOffset;
+                    var newName = ws.Cell(i + parameterRowOffset, 1).Value.ToString();
                     // Column 8 is the formula already in the family and column 6 the requested one. A
                     // formula is only touched when they differ; an empty request clears it.
-                    var colBii = ws.Cell(rowInt, 8).Value.ToString();
-                    var colCii = ws.Cell(rowInt, 6).Value.ToString();
+                    var oldFormula = ws.Cell(row, 8).Value.ToString();
+                    var newFormula = ws.Cell(row, 6).Value.ToString();
                     // Looked up by the new name because the rename pass has already committed; a row
                     // whose rename failed or was skipped is found under its current name (column 7).
-                    var fParameter = (rePara.Contains(i) ? faMt.get_Parameter(ws.Cell(rowInt, 7).Value.ToString()) : null) ?? faMt.get_Parameter(colA);
-                    if (string.IsNullOrEmpty(colCii) && colBii != colCii)
+                    var fParameter = (failedRenameRows.Contains(i) ? familyManager.get_Parameter(ws.Cell(row, 7).Value.ToString()) : null) ?? familyManager.get_Parameter(newName);
+                    if (string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                         try
                         {
-                            faMt.SetFormula(fParameter, null);
+                            familyManager.SetFormula(fParameter, null);
                         }
                         catch (Exception ex)
                         {
                             MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormula", "Cannot set formula because of: \n{0}"), ex.Message), "LanvoRo Notification!");
-                            reForm.Add(i);
+                            failedFormulaRows.Add(i);
                         }
 
-                    if (!string.IsNullOrEmpty(colCii) && colBii != colCii)
+                    if (!string.IsNullOrEmpty(newFormula) && oldFormula != newFormula)
                     {
-                        switch (ws.Cell(rowInt, colSymbol).Value.ToString())
+                        switch (ws.Cell(row, colType).Value.ToString())
                         {
                             case "Text":
                                 // Text formulas need to be quoted literals, so a bare value like Abc
                                 // becomes "Abc".
-                                colCii = AddQuotesIfNeeded(colCii);
+                                newFormula = AddQuotesIfNeeded(newFormula);
                                 break;
                         }
                         try
                         {
-                            faMt.SetFormula(fParameter, colCii);
+                            familyManager.SetFormula(fParameter, newFormula);
                         }
                         catch (Exception ex)
                         {
-                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), colCii, ex.Message), "LanvoRo Notification!");
-                            reForm.Add(i);
+                            MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_CannotSetFormulaLong", "Cannot set formula: \n'{0}' because of: \n{1}"), newFormula, ex.Message), "LanvoRo Notification!");
+                            failedFormulaRows.Add(i);
                         }
                     }
                 }
@@ -247,22 +247,19 @@ public class ImportParameterFormula
         }
 
         ////   WRITE PARAMETER TO EXCEL
-        for (var i = 1; i <= nPr; i++)
-            for (var j = 1; j <= nCollum; j++)
+        for (var i = 1; i <= parameterCount; i++)
+            for (var j = 1; j <= columnCount; j++)
             {
-                var recell = ws.Cell(i + 3, j);
-                XLCellValue thisValue = default;
+                var recell = ws.Cell(i + parameterRowOffset, j);
                 switch (j)
                 {
                     case 7:
-                        if (rePara.Contains(i)) continue;
-                        thisValue = ws.Cell(i + 3, 1).Value;
-                        recell.Value = thisValue;
+                        if (failedRenameRows.Contains(i)) continue;
+                        recell.Value = ws.Cell(i + parameterRowOffset, 1).Value;
                         break;
                     case 8:
-                        if (reForm.Contains(i)) continue;
-                        thisValue = ws.Cell(i + 3, 6).Value;
-                        recell.Value = thisValue;
+                        if (failedFormulaRows.Contains(i)) continue;
+                        recell.Value = ws.Cell(i + parameterRowOffset, 6).Value;
                         break;
                 }
             }

@@ -22,7 +22,7 @@ namespace LanvoRo.ParameterFormula.Services
         /// This is the output path. It is set either from the caller's path or from the save
         /// dialog, before ExportParameters uses it.
         /// </summary>
-        private string _pathX = null;
+        private string _excelPath = null;
         private const string LanvoRoFa = "LanvoRoFa";
 
         /// <summary>
@@ -63,20 +63,20 @@ namespace LanvoRo.ParameterFormula.Services
             List<Document> famDocs = new List<Document>();
             List<FamilySymbol> familySymbols = new List<FamilySymbol>();
             List<ElementId> familySymbolIds = new List<ElementId>();
-            bool canIgo = false;
+            bool canExport = false;
 
             if (!string.IsNullOrEmpty(customExcelPath) && doc.IsFamilyDocument)
             {
                 // With an explicit path a family document is exported without the save dialog; a
                 // project document takes its families from the elements below.
                 famDocs.Add(doc);
-                _pathX = customExcelPath;
-                canIgo = true;
+                _excelPath = customExcelPath;
+                canExport = true;
             }
             else if (doc.IsFamilyDocument)
             {
                 famDocs.Add(doc);
-                canIgo = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"{Path.GetFileNameWithoutExtension(doc.Title)}_data");
+                canExport = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"{Path.GetFileNameWithoutExtension(doc.Title)}_data");
             }
             else
             {
@@ -137,22 +137,22 @@ namespace LanvoRo.ParameterFormula.Services
 
                 if (!string.IsNullOrEmpty(customExcelPath))
                 {
-                    _pathX = customExcelPath;
-                    canIgo = true;
+                    _excelPath = customExcelPath;
+                    canExport = true;
                 }
                 else if (famDocs.Count == 1)
                 {
-                    canIgo = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"{famDocs.First().Title}_data");
+                    canExport = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"{famDocs.First().Title}_data");
                 }
                 else
                 {
-                    canIgo = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"Multi_fam_({doc.Title})_data");
+                    canExport = new BrowseSavePath().BrowseSaveFile(familyFile: false, fileName: $"Multi_fam_({doc.Title})_data");
                 }
             }
 
             // A cancelled save dialog stops everything before any family documents are read; the
             // documents already opened by EditFamily are closed unsaved.
-            if (!canIgo)
+            if (!canExport)
             {
                 if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                 return;
@@ -160,15 +160,15 @@ namespace LanvoRo.ParameterFormula.Services
 
             if (string.IsNullOrEmpty(customExcelPath))
             {
-                _pathX = BrowseSavePath.SavePath;
+                _excelPath = BrowseSavePath.SavePath;
             }
             // An existing file that another process holds open would make SaveAs fail, so the
             // check is made up front with a clearer message.
-            if (File.Exists(_pathX))
+            if (File.Exists(_excelPath))
             {
-                if (_pathX.IsFileInUse())
+                if (_excelPath.IsFileInUse())
                 {
-                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _pathX), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
+                    MyMsgBox.Show(string.Format(TranslationManager.Translate("Msg_ExcelInUse", "The Excel file {0} is in use! Please close it!"), _excelPath), "LanvoRo Notification!", MessageBoxButton.OK, MessageBoxImage.None);
                     if (!doc.IsFamilyDocument) famDocs.ForEach(document => document.Close(false));
                     return;
                 }
@@ -185,13 +185,13 @@ namespace LanvoRo.ParameterFormula.Services
             }
 
             // Explorer receives the file path as its argument.
-            Process.Start(ProcessStartWindows.GetExplorerExe(), _pathX);
+            Process.Start(ProcessStartWindows.GetExplorerExe(), _excelPath);
         }
 
         /// <summary>
         /// Builds the workbook. The sheets are the main sheet, hidden _Metadata, hidden GroupList
         /// and hidden _ElementMapping, plus "Family Types" when the first document has types. The
-        /// workbook is then saved to _pathX. A save failure is shown to the user and not rethrown.
+        /// workbook is then saved to _excelPath. A save failure is shown to the user and not rethrown.
         /// </summary>
         private void ExportParameters(List<ParameterExtension> parameterExtensions, List<Document> famDocs, List<ElementId> symbolIds)
         {
@@ -348,8 +348,8 @@ namespace LanvoRo.ParameterFormula.Services
 
                     // The row height comes from the longer of the value and the formula text,
                     // using the same estimate as the width clamp below.
-                    double rowHeightPx = CalculateRowHeight(pr.PrValue, pr.PrFormula);
-                    worksheet.Row(currentRow).Height = rowHeightPx;
+                    double rowHeight = CalculateRowHeight(pr.PrValue, pr.PrFormula);
+                    worksheet.Row(currentRow).Height = rowHeight;
 
                     var rowBgColor = globalDataIndex % 2 == 0 ? System.Drawing.Color.FromArgb(248, 250, 252) : System.Drawing.Color.White;
 
@@ -531,19 +531,19 @@ namespace LanvoRo.ParameterFormula.Services
             worksheet.Columns().AdjustToContents();
 
             // Apply width constraints to Value/Formula columns (6 and 7)
-            double minPxWidth = 25;
-            double maxPxWidth = 50;
+            double minColumnWidth = 25;
+            double maxColumnWidth = 50;
 
             foreach (int colNum in new[] { 6, 7 })
             {
                 var col = worksheet.Column(colNum);
-                if (col.Width > maxPxWidth)
+                if (col.Width > maxColumnWidth)
                 {
-                    col.Width = maxPxWidth;
+                    col.Width = maxColumnWidth;
                 }
-                else if (col.Width < minPxWidth)
+                else if (col.Width < minColumnWidth)
                 {
-                    col.Width = minPxWidth;
+                    col.Width = minColumnWidth;
                 }
                 col.Style.Alignment.WrapText = true;
             }
@@ -738,7 +738,7 @@ namespace LanvoRo.ParameterFormula.Services
             workbook.AddLanvoroInfo();
             try
             {
-                workbook.SaveAs(_pathX);
+                workbook.SaveAs(_excelPath);
             }
             catch (Exception exception)
             {
@@ -840,7 +840,7 @@ namespace LanvoRo.ParameterFormula.Services
             // Only parameters whose name exists in every family document are kept. DistinctBy then
             // keeps the first document's FamilyParameter for each name. With one document this is
             // simply all of its parameters.
-            List<FamilyParameter> fa_prList = nestedPrList
+            List<FamilyParameter> familyParameters = nestedPrList
                 .SelectMany(list => list)
                 .Where(pr => nestedPrList.TrueForAll(list => list.Select(prc => prc.Definition.Name).Contains(pr.Definition.Name)))
                 .DistinctBy(pr => pr.Definition.Name)
@@ -849,7 +849,7 @@ namespace LanvoRo.ParameterFormula.Services
             var primaryFamDoc = famDocs.FirstOrDefault();
             // Every extension is built against the first document, even when several families were
             // gathered.
-            fa_prList.ForEach(pr => parameterExtensions.Add(new ParameterExtension(pr, primaryFamDoc)));
+            familyParameters.ForEach(pr => parameterExtensions.Add(new ParameterExtension(pr, primaryFamDoc)));
             return SortPrExtensions(parameterExtensions);
         }
 
