@@ -50,7 +50,7 @@ namespace LanvoRo.ImportAsText
             btnOK2.Content          = TranslationManager.Translate("DynamicData_OK","OK");
         }
 
-        private void btnOk10_Click(object sender, RoutedEventArgs e)
+        private void BtnOk_Click(object sender, RoutedEventArgs e)
         {
             var wait = new WaitingWindow();
             wait.Show();
@@ -97,7 +97,7 @@ namespace LanvoRo.ImportAsText
             }
         }
 
-        private void BrownFileBtn(object sender, RoutedEventArgs e)
+        private void BrowseFileBtn(object sender, RoutedEventArgs e)
         {
             try
             {
