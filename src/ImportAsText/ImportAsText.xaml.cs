@@ -26,7 +26,7 @@ namespace LanvoRo.ImportAsText
             SetupLanguage();
             MainWindow.Title += " - VER: " + AppConfig.AssemVersion;
             // Import settings stay disabled until a file has been picked.
-            AfterBr.IsEnabled = false;
+            GrpImportSettings.IsEnabled = false;
             PathBox.Text = string.Empty;
             // The default comes before ReadJson so saved settings can override automatic range.
             viewModel.AutoArea = true;
@@ -39,7 +39,7 @@ namespace LanvoRo.ImportAsText
             GrpFileSelection.Header = TranslationManager.Translate("ImportText_GrpFile","File Selection");
             TxtImportFile.Text      = TranslationManager.Translate("ImportText_ImportFile","Import file:");
             BtnBrowse.ToolTip       = TranslationManager.Translate("ImportText_BtnBrowseTip","Browse for Excel file");
-            AfterBr.Header          = TranslationManager.Translate("ImportText_GrpSettings","Import Settings");
+            GrpImportSettings.Header = TranslationManager.Translate("ImportText_GrpSettings","Import Settings");
             RbAutoRange.Content     = TranslationManager.Translate("ImportText_AutoRange","Automatic range");
             RbPrintArea.Content     = TranslationManager.Translate("ImportText_PrintArea","Print area only");
             RbAllSheets.Content     = TranslationManager.Translate("RbAllSheets", "Import all worksheets");
@@ -47,7 +47,7 @@ namespace LanvoRo.ImportAsText
             TxtScheduleName.Text    = TranslationManager.Translate("ImportText_ScheduleName","Schedule name:");
             TxtNote.Text            = TranslationManager.Translate("ImportText_Note1","- Import text and images from Excel") + "\n" +
                                       TranslationManager.Translate("ImportText_Note2","- Store as Revit schedule header (not body rows)");
-            btnOK2.Content          = TranslationManager.Translate("DynamicData_OK","OK");
+            BtnOk.Content           = TranslationManager.Translate("DynamicData_OK","OK");
         }
 
         private void BtnOk_Click(object sender, RoutedEventArgs e)
@@ -107,7 +107,7 @@ namespace LanvoRo.ImportAsText
                     // Only the file name is displayed. The empty check above looks only at whether
                     // this box has text.
                     PathBox.Text = Path.GetFileName(iPath);
-                    AfterBr.IsEnabled = true;
+                    GrpImportSettings.IsEnabled = true;
                 }
             }
             catch (Exception ex)
@@ -134,12 +134,12 @@ namespace LanvoRo.ImportAsText
         {
             // One assignment disables both controls together, because all-worksheets mode uses
             // neither a single sheet nor a single name.
-            ImportWorkSheet.IsEnabled = ScheduleName.IsEnabled = false;
+            ImportWorkSheet.IsEnabled = ScheduleNameBox.IsEnabled = false;
         }
 
         private void RbAllSheets_OnUnchecked(object sender, RoutedEventArgs e)
         {
-            ImportWorkSheet.IsEnabled = ScheduleName.IsEnabled = true;
+            ImportWorkSheet.IsEnabled = ScheduleNameBox.IsEnabled = true;
         }
     }
 
