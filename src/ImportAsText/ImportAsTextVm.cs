@@ -342,7 +342,7 @@ namespace LanvoRo.ImportAsText
 
                 try
                 {
-                    AdjustAdditional(viewSchedule, lastColumn, lastRow, columnWidths, rowHeights);
+                    AdjustExistingSchedule(viewSchedule, lastColumn, lastRow, columnWidths, rowHeights);
                     return viewSchedule;
                 }
                 catch (Exception ex)
@@ -380,7 +380,7 @@ namespace LanvoRo.ImportAsText
         }
 
         // Hàm điều chỉnh Schedule có sẵn
-        private void AdjustAdditional(ViewSchedule viewSchedule, int nCol, int nRow, List<double> columnWidths,
+        private void AdjustExistingSchedule(ViewSchedule viewSchedule, int nCol, int nRow, List<double> columnWidths,
             List<double> rowHeights)
         {
             // The table is built in the Header section. The Body gets one column as wide as all
