@@ -386,7 +386,7 @@ namespace LanvoRo.ImportAsText
             // The table is built in the Header section. The Body gets one column as wide as all
             // the imported columns together, so the two widths line up.
             var headerData = viewSchedule.GetTableData().GetSectionData(SectionType.Header);
-            var titleData = viewSchedule.GetTableData().GetSectionData(SectionType.Body);
+            var bodyData = viewSchedule.GetTableData().GetSectionData(SectionType.Body);
 
             // Rows are first inserted, then everything from index nRow onward is removed, so
             // exactly nRow header rows remain, all of them fresh.
@@ -420,7 +420,7 @@ namespace LanvoRo.ImportAsText
             }
 
             var totalWidth = columnWidths.Sum();
-            titleData.SetColumnWidth(titleData.FirstColumnNumber, totalWidth);
+            bodyData.SetColumnWidth(bodyData.FirstColumnNumber, totalWidth);
             // columnWidths and rowHeights must hold at least nCol and nRow entries, which they do
             // because the counts come from the same visible lists.
             for (var i = 0; i < nCol; i++)
@@ -468,11 +468,11 @@ namespace LanvoRo.ImportAsText
             //Không titles
             def.ShowHeaders = false;
 
-            var titleData = sched.GetTableData().GetSectionData(SectionType.Body);
+            var bodyData = sched.GetTableData().GetSectionData(SectionType.Body);
             var headerData = sched.GetTableData().GetSectionData(SectionType.Header);
 
             var totalWidth = colWidths.Sum();
-            titleData.SetColumnWidth(titleData.FirstColumnNumber, totalWidth);
+            bodyData.SetColumnWidth(bodyData.FirstColumnNumber, totalWidth);
 
             // The new header starts with one column, so nCol - 1 more are inserted, starting at
             // index 1.
