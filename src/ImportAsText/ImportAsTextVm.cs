@@ -129,8 +129,8 @@ namespace LanvoRo.ImportAsText
 
             // These are counts of visible rows and columns, not Excel indices, and they size the
             // Revit header section.
-            int lastRowAdjusted = visibleRows.Count;
-            int lastColumnAdjusted = visibleCols.Count;
+            int visibleRowCount = visibleRows.Count;
+            int visibleColumnCount = visibleCols.Count;
 
 
             // Each worksheet gets its own transaction, so a failure or a declined overwrite rolls
@@ -141,7 +141,7 @@ namespace LanvoRo.ImportAsText
                 transaction.Start();
 
                 var viewSchedule =
-                    GetOrCreateViewSchedule(scheduleName, lastRowAdjusted, lastColumnAdjusted, colWidths, rowHeights);
+                    GetOrCreateViewSchedule(scheduleName, visibleRowCount, visibleColumnCount, colWidths, rowHeights);
 
                 if (viewSchedule == null)
                 {
@@ -317,8 +317,8 @@ namespace LanvoRo.ImportAsText
         // Hàm lấy Schedule có sẵn hoặc tạo mới
         private ViewSchedule GetOrCreateViewSchedule(
             string scheduleName,
-            int lastRow,
-            int lastColumn,
+            int rowCount,
+            int columnCount,
             List<double> columnWidths,
             List<double>
                 rowHeights)
@@ -342,7 +342,7 @@ namespace LanvoRo.ImportAsText
 
                 try
                 {
-                    AdjustExistingSchedule(viewSchedule, lastColumn, lastRow, columnWidths, rowHeights);
+                    AdjustExistingSchedule(viewSchedule, columnCount, rowCount, columnWidths, rowHeights);
                     return viewSchedule;
                 }
                 catch (Exception ex)
@@ -375,7 +375,7 @@ namespace LanvoRo.ImportAsText
 
             if (viewSchedule == null) return null;
             viewSchedule.Name = scheduleName;
-            AdjustKeySchedule(viewSchedule, lastRow, lastColumn, columnWidths, rowHeights);
+            AdjustKeySchedule(viewSchedule, rowCount, columnCount, columnWidths, rowHeights);
             return viewSchedule;
         }
 
