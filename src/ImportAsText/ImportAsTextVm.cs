@@ -635,10 +635,10 @@ namespace LanvoRo.ImportAsText
         // Lấy nét vẽ cho viền ngoài cùng
         private ElementId GetLineStyleIdByName(Document doc, string lineStyleName = "<Thin Lines>")
         {
-            var categories = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
-            if (categories != null)
+            var linesCategory = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
+            if (linesCategory != null)
             {
-                foreach (Category subCategory in categories.SubCategories)
+                foreach (Category subCategory in linesCategory.SubCategories)
                 {
                     if (subCategory.Name == lineStyleName)
                     {
