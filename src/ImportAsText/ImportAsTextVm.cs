@@ -661,8 +661,8 @@ namespace LanvoRo.ImportAsText
             // tint -0.25 gives 150, and 200 with tint 0.4 gives 222.
             if (xlColor.ColorType == XLColorType.Theme)
             {
-                var system = workbook.Theme.ResolveThemeColor(xlColor.ThemeColor);
-                var col = system.Color;
+                var themeColor = workbook.Theme.ResolveThemeColor(xlColor.ThemeColor);
+                var col = themeColor.Color;
                 double tint = xlColor.ThemeTint;
                 double thR = col.R;
                 double thG = col.G;
