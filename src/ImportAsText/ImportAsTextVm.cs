@@ -1026,9 +1026,9 @@ namespace LanvoRo.ImportAsText
                 PrintArea = PrintArea,
                 AllWorksheets = AllWorksheets
             };
-            var jsonRead = JsonConvert.SerializeObject(importExcelClass, Formatting.Indented);
+            var json = JsonConvert.SerializeObject(importExcelClass, Formatting.Indented);
             // Only the three area options are saved; the file path and schedule name are not.
-            File.WriteAllText(AppConfig.Instance.Paths.ImportExcelPath, jsonRead);
+            File.WriteAllText(AppConfig.Instance.Paths.ImportExcelPath, json);
         }
 
         public void ReadJson()
