@@ -368,7 +368,7 @@ namespace LanvoRo.ImportAsText
                 }
                 catch (Exception e)
                 {
-                    MyMsgBox.Show(e.Message.ToString(), "LanvoRo Notification!",
+                    MyMsgBox.Show(e.Message, "LanvoRo Notification!",
                         MessageBoxButton.OK, MessageBoxImage.None);
                 }
             }
