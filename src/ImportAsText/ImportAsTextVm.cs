@@ -129,8 +129,8 @@ namespace LanvoRo.ImportAsText
 
             // These are counts of visible rows and columns, not Excel indices, and they size the
             // Revit header section.
-            int lastRowAdjusted = visibleRows.Count;
-            int lastColumnAdjusted = visibleCols.Count;
+            int visibleRowCount = visibleRows.Count;
+            int visibleColumnCount = visibleCols.Count;
 
 
             // Each worksheet gets its own transaction, so a failure or a declined overwrite rolls
@@ -141,7 +141,7 @@ namespace LanvoRo.ImportAsText
                 transaction.Start();
 
                 var viewSchedule =
-                    GetOrCreateViewSchedule(scheduleName, lastRowAdjusted, lastColumnAdjusted, colWidths, rowHeights);
+                    GetOrCreateViewSchedule(scheduleName, visibleRowCount, visibleColumnCount, colWidths, rowHeights);
 
                 if (viewSchedule == null)
                 {
@@ -317,8 +317,8 @@ namespace LanvoRo.ImportAsText
         // Hàm lấy Schedule có sẵn hoặc tạo mới
         private ViewSchedule GetOrCreateViewSchedule(
             string scheduleName,
-            int lastRow,
-            int lastColumn,
+            int rowCount,
+            int columnCount,
             List<double> columnWidths,
             List<double>
                 rowHeights)
@@ -342,7 +342,7 @@ namespace LanvoRo.ImportAsText
 
                 try
                 {
-                    AdjustAdditional(viewSchedule, lastColumn, lastRow, columnWidths, rowHeights);
+                    AdjustExistingSchedule(viewSchedule, columnCount, rowCount, columnWidths, rowHeights);
                     return viewSchedule;
                 }
                 catch (Exception ex)
@@ -368,25 +368,25 @@ namespace LanvoRo.ImportAsText
                 }
                 catch (Exception e)
                 {
-                    MyMsgBox.Show(e.Message.ToString(), "LanvoRo Notification!",
+                    MyMsgBox.Show(e.Message, "LanvoRo Notification!",
                         MessageBoxButton.OK, MessageBoxImage.None);
                 }
             }
 
             if (viewSchedule == null) return null;
             viewSchedule.Name = scheduleName;
-            AdjustKeySchedule(viewSchedule, lastRow, lastColumn, columnWidths, rowHeights);
+            AdjustKeySchedule(viewSchedule, rowCount, columnCount, columnWidths, rowHeights);
             return viewSchedule;
         }
 
         // Hàm điều chỉnh Schedule có sẵn
-        private void AdjustAdditional(ViewSchedule viewSchedule, int nCol, int nRow, List<double> columnWidths,
+        private void AdjustExistingSchedule(ViewSchedule viewSchedule, int nCol, int nRow, List<double> columnWidths,
             List<double> rowHeights)
         {
             // The table is built in the Header section. The Body gets one column as wide as all
             // the imported columns together, so the two widths line up.
             var headerData = viewSchedule.GetTableData().GetSectionData(SectionType.Header);
-            var titleData = viewSchedule.GetTableData().GetSectionData(SectionType.Body);
+            var bodyData = viewSchedule.GetTableData().GetSectionData(SectionType.Body);
 
             // Rows are first inserted, then everything from index nRow onward is removed, so
             // exactly nRow header rows remain, all of them fresh.
@@ -420,7 +420,7 @@ namespace LanvoRo.ImportAsText
             }
 
             var totalWidth = columnWidths.Sum();
-            titleData.SetColumnWidth(titleData.FirstColumnNumber, totalWidth);
+            bodyData.SetColumnWidth(bodyData.FirstColumnNumber, totalWidth);
             // columnWidths and rowHeights must hold at least nCol and nRow entries, which they do
             // because the counts come from the same visible lists.
             for (var i = 0; i < nCol; i++)
@@ -468,11 +468,11 @@ namespace LanvoRo.ImportAsText
             //Không titles
             def.ShowHeaders = false;
 
-            var titleData = sched.GetTableData().GetSectionData(SectionType.Body);
+            var bodyData = sched.GetTableData().GetSectionData(SectionType.Body);
             var headerData = sched.GetTableData().GetSectionData(SectionType.Header);
 
             var totalWidth = colWidths.Sum();
-            titleData.SetColumnWidth(titleData.FirstColumnNumber, totalWidth);
+            bodyData.SetColumnWidth(bodyData.FirstColumnNumber, totalWidth);
 
             // The new header starts with one column, so nCol - 1 more are inserted, starting at
             // index 1.
@@ -635,10 +635,10 @@ namespace LanvoRo.ImportAsText
         // Lấy nét vẽ cho viền ngoài cùng
         private ElementId GetLineStyleIdByName(Document doc, string lineStyleName = "<Thin Lines>")
         {
-            var categories = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
-            if (categories != null)
+            var linesCategory = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
+            if (linesCategory != null)
             {
-                foreach (Category subCategory in categories.SubCategories)
+                foreach (Category subCategory in linesCategory.SubCategories)
                 {
                     if (subCategory.Name == lineStyleName)
                     {
@@ -661,8 +661,8 @@ namespace LanvoRo.ImportAsText
             // tint -0.25 gives 150, and 200 with tint 0.4 gives 222.
             if (xlColor.ColorType == XLColorType.Theme)
             {
-                var system = workbook.Theme.ResolveThemeColor(xlColor.ThemeColor);
-                var col = system.Color;
+                var themeColor = workbook.Theme.ResolveThemeColor(xlColor.ThemeColor);
+                var col = themeColor.Color;
                 double tint = xlColor.ThemeTint;
                 double thR = col.R;
                 double thG = col.G;
@@ -1026,9 +1026,9 @@ namespace LanvoRo.ImportAsText
                 PrintArea = PrintArea,
                 AllWorksheets = AllWorksheets
             };
-            var jsonRead = JsonConvert.SerializeObject(importExcelClass, Formatting.Indented);
+            var json = JsonConvert.SerializeObject(importExcelClass, Formatting.Indented);
             // Only the three area options are saved; the file path and schedule name are not.
-            File.WriteAllText(AppConfig.Instance.Paths.ImportExcelPath, jsonRead);
+            File.WriteAllText(AppConfig.Instance.Paths.ImportExcelPath, json);
         }
 
         public void ReadJson()
