@@ -44,7 +44,7 @@ namespace LanvoRo.ExportExcel
         public BrowserOrganization OrgSchedule;
         private int nRows;
         private bool _doesSummaryHaveImages;
-        private readonly int _value = 0;
+        private readonly int _sheetImageOffset = 0;
         private ObservableCollection<ViewScheduleExtension> _allViewsExtension = new ObservableCollection<ViewScheduleExtension>();
         public ExportExcelRevitViewModel(UIApplication uiapp)
         {
@@ -115,7 +115,7 @@ namespace LanvoRo.ExportExcel
             List<ColorInfo> colorList = colorInfoList.OrderBy(info => info.ColorName).ToList();
             return colorList;
         }
-        void GetImageExcel(IXLWorksheet ws, List<ImageType> imageTypes, int value)
+        void GetImageExcel(IXLWorksheet ws, List<ImageType> imageTypes, int pictureNumber)
         {
             foreach (ImageType imageType in imageTypes)
             {
@@ -141,25 +141,25 @@ namespace LanvoRo.ExportExcel
                         continue;
                     foreach (IXLCell cell in cells)
                     {
-                        value++;
+                        pictureNumber++;
                         var picture = ws.AddPicture(imagePath);
-                        picture.Name = value.ToString();
-                        var picture2 = picture.MoveTo(ws.Cell(cell.Address)); //Onto the Active Cell
+                        picture.Name = pictureNumber.ToString();
+                        var placedPicture = picture.MoveTo(ws.Cell(cell.Address)); //Onto the Active Cell
 
                         var font = cell.Style.Font;
-                        using Font font2 = new Font(font.FontName, (float)font.FontSize);
+                        using Font drawingFont = new Font(font.FontName, (float)font.FontSize);
                         var cellAddress = cell.Address.ToString();
                         var column = cell.Address.ColumnNumber;
                         var row = cell.Address.RowNumber; //Gets the Row, Column Number and Cell Address
                         // The column and row are resized to fit the bitmap, and the width is
                         // converted using the cell's own font.
-                        int widthValue = PixelsToPoints.PixelsToPointsWidth(image, font2);
+                        int widthValue = PixelsToPoints.PixelsToPointsWidth(image, drawingFont);
                         ws.Column(column).Width = widthValue;
                         _sizeWidth = image.Size.Width; //Sets width of cell that image is in
                         int cellheight = PixelsToPoints.PixelsToPointsHeight(image);
                         ws.Row(row).Height = cellheight; //Sets height of cell that image is in
                         IXLCell cel = ws.Cell(row, column);
-                        picture2.MoveTo(cel);
+                        placedPicture.MoveTo(cel);
                         // The placeholder text is cleared so that only the picture shows in the
                         // cell.
                         cell.Value = "";
@@ -471,7 +471,7 @@ namespace LanvoRo.ExportExcel
             if (TabColorCheck)
                 ws.TabColor = XLColor.FromColor(color);
             if (viewSchedule.HasImageField())
-                GetImageExcel(ws, imageTypes, _value);
+                GetImageExcel(ws, imageTypes, _sheetImageOffset);
             AddUserNameMethod(ws);
         }
         List<List<string>> ExtractScheduleData(ViewSchedule viewSchedule, int headerRowCount, ref int headerColumnCount, int columnCount, int rowCount)
