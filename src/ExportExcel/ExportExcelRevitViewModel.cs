@@ -586,13 +586,13 @@ namespace LanvoRo.ExportExcel
             // writing starts at row 1.
             var summarySheetLastCellUsedRow = ws.LastRowUsed()?.RowNumber() ?? 0;
             AddValueToSummarySheet(ws, viewSchedule, scheduleData, headerRows, headerCols,summarySheetLastCellUsedRow, sectionBody.NumberOfColumns);
-            ExcelStyle.SetExcelStyleSummary(ws, color, headerRows, summarySheetLastCellUsedRow, HeaderColorCheck, sectionBody, out var cstColor);
+            ExcelStyle.SetExcelStyleSummary(ws, color, headerRows, summarySheetLastCellUsedRow, HeaderColorCheck, sectionBody, out var brightness);
             if (viewSchedule.HasImageField())
             {
                 _doesSummaryHaveImages = true;
                 GetImageExcel(ws, imageTypes, imageOffset);
             }
-            AddUserNameOption(ws, color, cstColor, summarySheetLastCellUsedRow);
+            AddUserNameOption(ws, color, brightness, summarySheetLastCellUsedRow);
             // The offset grows by the rows written plus 10. For 25 rows of data it moves by 35.
             imageOffset += scheduleData.Count + 10;
         }
@@ -655,27 +655,27 @@ namespace LanvoRo.ExportExcel
         }
         #endregion
         #region Support Functions
-        void AddValueToSummarySheet(IXLWorksheet ws, ViewSchedule viewSchedule, List<List<string>> scheduleData, int headerRow, int headerColumn, int dimensionRows, int nColumns)
+        void AddValueToSummarySheet(IXLWorksheet ws, ViewSchedule viewSchedule, List<List<string>> scheduleData, int headerRow, int headerColumn, int startRow, int nColumns)
         {
             if (viewSchedule.Definition.ShowTitle)
                 for (int row = 1; row <= headerRow; row++)
                     for (int col = 1; col <= headerColumn; col++)
-                        ws.Cell(dimensionRows + row, col).Value = scheduleData[row - 1][col - 1];
-            // Every cell is offset by dimensionRows, so this schedule lands below the previous
+                        ws.Cell(startRow + row, col).Value = scheduleData[row - 1][col - 1];
+            // Every cell is offset by startRow, so this schedule lands below the previous
             // ones.
             if (nRows >= 1)
                 for (int row = headerRow + 1; row <= nRows + headerRow; row++)
                     for (int col = 1; col <= nColumns; col++)
                     {
-                        IXLCell cell = ws.Cell(dimensionRows + row, col);
+                        IXLCell cell = ws.Cell(startRow + row, col);
                         string stringVal = scheduleData[row - 1][col - 1];
                         ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, AppJsonClass.Cultures[CultureFormatIndex].Culture!);
                     }
         }
-        void AddUserNameOption(IXLWorksheet ws, Color color, double cstColor, int dimensionRows)
+        void AddUserNameOption(IXLWorksheet ws, Color color, double brightness, int startRow)
         {
             // The user name row is added once, above the first schedule of the summary.
-            if (AddUserName && dimensionRows == 0)
+            if (AddUserName && startRow == 0)
             {
                 ws.Row(1).InsertRowsAbove(1);
                 ws.Cell(1, 1).Value = UserNameText;
@@ -685,8 +685,8 @@ namespace LanvoRo.ExportExcel
                 {
                     IXLRange r1 = ws.Range(2, 1, 2, ws.LastColumnUsed().ColumnNumber());
                     r1.Style.Fill.BackgroundColor = XLColor.FromColor(color);
-                    // When cstColor is at most 186, the header font is set to white.
-                    if (cstColor <= 186)
+                    // When brightness is at most 186, the header font is set to white.
+                    if (brightness <= 186)
                         r1.Style.Font.FontColor = XLColor.White;
                 }
             }
