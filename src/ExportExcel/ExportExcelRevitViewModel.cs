@@ -112,8 +112,7 @@ namespace LanvoRo.ExportExcel
                 Color color = Color.FromKnownColor(knownColor);
                 colorInfoList.Add(new ColorInfo(color.Name, color));
             }
-            List<ColorInfo> colorList = colorInfoList.OrderBy(info => info.ColorName).ToList();
-            return colorList;
+            return colorInfoList.OrderBy(info => info.ColorName).ToList();
         }
         void GetImageExcel(IXLWorksheet ws, List<ImageType> imageTypes, int pictureNumber)
         {
@@ -487,14 +486,12 @@ namespace LanvoRo.ExportExcel
                     headerColumnCount = 1;
                 for (int i = 0; i < headerRowCount; i++)
                 {
-                    var returnValue = ExtractRow(viewSchedule, SectionType.Header, i, headerColumnCount);
-                    data.Add(returnValue);
+                    data.Add(ExtractRow(viewSchedule, SectionType.Header, i, headerColumnCount));
                 }
             }
             for (int i = 0; i < rowCount; i++)
             {
-                var returnValue = ExtractRow(viewSchedule, SectionType.Body, i, columnCount);
-                data.Add(returnValue);
+                data.Add(ExtractRow(viewSchedule, SectionType.Body, i, columnCount));
             }
             return data;
         }
