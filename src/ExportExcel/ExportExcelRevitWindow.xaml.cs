@@ -80,7 +80,7 @@ public partial class ExportExcelRevitWindow
         TxtSheetName.Tag = TranslationManager.Translate("ExportExcel_SheetNameTip", "Enter sheet name...");
         OpenFile.Content = TranslationManager.Translate("ExportExcel_OpenFile", "Open file after export");
         TryNumberFormat.Content = TranslationManager.Translate("ExportExcel_NumFormat", "Set number format:");
-        Btn2.Content = TranslationManager.Translate("DynamicData_OK", "OK");
+        BtnOk.Content = TranslationManager.Translate("DynamicData_OK", "OK");
         
         GrpAppearance.Header = TranslationManager.Translate("ExportExcel_GrpAppearance", "Appearance");
         TxtBorderStyles.Text = TranslationManager.Translate("ExportExcel_BorderStyles", "Border Styles:");
@@ -375,7 +375,7 @@ public partial class ExportExcelRevitWindow
         }
     }
 
-    private void MoreOption_OnClick(object sender, RoutedEventArgs e)
+    private void FileMode_OnClick(object sender, RoutedEventArgs e)
     {
         if (_viewModel.OneFile)
         {
@@ -465,7 +465,7 @@ public partial class ExportExcelRevitWindow
         return dep as DataGridRow;
     }
 
-    private void btnBr_Click(object sender, RoutedEventArgs e)
+    private void btnBrowse_Click(object sender, RoutedEventArgs e)
     {
         if (_viewModel.OneFile)
         {
