@@ -250,9 +250,9 @@ public partial class ExportExcelRevitWindow
             OpenExportedFile();
             Close();
         }
-        catch (Exception erm)
+        catch (Exception ex)
         {
-            new LanvoRoConnect.ShowError(erm).Show();
+            new LanvoRoConnect.ShowError(ex).Show();
             Close();
         }
     }
@@ -522,18 +522,18 @@ public partial class ExportExcelRevitWindow
             // Save current selection status before refreshing/sorting
             _viewModel.WriteJsonCheckedSchedules();
 
-            SortSheetsWindow v = new SortSheetsWindow(_viewModel.AllScheduleViews)
+            SortSheetsWindow sortWindow = new SortSheetsWindow(_viewModel.AllScheduleViews)
             {
                 Owner = this //Truyền cửa sổ hiện tại vào SortSheetWindow
             };
-            bool? showDialog = v.ShowDialog();
+            bool? showDialog = sortWindow.ShowDialog();
             try
             {
                 {
                     _viewModel.AllViewsExtension.Clear();
                     // A cancelled dialog or an empty rule list falls back to the default natural
                     // name order.
-                    if (showDialog != true || v.SelectedSortRules.Count == 0)
+                    if (showDialog != true || sortWindow.SelectedSortRules.Count == 0)
                     {
                         CurrentRules.Text = _default;
                         // Every digit run is padded to ten digits before comparing, e.g. "L2"
@@ -545,7 +545,7 @@ public partial class ExportExcelRevitWindow
                         return;
                     }
 
-                    List<SortParameter> list = v.SelectedSortRules;
+                    List<SortParameter> list = sortWindow.SelectedSortRules;
                     LoadRules(list);
 
                     //Sync state after sort
