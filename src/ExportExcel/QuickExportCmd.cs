@@ -35,7 +35,7 @@ public class QuickExportCmd : IExternalCommand
             return Autodesk.Revit.UI.Result.Cancelled;
         }
 
-        ExportExcelRevitViewModel ee = new ExportExcelRevitViewModel(uiApp);
+        ExportExcelRevitViewModel viewModel = new ExportExcelRevitViewModel(uiApp);
         try
         {
             //Selected schedules
@@ -71,11 +71,11 @@ public class QuickExportCmd : IExternalCommand
 
             // These flags are set before the saved settings are read, so stored settings may
             // override them.
-            ee.OneFile = ee.SeparateSheet = ee.Summary = ee.OpenFile = true;
+            viewModel.OneFile = viewModel.SeparateSheet = viewModel.Summary = viewModel.OpenFile = true;
 
             //Json
-            ee.ReadJson();
-            if (string.IsNullOrWhiteSpace(ee.SheetName)) ee.SheetName = TranslationManager.Translate("ExportExcel_AllSchedules", "All Schedules");
+            viewModel.ReadJson();
+            if (string.IsNullOrWhiteSpace(viewModel.SheetName)) viewModel.SheetName = TranslationManager.Translate("ExportExcel_AllSchedules", "All Schedules");
 
             foreach (ViewSchedule schedule in schedules)
             {
@@ -86,30 +86,30 @@ public class QuickExportCmd : IExternalCommand
             exportList = exportList.OrderBy(ex => Regex.Replace(ex.Name, @"(\d+)", match => match.Value.PadLeft(10, '0'))).ToList();
 
             //Path - Multifile - OneFile
-            if (ee.OneFile)
+            if (viewModel.OneFile)
             {
                 // A false result means the user cancelled the save dialog, so nothing is exported.
-                bool pathX = new BrownSavePath().BrownSavePathX(false, ee.Doc.Title);
-                if (pathX == false)
+                bool isPathChosen = new BrownSavePath().BrownSavePathX(false, viewModel.Doc.Title);
+                if (isPathChosen == false)
                 {
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
-                ee.PathX = BrownSavePath.PathX;
+                viewModel.PathX = BrownSavePath.PathX;
             }
             //Path - Multifile - MultiFile
             else
             {
-                bool folderPathX = new BrownSavePath().BrownFolder();
-                if (folderPathX == false)
+                bool isFolderChosen = new BrownSavePath().BrownFolder();
+                if (isFolderChosen == false)
                 {
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
-                ee.PathX = BrownSavePath.FolderPathX;
+                viewModel.PathX = BrownSavePath.FolderPathX;
             }
             //Export
-            bool export = ee.ExportSchedules(exportList);
+            bool isExported = viewModel.ExportSchedules(exportList);
             //Stop
-            if (export == false)
+            if (isExported == false)
             {
                 return Autodesk.Revit.UI.Result.Failed;
             }
@@ -118,7 +118,7 @@ public class QuickExportCmd : IExternalCommand
             string exe = ProcessStartWindows.GetExplorerExe();
             // For multi-file export the path is already a folder; for one file its directory is
             // opened instead.
-            string folderPath = ee.MultiFile ? ee.PathX : Path.GetDirectoryName(ee.PathX);
+            string folderPath = viewModel.MultiFile ? viewModel.PathX : Path.GetDirectoryName(viewModel.PathX);
             // GetDirectoryName returns null for a root path, so an empty string is passed to
             // Explorer instead.
             if (folderPath == null)
@@ -127,9 +127,9 @@ public class QuickExportCmd : IExternalCommand
             }
             Process.Start(exe, folderPath);
 
-            if (ee.OpenFile == true)
+            if (viewModel.OpenFile == true)
             {
-                Process.Start(ProcessStartWindows.GetExplorerExe(), ee.PathX);
+                Process.Start(ProcessStartWindows.GetExplorerExe(), viewModel.PathX);
             }
 
             //Track
