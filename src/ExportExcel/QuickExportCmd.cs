@@ -25,7 +25,6 @@ public class QuickExportCmd : IExternalCommand
     {
         UIApplication uiApp = commandData.Application;
         UIDocument uiDoc = uiApp.ActiveUIDocument;
-        Autodesk.Revit.ApplicationServices.Application app = uiApp.Application;
         Document doc = uiDoc.Document;
 
         if (doc.IsFamilyDocument)
