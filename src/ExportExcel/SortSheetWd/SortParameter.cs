@@ -16,10 +16,10 @@ namespace LanvoRo.ExportExcel.SortSheetWd
         {
             ParamName = parameter.Definition.Name;
             // Safe check for BuiltInParameter to avoid Revit exceptions on parameters without BuiltIn IDs
-            if (parameter.Definition is InternalDefinition id && id.BuiltInParameter != BuiltInParameter.INVALID)
+            if (parameter.Definition is InternalDefinition internalDefinition && internalDefinition.BuiltInParameter != BuiltInParameter.INVALID)
             {
                 IsBuiltIn = true;
-                Bip = id.BuiltInParameter;
+                Bip = internalDefinition.BuiltInParameter;
             }
             // Check for native negative IDs used by Revit for some system parameters
             else if (parameter.Id.Value < 0)
