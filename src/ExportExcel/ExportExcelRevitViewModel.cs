@@ -44,7 +44,7 @@ namespace LanvoRo.ExportExcel
         public BrowserOrganization OrgSchedule;
         private int nRows;
         private bool _doesSummaryHaveImages;
-        private readonly int _value = 0;
+        private readonly int _sheetImageOffset = 0;
         private ObservableCollection<ViewScheduleExtension> _allViewsExtension = new ObservableCollection<ViewScheduleExtension>();
         public ExportExcelRevitViewModel(UIApplication uiapp)
         {
@@ -112,10 +112,9 @@ namespace LanvoRo.ExportExcel
                 Color color = Color.FromKnownColor(knownColor);
                 colorInfoList.Add(new ColorInfo(color.Name, color));
             }
-            List<ColorInfo> colorList = colorInfoList.OrderBy(info => info.ColorName).ToList();
-            return colorList;
+            return colorInfoList.OrderBy(info => info.ColorName).ToList();
         }
-        void GetImageExcel(IXLWorksheet ws, List<ImageType> imageTypes, int value)
+        void GetImageExcel(IXLWorksheet ws, List<ImageType> imageTypes, int pictureNumber)
         {
             foreach (ImageType imageType in imageTypes)
             {
@@ -141,25 +140,25 @@ namespace LanvoRo.ExportExcel
                         continue;
                     foreach (IXLCell cell in cells)
                     {
-                        value++;
+                        pictureNumber++;
                         var picture = ws.AddPicture(imagePath);
-                        picture.Name = value.ToString();
-                        var picture2 = picture.MoveTo(ws.Cell(cell.Address)); //Onto the Active Cell
+                        picture.Name = pictureNumber.ToString();
+                        var placedPicture = picture.MoveTo(ws.Cell(cell.Address)); //Onto the Active Cell
 
                         var font = cell.Style.Font;
-                        using Font font2 = new Font(font.FontName, (float)font.FontSize);
+                        using Font drawingFont = new Font(font.FontName, (float)font.FontSize);
                         var cellAddress = cell.Address.ToString();
                         var column = cell.Address.ColumnNumber;
                         var row = cell.Address.RowNumber; //Gets the Row, Column Number and Cell Address
                         // The column and row are resized to fit the bitmap, and the width is
                         // converted using the cell's own font.
-                        int widthValue = PixelsToPoints.PixelsToPointsWidth(image, font2);
+                        int widthValue = PixelsToPoints.PixelsToPointsWidth(image, drawingFont);
                         ws.Column(column).Width = widthValue;
                         _sizeWidth = image.Size.Width; //Sets width of cell that image is in
                         int cellheight = PixelsToPoints.PixelsToPointsHeight(image);
                         ws.Row(row).Height = cellheight; //Sets height of cell that image is in
                         IXLCell cel = ws.Cell(row, column);
-                        picture2.MoveTo(cel);
+                        placedPicture.MoveTo(cel);
                         // The placeholder text is cleared so that only the picture shows in the
                         // cell.
                         cell.Value = "";
@@ -471,7 +470,7 @@ namespace LanvoRo.ExportExcel
             if (TabColorCheck)
                 ws.TabColor = XLColor.FromColor(color);
             if (viewSchedule.HasImageField())
-                GetImageExcel(ws, imageTypes, _value);
+                GetImageExcel(ws, imageTypes, _sheetImageOffset);
             AddUserNameMethod(ws);
         }
         List<List<string>> ExtractScheduleData(ViewSchedule viewSchedule, int headerRowCount, ref int headerColumnCount, int columnCount, int rowCount)
@@ -487,14 +486,12 @@ namespace LanvoRo.ExportExcel
                     headerColumnCount = 1;
                 for (int i = 0; i < headerRowCount; i++)
                 {
-                    var returnValue = ExtractRow(viewSchedule, SectionType.Header, i, headerColumnCount);
-                    data.Add(returnValue);
+                    data.Add(ExtractRow(viewSchedule, SectionType.Header, i, headerColumnCount));
                 }
             }
             for (int i = 0; i < rowCount; i++)
             {
-                var returnValue = ExtractRow(viewSchedule, SectionType.Body, i, columnCount);
-                data.Add(returnValue);
+                data.Add(ExtractRow(viewSchedule, SectionType.Body, i, columnCount));
             }
             return data;
         }
@@ -586,13 +583,13 @@ namespace LanvoRo.ExportExcel
             // writing starts at row 1.
             var summarySheetLastCellUsedRow = ws.LastRowUsed()?.RowNumber() ?? 0;
             AddValueToSummarySheet(ws, viewSchedule, scheduleData, headerRows, headerCols,summarySheetLastCellUsedRow, sectionBody.NumberOfColumns);
-            ExcelStyle.SetExcelStyleSummary(ws, color, headerRows, summarySheetLastCellUsedRow, HeaderColorCheck, sectionBody, out var cstColor);
+            ExcelStyle.SetExcelStyleSummary(ws, color, headerRows, summarySheetLastCellUsedRow, HeaderColorCheck, sectionBody, out var brightness);
             if (viewSchedule.HasImageField())
             {
                 _doesSummaryHaveImages = true;
                 GetImageExcel(ws, imageTypes, imageOffset);
             }
-            AddUserNameOption(ws, color, cstColor, summarySheetLastCellUsedRow);
+            AddUserNameOption(ws, color, brightness, summarySheetLastCellUsedRow);
             // The offset grows by the rows written plus 10. For 25 rows of data it moves by 35.
             imageOffset += scheduleData.Count + 10;
         }
@@ -655,27 +652,27 @@ namespace LanvoRo.ExportExcel
         }
         #endregion
         #region Support Functions
-        void AddValueToSummarySheet(IXLWorksheet ws, ViewSchedule viewSchedule, List<List<string>> scheduleData, int headerRow, int headerColumn, int dimensionRows, int nColumns)
+        void AddValueToSummarySheet(IXLWorksheet ws, ViewSchedule viewSchedule, List<List<string>> scheduleData, int headerRow, int headerColumn, int startRow, int nColumns)
         {
             if (viewSchedule.Definition.ShowTitle)
                 for (int row = 1; row <= headerRow; row++)
                     for (int col = 1; col <= headerColumn; col++)
-                        ws.Cell(dimensionRows + row, col).Value = scheduleData[row - 1][col - 1];
-            // Every cell is offset by dimensionRows, so this schedule lands below the previous
+                        ws.Cell(startRow + row, col).Value = scheduleData[row - 1][col - 1];
+            // Every cell is offset by startRow, so this schedule lands below the previous
             // ones.
             if (nRows >= 1)
                 for (int row = headerRow + 1; row <= nRows + headerRow; row++)
                     for (int col = 1; col <= nColumns; col++)
                     {
-                        IXLCell cell = ws.Cell(dimensionRows + row, col);
+                        IXLCell cell = ws.Cell(startRow + row, col);
                         string stringVal = scheduleData[row - 1][col - 1];
                         ExcelStyle.SwitchCellNumberFormat(cell, stringVal, TryNumberFormat, NumberCultures.Cultures[CultureFormatIndex].Culture!);
                     }
         }
-        void AddUserNameOption(IXLWorksheet ws, Color color, double cstColor, int dimensionRows)
+        void AddUserNameOption(IXLWorksheet ws, Color color, double brightness, int startRow)
         {
             // The user name row is added once, above the first schedule of the summary.
-            if (AddUserName && dimensionRows == 0)
+            if (AddUserName && startRow == 0)
             {
                 ws.Row(1).InsertRowsAbove(1);
                 ws.Cell(1, 1).Value = UserNameText;
@@ -685,8 +682,8 @@ namespace LanvoRo.ExportExcel
                 {
                     IXLRange r1 = ws.Range(2, 1, 2, ws.LastColumnUsed().ColumnNumber());
                     r1.Style.Fill.BackgroundColor = XLColor.FromColor(color);
-                    // When cstColor is at most 186, the header font is set to white.
-                    if (cstColor <= 186)
+                    // When brightness is at most 186, the header font is set to white.
+                    if (brightness <= 186)
                         r1.Style.Font.FontColor = XLColor.White;
                 }
             }
