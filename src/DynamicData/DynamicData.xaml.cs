@@ -235,7 +235,7 @@ namespace LanvoRo.DynamicData
 
         #region Path FileExcel
 
-        private string BrownExcelPath()
+        private string BrowseExcelPath()
         {
             var saveExcelFile = new SaveFileDialog();
             // Browsing starts in the FQUL subfolder of the user's temp folder.
@@ -264,11 +264,11 @@ namespace LanvoRo.DynamicData
 
         #endregion
 
-        #region Brown File Excel2
+        #region Browse File Excel
 
-        private void BrownFileBtn(object sender, RoutedEventArgs e)
+        private void BrowseFileBtn(object sender, RoutedEventArgs e)
         {
-            var path = BrownExcelPath();
+            var path = BrowseExcelPath();
             if (path != null) PathBox.Text = path;
         }
 

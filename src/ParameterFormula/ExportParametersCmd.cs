@@ -67,10 +67,10 @@ namespace LanvoRo.ParameterFormula
                     }
 
                     // Show browse folder dialog
-                    BrowseSavePath brownDialog = new BrowseSavePath();
+                    BrowseSavePath browseDialog = new BrowseSavePath();
                     // FolderPath is static, so a path left from an earlier browse counts only if
                     // the dialog also returned true.
-                    if (!brownDialog.BrowseFolder() || string.IsNullOrEmpty(BrowseSavePath.FolderPath))
+                    if (!browseDialog.BrowseFolder() || string.IsNullOrEmpty(BrowseSavePath.FolderPath))
                     {
                         familyDoc.Close(false);
                         return Result.Cancelled;
