@@ -116,7 +116,7 @@ namespace LanvoRo.DynamicData
             TabItem2.Header = Localization.TranslationManager.Translate("DynamicData_TabImport", "Import Data");
             TxtSchedulesHeader.Text = Localization.TranslationManager.Translate("DynamicData_Schedules", "Schedules");
             TxtImportFile.Text = Localization.TranslationManager.Translate("DynamicData_ImportFile", "Import File:");
-            Btn2.Content = Localization.TranslationManager.Translate("DynamicData_OK", "OK");
+            BtnOk.Content = Localization.TranslationManager.Translate("DynamicData_OK", "OK");
             BtnOk2.Content = Localization.TranslationManager.Translate("DynamicData_OK", "OK");
         }
 
@@ -174,7 +174,7 @@ namespace LanvoRo.DynamicData
 
         #region Click Ok2
 
-        private void btnOk10_Click(object sender, RoutedEventArgs e)
+        private void btnOk2_Click(object sender, RoutedEventArgs e)
         {
             try
             {
