@@ -345,7 +345,7 @@ public class ImportScheduleData
                                 // the parameter that points an element at its type, so it is
                                 // matched by type name among the element's valid types instead of
                                 // through the mapping sheet.
-                                if (def != null && def.BuiltInParameter == BuiltInParameter.SYMBOL_ID_PARAM) // ELEM_TYPE_PARAM (SYMBOL_ID_PARAM)
+                                if (def != null && (long)def.BuiltInParameter == -1002050) // ELEM_TYPE_PARAM (SYMBOL_ID_PARAM)
                                 {
                                     var validTypes = element.GetValidTypes().ToList();
                                     string targetName = CleanName(cellValue);
@@ -521,7 +521,7 @@ public class ImportScheduleData
                         if (isWhiteSpace) return false;
 
                         InternalDefinition def = parameter.Definition as InternalDefinition;
-                        if (def != null && def.BuiltInParameter == BuiltInParameter.SYMBOL_ID_PARAM)
+                        if (def != null && (long)def.BuiltInParameter == -1002050)
                         {
                             // Compare as Type
                             var currentType = doc.GetElement(element.GetTypeId()) as ElementType;
